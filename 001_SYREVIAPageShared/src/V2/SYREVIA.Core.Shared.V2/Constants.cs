@@ -1,0 +1,19 @@
+namespace SYREVIA.Core.Shared
+{
+	public enum JM5PathSource
+	{
+		None = 0,
+		Data = 1,
+		LocalData = 2,
+		Variable = 3,
+		PersistedVariable = 4,
+	}
+
+	public enum PlatformDeviceType
+	{
+		Unknown = 0,
+		Android = 1,
+		iOS = 2
+	}
+
+}

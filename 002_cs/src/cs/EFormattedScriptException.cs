@@ -1,0 +1,11 @@
+using System;
+
+namespace SYREVIA.ScriptLibrary
+{
+    public class EFormattedScriptException : Exception
+    {
+        public EFormattedScriptException(string message) : base(message)
+        { }
+
+    }
+}

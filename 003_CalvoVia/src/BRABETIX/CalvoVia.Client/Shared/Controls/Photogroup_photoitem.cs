@@ -1,0 +1,21 @@
+using Xamarin.Forms;
+
+using SYREVIA.Core.Shared;
+using SYREVIA.ScriptLibrary;
+using XamarinCore2;
+
+namespace CalvoVia.Shared
+{
+    public class Photogroup_photoitem
+    {
+        public Photogroup_photoitem()
+        {
+            this.HasImage = false;
+        }
+
+        public bool HasImage { get; set; }
+        public Image Thumbnail { get; set; }
+        public string ImageGroup { get; set; }
+        public string ImageRef { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+using SYREVIA.Core.Shared;
+using SYREVIA.ScriptLibrary;
+using XamarinCore2;
+
+namespace CalvoVia.Shared
+{
+    public class UIDSTaggedControl_WebView : UIDSTrackedControl
+    {
+        public WebView webview { get; set; } = null;
+    }
+}

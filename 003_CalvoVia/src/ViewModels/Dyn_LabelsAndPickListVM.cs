@@ -1,0 +1,28 @@
+namespace CalvoVia.ViewModels
+{
+  public class Dyn_LabelsAndPickListVM : BaseViewModel
+  {
+    public Dyn_LabelsAndPickListVM()
+        {
+      Title      = "Dyn_LabelsAndPickList";
+      Label1Text = "Label1";
+      Label2Text = "Label2";
+    }
+
+    private string _label1text = string.Empty;
+    public string Label1Text
+    {
+        get { return _label1text; }
+        set { SetProperty(ref _label1text, value);  }
+
+    }
+
+    private string _label2text = string.Empty;
+    public string Label2Text
+    {
+        get { return _label2text; }
+        set { SetProperty(ref _label2text, value);  }
+
+    }
+  }
+}
