@@ -95,7 +95,7 @@ namespace SYREVIA.Core.Shared.Models
 		PropertiesPath = 6,     //single values - backward compatible
 		TypeStatusPath = 7,     //single values - backward compatible
 		PersistedVariable = 8,
-
+		Ignore = -1,
 	}
 
 	public enum LoginMemoryStyle
