@@ -1,0 +1,7 @@
+namespace SYREVIA.ScriptLibrary
+{
+    public enum TScriptLoggingLevel
+    {
+        Normal
+    }
+}
