@@ -76,7 +76,8 @@ namespace SyreviaServer
             WebApplication app = builder.Build();
             var store = new ServerStore(dataFolder);
             Endpoints.Map(app, store, new TokenIssuer(), Console.Out);
-            Console.WriteLine($"SYREVIA server stand-in on {urls}, working data folder {dataFolder}");
+            app.Lifetime.ApplicationStarted.Register(() =>
+                Console.WriteLine($"SYREVIA server stand-in on {string.Join(";", app.Urls)}, working data folder {dataFolder}"));
             return app;
         }
 
