@@ -13,7 +13,10 @@ namespace SYREVIA.Core.Shared
 	{
 		Unknown = 0,
 		Android = 1,
-		iOS = 2
+		iOS = 2,
+		DeviceTypeMS = 3,
+		Mobile = Android,
+		android = Android
 	}
 
 }

@@ -41,7 +41,28 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
 		phone = 29,
 		datetime = 30,
 		date = 31,
-		time = 32
+		time = 32,
+		DecimalDigitsOnly = 33,
+		NumberDigitsOnly = 34,
+		UrlForWebView = 35,
+		EntryDecimalPassword = 36,
+		None = none,
+		Integer = number,
+		NumbersOnly = number,
+		NUMBERINTEGER = number,
+		EntryNumber = number,
+		NUMBERINTEGER0 = numberSigned,
+		Decimal = numberDecimal,
+		NUMBERDECIMALS = numberDecimal,
+		EntryDecimal = numberDecimal,
+		EntryNumberPassword = numberPassword,
+		Email = textEmailAddress,
+		EntryEmail = textEmailAddress,
+		Phone = phone,
+		EntryPhone = phone,
+		Url = textUri,
+		EntryWebAddr = textUri,
+		EntryMemoPassword = textPassword
 	}
 
 
@@ -58,7 +79,16 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
 		PropertiesPath = 6,    //all fields have properties
 		TypeStatusPath = 7,    //all fields have type and status
 		UNUSUED_PersistedVariable = 8,    //unlikely..
-		VariableLinkToPair = 9
+		VariableLinkToPair = 9,
+		// a single control (not repeated over an array)
+		Undefined = None,
+		Standard = None,
+		AllLocal = None,
+		PathURL = None,
+		AbsoluteRowPath = FieldData,
+		AbsoluteLocalPath = LocalData,
+		GlobalVariable = VariablePair,
+		GlobalVariablePointer = VariableLinkToPair
 	}
 
 	public enum ListDataSourceType
@@ -107,6 +137,57 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
 		LabelsAndRightEdit,	//label on left, full width edit right aligned
 		LabelsRightEditSwitchEdit,  //label (left), edit (right) and an expanded edit underneath on a switch
 		LabelCheckBoxEdit2,	//same as 12, but edit on right hand side 
+
+		jmcttLabel = Label,
+		jmcttLabelAndEdit = LabelAndEdit,
+		jmcttSignature = Signature,
+		jmcttLabelAndCheckBox = LabelAndCheckbox,
+		jmcttMemo = Memo,
+		jmcttPickList = LabelsAndPickList,
+		jmcttFiller = Filler,
+		jmcttTimePicker = TimePicker,
+		jmcttLabelsAndEdit = LabelsAndEdit,
+		jmcttGroup = Group,
+		jmcttLabelCheckBoxEdit = LabelCheckBoxEdit,
+		jmcttLabelsAndAutoComplete = LabelsAndAutoComplete,
+		jmcttWebView = WebView,
+		jmcttHeader = Header,
+		jmcttBarcodeListFull = BarcodeListFull,
+		jmcttBarcodeListLarge = BarcodeListLarge,
+		jmcttBarcodeListSmall = BarcodeListSmall,
+		jmcttSignatureMedium = SignatureMedium,
+		jmcttPhotoGroup = PhotoGroup,
+		jmcttLabelsAndRightEdit = LabelsAndRightEdit,
+		jmcttLabelsRightEditSwitchEdit = LabelsRightEditSwitchEdit,
+		jmcttLabelCheckBoxEditStacked = LabelCheckBoxEdit2,
+
+		DynamicTextEntry = LabelAndEdit,
+		DynamicCheckMark = LabelAndCheckbox,
+		DynamicPhoto = Signature,
+		DynamicMultiPhoto = SignatureMedium,
+		DynamicPickList = LabelsAndPickList,
+		DynamicTimePicker = TimePicker,
+		DynamicLabelAndCheckBoxAndEdit = LabelCheckBoxEdit,
+		DynamicLabelAndCheckBoxAndEdit2 = LabelCheckBoxEdit2,
+		DynamicAutoComplete = LabelsAndAutoComplete,
+		DynamicBarcode = BarcodeListFull,
+		DynamicBarcodeButton = BarcodeListLarge,
+		DynamicBarcodeButtonMulti = BarcodeListSmall,
+		DynamicPhotoGroup = PhotoGroup,
+		DynamicEditable = Memo,
+		DynamicTextEditable = LabelsAndEdit,
+		DynamicLabelRightEditable = LabelsAndRightEdit,
+		DynamicLabelLeftRightEditSwitch = LabelsRightEditSwitchEdit,
+		DynamicEditableIsRequired = Group,
+
+		StringText = LabelAndEdit,
+		StringTextMultiline = LabelsAndEdit,
+		LabelAndEdit_Multiline = LabelsAndEdit,
+		NumericTextOrDisplay = LabelsAndRightEdit,
+		DateTime = TimePicker,
+		Combo_AC_WithWebService = LabelsAndAutoComplete,
+		BarcodeList = BarcodeListFull,
+		BarcodeListCounted = BarcodeListSmall,
 	}
 	public enum ScreenActionButtonMethod
 	{
@@ -121,6 +202,8 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
 		None = 0,
 		AbsoluteQuantity = 1,   //then Group.RequiredValue = 100, then all child ordered quantities must sum to 100;
 		MinimumQuantity = 2,    //then Group.RequiredValue = 100, then all child ordered quantities must sum to 0 or >= 100;
+		ExactCount = AbsoluteQuantity,
+		MinCount = MinimumQuantity,
 
 	}
 

@@ -8,7 +8,10 @@ namespace SYREVIA.Core.Shared.Models
 		None = 0,
 		ListScreen = 1,
 		Break = 2,
-		Action = 3
+		Action = 3,
+		OpenForm = ListScreen,
+		OpenBreakForm = Break,
+		ActionTopFirstThing = Action
 	}
 
 	public enum MainScreenRowStyle
@@ -16,7 +19,9 @@ namespace SYREVIA.Core.Shared.Models
 		CountIconText = 0,
 		IconText = 1,
 		Text = 2,
-		Action = 3
+		Action = 3,
+		LeftRightLittleBig = CountIconText,
+		NoneOrUnknown = CountIconText
 	}
 
 
@@ -31,6 +36,19 @@ namespace SYREVIA.Core.Shared.Models
         Photo = 6,
         HCListScreen = 7,   //should notes screen be able to be passed to handhelp list.. I think so.
         BreakScreen = 8,
+        BackGo = 9,
+        EditRow = 10,
+        PhotoDraw = 11,
+        JM5Command = 12,
+        Dynamic = DialogScreen,
+        MainList = List,
+        JMDetails = Details1,
+        TypeAndStatusAsHeadingWithThingAndSiblingSubEntities = Details1,
+        JMDetailsCalc = DetailsDespatchMaster1,
+        HCList = HCListScreen,
+        Break = BreakScreen,
+        Macro = JM5Command,
+        ApplicationActionProcessIndependent = JM5Command,
 	}
 
     public enum StatusStackBackFlowType
@@ -44,6 +62,32 @@ namespace SYREVIA.Core.Shared.Models
         BackToList_2 = 6, //Menu, not the main menu button
         BackToList_3 = 7, //Menu, not the main menu button
 		BackToHCList = 8,		//back to a HC List
+		ExitApplication = 9,	//closes the app (from the first screen)
+		// None: the screen that receives it stays where it is; Back: it takes the type the closing screen typed
+		DoNothing = None,
+		NoBackFlow = None,
+		none = None,
+		Cancel = None,
+		Typed = Back,
+		Classic = Back,
+		Forward = Back,
+		Pop = Back,
+		PopOrDefaultAndClearList = Back,
+		PopForwardBackoutState = Back,
+		Procedure = Back,
+		ReturnAndReload = Back,
+		ScreenstackWithoutWorkflow = Back,
+		Standard_Context = Back,
+		parentScreen = Back,
+		screenItself = Back,
+		// how far a result backs out: up to the first screen of that kind
+		List = BackToList,
+		MainList = BackToMainList,
+		WithBackThree = BackToDetails,
+		Menu = BackToMenu,
+		ListWithRefresh = BackToList_2,
+		ListWithDoubleRefresh = BackToList_3,
+		WithBackFive = BackToHCList,
 	}
 
     public enum StatusStackBulkSelectStyle
@@ -55,7 +99,8 @@ namespace SYREVIA.Core.Shared.Models
         DetailedAnyTypeOrStatus = 4,
         DetailedSameGroup = 5,
         DetailedSameGroupAnyStatus = 6,
-        DetailedSameGroupAnyTypeOrStatus = 7
+        DetailedSameGroupAnyTypeOrStatus = 7,
+        SeperateItemsCannotIntermingle = Single
     }
 
 
@@ -65,6 +110,10 @@ namespace SYREVIA.Core.Shared.Models
         Update = 1,
         Deallocate = 2,
         Delete = 3,
+        EnterDevice = New,
+        BecameAllocated = Update,
+        BecameDeallocated = Deallocate,
+        Gone = Delete,
     }
 
 
@@ -79,7 +128,11 @@ namespace SYREVIA.Core.Shared.Models
     {
         NotRequired = 0,
         Always = 1,
-        DayLogic = 2
+        DayLogic = 2,
+        None = NotRequired,
+        Never = NotRequired,
+        Every16Hours = DayLogic,
+        IfNotShownRecently = DayLogic
     }
 
 
@@ -96,6 +149,25 @@ namespace SYREVIA.Core.Shared.Models
 		TypeStatusPath = 7,     //single values - backward compatible
 		PersistedVariable = 8,
 		Ignore = -1,
+		Unknown = None,
+		JustString = Static,
+		AbsolutePath = FieldData,
+		AbsolutePathForLocalData = LocalData,
+		Local = LocalData,
+		GVC = Variable,
+		Data = RowPath,
+		DataPair = PropertiesPath,
+		DataPairTypestatus = TypeStatusPath,
+		Persisted = PersistedVariable,
+		// the sources of a label on a dynamic screen
+		jmdstData = None,
+		jmdstConstant = Static,
+		jmdstAbsoluteDataRow = FieldData,
+		jmdstAbsoluteLocalRow = LocalData,
+		jmdstLocal = Variable,
+		jmdstRelativeRow = RowPath,
+		jmdstRelativeProperties = PropertiesPath,
+		jmdstPersistedVar = PersistedVariable,
 	}
 
 	public enum LoginMemoryStyle
@@ -103,8 +175,12 @@ namespace SYREVIA.Core.Shared.Models
 		Forgets = 0,
 		Remembers = 1,
 		Hides = 2,		//valid when the user has a default operator id so doesn't need to see this anymore
-		ReadOnly = 3	//valid when the user has a default operator id so doesn't need to see this anymore - but we want to see it so that we can clear it back to be the default operator id
-
+		ReadOnly = 3,	//valid when the user has a default operator id so doesn't need to see this anymore - but we want to see it so that we can clear it back to be the default operator id
+		MandatoryShowEntry = Forgets,
+		Search_Style = Forgets,
+		ShowEntry = Remembers,
+		UiHide = Hides,
+		ShowTextOnly = ReadOnly
 	}
 
 	public enum HCLStyleType
@@ -127,6 +203,21 @@ namespace SYREVIA.Core.Shared.Models
 		MultiRow = 0,
 		SingleRow = 1,
 		MenuItems = 2,
+		Everywhere = MultiRow,
+		Mixed = MultiRow,
+		BulkModeOnly = MultiRow,
+		InRightPanel = MultiRow,
+		FixedMaximum = SingleRow,
+		ShowIfNeeded = SingleRow,
+		ShowMenuIfNeeded = SingleRow,
+		OneButtonShowMenu = SingleRow,
+		OneButtonOrDefault = SingleRow,
+		Toolbar = SingleRow,
+		UseMenuWithZipZap = SingleRow,
+		MenuOnly = MenuItems,
+		AllButtonsInMenu = MenuItems,
+		OverflowOnly = MenuItems,
+		UseMenu = MenuItems,
 	}
 
 
