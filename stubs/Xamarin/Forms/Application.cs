@@ -38,7 +38,7 @@ namespace Xamarin.Forms
                 mainPage = value;
                 if (mainPage != null) OnChildAdded(mainPage);
                 OnPropertyChanged();
-                PageVisibility.Refresh();
+                PageVisibility.RefreshSoon();
             }
         }
 

@@ -168,8 +168,7 @@ namespace Xamarin.Forms
             if (stack.Contains(page)) throw new InvalidOperationException("Page must not already have a parent.");
             Add(page, stack.Count);
             Pushed?.Invoke(this, new NavigationEventArgs(page));
-            PageVisibility.Refresh();
-            return Task.CompletedTask;
+            return PageVisibility.RefreshSoon();
         }
 
         public Task<Page> PopAsync() => PopAsync(true);
@@ -180,8 +179,7 @@ namespace Xamarin.Forms
             var page = stack[stack.Count - 1];
             Remove(page);
             Popped?.Invoke(this, new NavigationEventArgs(page));
-            PageVisibility.Refresh();
-            return Task.FromResult(page);
+            return PageVisibility.RefreshSoon().ContinueWith(t => page, TaskScheduler.Default);
         }
 
         public Task PopToRootAsync() => PopToRootAsync(true);
@@ -192,8 +190,7 @@ namespace Xamarin.Forms
             var popped = stack.Skip(1).ToList();
             foreach (var page in popped) Remove(page);
             PoppedToRoot?.Invoke(this, new NavigationEventArgs(RootPage));
-            PageVisibility.Refresh();
-            return Task.CompletedTask;
+            return PageVisibility.RefreshSoon();
         }
 
         internal void InsertPageBefore(Page page, Page before)
@@ -210,7 +207,7 @@ namespace Xamarin.Forms
             if (page == CurrentPage && stack.Count > 1)
             {
                 Remove(page);
-                PageVisibility.Refresh();
+                PageVisibility.RefreshSoon();
                 return;
             }
             if (page == RootPage && stack.Count == 1) throw new InvalidOperationException("Cannot remove root page when it is also the currently displayed page.");
@@ -321,8 +318,7 @@ namespace Xamarin.Forms.Internals
             if (page == null) throw new ArgumentNullException(nameof(page));
             stack.Add(page);
             page.Parent = Application.Current;
-            PageVisibility.Refresh();
-            return Task.CompletedTask;
+            return PageVisibility.RefreshSoon();
         }
 
         public static Task<Page> Pop()
@@ -330,9 +326,8 @@ namespace Xamarin.Forms.Internals
             if (stack.Count == 0) throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
             var page = stack[stack.Count - 1];
             stack.RemoveAt(stack.Count - 1);
-            PageVisibility.Refresh();
             page.Parent = null;
-            return Task.FromResult(page);
+            return PageVisibility.RefreshSoon().ContinueWith(t => page, TaskScheduler.Default);
         }
 
         public static void Clear() => stack.Clear();
@@ -361,6 +356,49 @@ namespace Xamarin.Forms.Internals
             LayoutEngine.Invalidate();
         }
 
-        public static void Reset() => shown = new List<Page>();
+        static readonly List<TaskCompletionSource<bool>> waiting = new List<TaskCompletionSource<bool>>();
+
+        // after a navigation: the pages change on the UI loop once the current handler is done (as the platform
+        // does when its transition ends); the task completes then
+        public static Task RefreshSoon()
+        {
+            if (!UiLoop.IsRunning)
+            {
+                Refresh();
+                return Task.CompletedTask;
+            }
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            bool post;
+            lock (waiting)
+            {
+                post = waiting.Count == 0;
+                waiting.Add(done);
+            }
+            if (post)
+                UiLoop.Post(() =>
+                {
+                    List<TaskCompletionSource<bool>> finished;
+                    lock (waiting)
+                    {
+                        finished = waiting.ToList();
+                        waiting.Clear();
+                    }
+                    try
+                    {
+                        Refresh();
+                    }
+                    finally
+                    {
+                        foreach (var completion in finished) completion.TrySetResult(true);
+                    }
+                });
+            return done.Task;
+        }
+
+        public static void Reset()
+        {
+            shown = new List<Page>();
+            lock (waiting) waiting.Clear();
+        }
     }
 }
