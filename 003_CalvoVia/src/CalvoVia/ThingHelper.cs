@@ -4,7 +4,6 @@ using System.Linq;
 using SYREVIA.Core.Shared.Models;
 using Newtonsoft.Json.Linq;
 using SYREVIA.ScriptLibrary;
-using SYREVIA.Core.Shared.Services;
 using CalvoVia.ViewModels;
 
 namespace CalvoVia.Shared

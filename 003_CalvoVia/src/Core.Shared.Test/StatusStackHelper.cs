@@ -1197,7 +1197,8 @@ namespace CalvoVia.Shared
 
         public enum PotentialActionSource { StatusStack = 0, Static = 1, Profile = 2, DynamicOrHCLPageAction = 3 }
 
-        public enum JMScreenTypes { Menu = 0, MainList = 1, List = 2, Details = 3, Dynamic = 4, HCList = 5, Break = 6, Other = 7 };
+        public enum JMScreenTypes { Menu = 0, MainList = 1, List = 2, Details = 3, Dynamic = 4, HCList = 5, Break = 6, Other = 7,
+            JM5ProfileMainScreen = MainList, SpecificRow = MainList, Level2ListViaProfile1Thing = MainList, JM5TSSMainScreen = List, SpecificList = List, Level2List1Thing = List };
         #endregion Action Perform Method(s)
 
         #region 'Process' Methods

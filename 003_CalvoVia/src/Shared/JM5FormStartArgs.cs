@@ -4,6 +4,24 @@ using System.Collections.Generic;
 
 namespace CalvoVia.Shared
 {
+    public delegate void JM5FormResultEventHandler(object sender, JM5FormResultEventArgs e);
+    public delegate void JM5FormCloseReceivedWillBackOutEventHandler(object sender);
+    public delegate void JM5FormCloseReceivedDoRefreshEventHandler(object sender);
+    public delegate void JM5FormPhotoDrawReceivedEventHandler(object sender);
+    public delegate void JM5FormResultGetHiddenActionEventHandler(object sender, string JMAction, ref TStatusStackAction action, ref Thing thing_, ref bool overrideThing);
+    public delegate void JM5FormGetSingleMainThingEventHandler(object sender, ref List<ThingWithPath> ThingItems, ref Thing mainThing, ref JMPathItem mainPathItem);
+    public delegate void JM5FormGetMultipleSelectedThingsEventHandler(object sender, ref List<ThingWithPath> ThingItems, ref Thing mainThing, ref JMPathItem mainPathItem);
+
+    // MessagingCenter payloads: a banner text ("CRUMPET"), and a message with nothing in it
+    public class CrumpetMessage
+    {
+        public string Text { get; set; }
+    }
+
+    public class EmptyMessageObject
+    {
+    }
+
     public class JM5FormStartArgs
     {
         public JMProcess ThisProcess { get; set; }

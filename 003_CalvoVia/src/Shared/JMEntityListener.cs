@@ -4,6 +4,13 @@ using System;
 
 namespace CalvoVia.Shared
 {
+    public interface JMEntityInterface
+    {
+        void OnJMEntityDownload(string[] jmTypes);
+        void OnJMEntityChange(string entity, string jmType, string jmStatus);
+        void OnJMVersionsUpdated(string[] names);
+    }
+
     public class JMEntityListener
     {
         private JMEntityInterface jmEntityInterface;

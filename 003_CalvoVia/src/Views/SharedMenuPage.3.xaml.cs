@@ -1,11 +1,8 @@
-using CalvoVia.Controllers;
 using CalvoVia.Helpers;
 using CalvoVia.ViewModels;
 using Lottie.Forms;
 using CalvoVia.Shared;
-using SYREVIA.Forms;
 using System.Reflection.Emit;
-using CalvoVia.Helpers.Popups;
 using Autofac;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms;

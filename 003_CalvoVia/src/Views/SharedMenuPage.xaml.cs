@@ -1,8 +1,6 @@
 using CalvoVia.IoC;
 using CalvoVia.Shared;
-using CalvoVia.Shared.Geolocation;
 using CalvoVia.Shared.Helpers;
-using CalvoVia.Shared.User;
 using SYREVIA.Core.Shared;
 using SYREVIA.Core.Shared.Models;
 using System;

@@ -1,6 +1,5 @@
 using SYREVIA.Core.Shared.Models.DynamicScreens;
 using CalvoVia.Shared;
-using CalvoVia.Shared.Transport;
 using CalvoVia.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -9,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using dotMorten.Xamarin.Forms;
 #endif
 using SYREVIA.Core.Shared.Models;
-using CalvoVia.Resources;
 using ZXing.Net.Mobile.Forms;
 
 namespace CalvoVia.Views

@@ -1,7 +1,5 @@
-using SYREVIA.Core.Shared.Interfaces.DAL;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
-using SYREVIA.LOQ;
 using CalvoVia.Shared;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing;
-using static CalvoVia.Shared.FileBlobApi;
 
 namespace CalvoVia.Views
 {

@@ -9,7 +9,6 @@ using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using CalvoVia.Shared;
-using CalvoVia.ExtensionMethods;
 using CalvoVia.Shared.Helpers;
 using CalvoVia.IoC;
 using CalvoVia.ViewModels;

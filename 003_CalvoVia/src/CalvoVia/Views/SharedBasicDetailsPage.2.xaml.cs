@@ -8,8 +8,6 @@ using SYREVIA.Core.Shared.Models;
 using SYREVIA.ScriptLibrary;
 using CalvoVia.IoC;
 using CalvoVia.Shared;
-using CalvoVia.Shared.BandAids;
-using CalvoVia.Shared.DTO_s;
 using CalvoVia.Shared.Helpers;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;

@@ -4,20 +4,12 @@ using Xamarin.Forms.Xaml;
 using Lottie.Forms;
 
 using CalvoVia.ViewModels;
-using CalvoVia.Models;
 using System.Collections.Generic;
-using CalvoVia.Core;
 
 namespace CalvoVia.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SharedMenuPage : JMBasePage
     {
-        public SharedMenuPage()
-        {
-            InitializeComponent();
-           SetValue(NavigationPage.HasNavigationBarProperty, false);
-        }
 
         private static T Resource<T>(string key)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using Newtonsoft.Json.Linq;
-using ZXing.Mobile;
 using ZXing.QrCode;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
@@ -13,18 +12,14 @@ using Xamarin.Forms.Xaml;
 using ZXing;
 using ZXing.Net.Mobile.Forms;
 using SYREVIA;
-using SYREVIA.Config;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
 using SYREVIA.ScriptLibrary;
 using CalvoVia.Shared;
-using CalvoVia.Shared.Actions;
 using CalvoVia.Shared.Helpers;
 using CalvoVia.IoC;
-using CalvoVia.Shared.REST;
 using static SYREVIA.Core.Shared.Constants;
 using static SYREVIA.ScriptLibrary.TCoreRoutines;
-using CalvoVia.Shared.Models;
 
 namespace CalvoVia.Views
 {

@@ -12,11 +12,9 @@ using dotMorten.Xamarin.Forms;
 using ZXing.Net.Mobile.Forms;
 
 using SYREVIA.Core.Shared;
-using SYREVIA.Core.Shared.Helpers;
 using SYREVIA.Core.Shared.Models;
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
-using CalvoVia.Shared.UIComponents;
 using CalvoVia.IoC;
 
 namespace CalvoVia.Views

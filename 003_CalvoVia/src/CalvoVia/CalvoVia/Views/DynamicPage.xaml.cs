@@ -11,7 +11,6 @@ using SYREVIA.Core.Shared;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.Core.Shared.Models.BarcodeMasks;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
-using static CalvoVia.Shared.JMInterLinker;
 using ZXing.Net.Mobile.Forms;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;

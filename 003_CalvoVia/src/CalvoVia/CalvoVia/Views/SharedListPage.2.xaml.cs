@@ -1,18 +1,9 @@
 using System;
 using CalvoVia.ViewModels;
-using SYREVIA.Core.Model;
 using SYREVIA.Core;
 using System.Linq;
-using SYREVIA.ScriptLibrary.JM;
-using SYREVIA.ScriptLibrary.Core;
-using CalvoVia.DependencyServices;
 using Xamarin.Forms;
-using SYREVIA.Core.Helpers.Scripting;
 using SYREVIA.Core.Shared;
-using SYREVIA.Core.Helpers.CL;
-using Dynamitey;
-using SYREVIA.ScriptLibrary.Manhattan;
-using SYREVIA.Core.Managers;
 
 namespace CalvoVia.Views
 {
@@ -54,16 +45,6 @@ namespace CalvoVia.Views
         private Button Alert_Button_3;
         private StackLayout Alert_Bottom_Margin;
 
-        public SharedListPage()
-        {
-			InitializeComponent();
-
-			// On Android switch off JMBasePage's respect for top padding
-			if (Device.RuntimePlatform == Device.Android)
-			{
-				this.SafeAreaEnabled = false;
-			}
-		}
 
         private void InitializeComponent()
         {

@@ -15,9 +15,6 @@ using SYREVIA.Core.Shared.Models;
 using CalvoVia.Helpers;
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
-using CalvoVia.Shared.Status_Stack;
-using CalvoVia.Shared.MR;
-using CalvoVia.Shared.EntityEditor;
 using CalvoVia.ViewModels;
 
 namespace CalvoVia.Views

@@ -8,13 +8,11 @@ using Xamarin.Forms.Xaml;
 using SYREVIA.Core.Shared;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
-using CalvoVia.BL;
 using CalvoVia.Shared;
 using SYREVIA.ScriptLibrary;
 
 using Newtonsoft.Json;
 using ZXing.Net.Mobile.Forms;
-using ZXing.Mobile;
 
 using Essentials = Xamarin.Essentials;
 using SkiaSharp;
@@ -25,8 +23,6 @@ using dotMorten.Xamarin.Forms;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using SYREVIA.Core.Shared.JMSql;
-using SYREVIA.Core.Shared.JMSql.BL;
 
 namespace CalvoVia.Views
 {

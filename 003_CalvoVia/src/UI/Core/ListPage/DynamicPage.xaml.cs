@@ -17,7 +17,6 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
-using KeyboardHelper = CalvoVia.Helpers.KeyboardHelper;
 using SignaturePad.Forms;
 using SignaturePad;
 

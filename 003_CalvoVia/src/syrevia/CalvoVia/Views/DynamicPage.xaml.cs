@@ -12,7 +12,6 @@ using SYREVIA.ScriptLibrary;
 using Newtonsoft.Json.Linq;
 using CalvoVia.ViewModels;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
-using CalvoVia.Dependency;
 using SYREVIA.Core.Shared.Models;
 using CalvoVia.Shared.Helpers;
 

@@ -10,12 +10,10 @@ using Autofac;
 using Newtonsoft.Json;
 using ZXing;
 using ZXing.Net.Mobile.Forms;
-using ZXing.Mobile;
 using SignaturePad.Forms;
 
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
-using CalvoVia.Shared.Resources.language;
 using SYREVIA.Core.Shared;
 using SYREVIA.Core.Shared.Models;
 

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 
 using SYREVIA.Core.Shared;
 using SYREVIA.ScriptLibrary;
-using XamarinCore2;
 
 namespace CalvoVia.Shared
 {

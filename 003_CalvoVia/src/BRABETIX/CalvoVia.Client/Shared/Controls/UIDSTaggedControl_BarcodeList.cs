@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 
 using SYREVIA.Core.Shared;
 using SYREVIA.ScriptLibrary;
-using XamarinCore2;
 
 namespace CalvoVia.Shared
 {

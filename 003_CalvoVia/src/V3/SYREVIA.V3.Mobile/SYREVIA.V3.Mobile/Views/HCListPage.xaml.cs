@@ -1,5 +1,4 @@
 using SYREVIA.Core.Shared;
-using SYREVIA.Core.Shared.Interfaces;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.Core.Shared.Models.BarcodeMasks;
 using SYREVIA.ScriptLibrary;
@@ -7,14 +6,8 @@ using SYREVIA.ScriptLibrary.Models;
 using CalvoVia.IoC;
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
-using PermissionStatus = Xamarin.Essentials.PermissionStatus;
 using Autofac;
-using SYREVIA.Core.Shared.Scripting;
-using CalvoVia.Sql;
-using MediaFileResult = Xamarin.Essentials.MediaFileResult;
-using Permissions = Xamarin.Essentials.Permissions;
 using SignaturePad.Forms;
-using SkiaSharpFormsDemos.Signature;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,11 +15,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ZXing.Mobile;
-using static CalvoVia.Views.EditPage;
-using CalvoVia.Shared.Workflow;
-using SYREVIA.Core.Shared.Dependencies;
-using SYREVIA.IoC.Shared.IoC;
 
 namespace CalvoVia.Views
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ZXing.Mobile;
 using ZXing.Common;
 using ZXing;
 using Autofac;

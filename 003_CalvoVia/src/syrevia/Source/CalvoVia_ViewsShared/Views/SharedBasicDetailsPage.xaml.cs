@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
 
-using SYREVIA.Core.Shared.Helpers;
 using SYREVIA.Core.Shared.Models;
 using SYREVIA.ScriptLibrary;
 

@@ -4,7 +4,6 @@ using SYREVIA.Core.Shared.Models;
 using SYREVIA.ScriptLibrary;
 using CalvoVia.IoC;
 using CalvoVia.Shared;
-using CalvoVia.Shared.Connectivity;
 using CalvoVia.Shared.Helpers;
 using CalvoVia.ViewModels;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
 using CalvoVia.Shared.Helpers;
-using ScriptLib;
 using Xamarin.Forms;
 
 namespace CalvoVia.Shared

@@ -1,7 +1,6 @@
 using System;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
 using CalvoVia.Shared.Helpers;
-using ScriptLib;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using SYREVIA.ScriptLibrary;

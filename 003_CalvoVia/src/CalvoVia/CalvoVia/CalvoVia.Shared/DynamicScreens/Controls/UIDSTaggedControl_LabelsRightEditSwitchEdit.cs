@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SYREVIA.Core.Shared.Models.DynamicScreens;
 using CalvoVia.Shared.Helpers;
 using SYREVIA.ScriptLibrary;
-using ScriptLib;
 using Xamarin.Forms;
 
 namespace CalvoVia.Shared

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using SYREVIA.ScriptLibrary;
 using SYREVIA.Core.Shared.Models;
 using CalvoVia.Shared.Helpers;
-using SYREVIA.Core.Shared.Services;
 
 namespace CalvoVia.Shared
 {

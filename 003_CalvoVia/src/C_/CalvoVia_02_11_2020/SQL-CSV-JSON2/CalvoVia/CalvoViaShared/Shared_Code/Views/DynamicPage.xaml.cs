@@ -4,29 +4,21 @@ using ZXing.Net.Mobile.Forms;
 using ZXing;
 using Xamarin.Forms.Xaml;
 using CalvoVia.Views;
-using CalvoVia.Models;
-using CalvoVia.Renderers;
 
-using CalvoVia.Utility;
 using SkiaSharp.Views.Forms;
 
 
 using Microsoft.CSharp;
-using CalvoVia.CSharpScript;
 using System.CodeDom.Compiler;
 using System.CodeDom;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
-using CalvoVia.ScriptLibrary;
 
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
-using CalvoVia.Utils;
 using dotMorten.Xamarin.Forms;
 
-using JMWebObj = CalvoVia.Utils.JM5WebObject;
-using JMClient = CalvoVia.Utils.JM5HTTPCommClient;
 using Newtonsoft.Json.Linq;
 #if __IOS__ || __ANDROID__
 using Plugin.FilePicker;
