@@ -26,6 +26,7 @@ namespace Xamarin.Essentials
     {
         static readonly object gate = new object();
 
+        // beside the app's own files (the app's data folder is MyDocuments, the working folder where that is unset)
         static string StorePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "securestorage.json");
 
         public static Task<string> GetAsync(string key)
@@ -68,7 +69,6 @@ namespace Xamarin.Essentials
 
         static void Write(Dictionary<string, string> values)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(StorePath));
             File.WriteAllText(StorePath, JsonConvert.SerializeObject(values));
         }
     }

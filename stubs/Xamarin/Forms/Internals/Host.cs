@@ -162,6 +162,8 @@ namespace Xamarin.Forms.Internals
             }
         });
 
+        public static void EnterText(dotMorten.Xamarin.Forms.AutoSuggestBox box, string text) => Act(box, () => box.Text = text ?? "");
+
         public static void Pick(Picker picker, int index) => Act(picker, () =>
         {
             if (index < 0 || index >= picker.Items.Count) throw new ArgumentOutOfRangeException(nameof(index));

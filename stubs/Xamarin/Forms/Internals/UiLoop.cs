@@ -139,6 +139,7 @@ namespace Xamarin.Forms.Internals
         // open alert, which only the host can answer) and no timer falls due, for 'quiet' on end
         public static bool WaitIdle(TimeSpan timeout, TimeSpan quiet)
         {
+            if (IsUiThread) throw new InvalidOperationException("WaitIdle waits for the UI thread; it cannot run on it.");
             var deadline = clock.Elapsed + timeout;
             lock (gate)
             {
