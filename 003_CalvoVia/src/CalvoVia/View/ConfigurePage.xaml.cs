@@ -19,6 +19,9 @@ namespace CalvoVia.Views
     {
         static string logTag = "SYREVIA";
 
+        // the provisioning service that turns a tenancy code into the configuration URL (a host may point it elsewhere)
+        public static string ProvisioningUrl { get; set; } = "https://provisioning.example/provision/api/company/";
+
         protected DateTime NextButtonClickTime;
         public bool PreventScreenTransitionButtonClicks;
 
@@ -405,7 +408,7 @@ namespace CalvoVia.Views
                     if ((!string.IsNullOrEmpty(s)) && (s.StartsWith("5")) && (!s.Contains(":")) && (!s.Contains(@"\")) && (!s.Contains("/")))
                     {
                         string provisionLookupResult = "";
-                        if (TryProvision("https://provisioning.example/provision/api/company/", s, false, out provisionLookupResult))
+                        if (TryProvision(ProvisioningUrl, s, false, out provisionLookupResult))
                         {
                             fullUrl = provisionLookupResult;
                             if (fullUrl.EndsWith("/v0/syrevia"))
@@ -419,7 +422,7 @@ namespace CalvoVia.Views
                                 fullUrl += "v2/syrevia/";
                             }
                         }
-                        else if (TryProvision("https://provisioning.example/provision/api/company/", s, true, out provisionLookupResult))
+                        else if (TryProvision(ProvisioningUrl, s, true, out provisionLookupResult))
                         {
                             fullUrl = provisionLookupResult;
                             if (fullUrl.EndsWith("/v0/syrevia"))
