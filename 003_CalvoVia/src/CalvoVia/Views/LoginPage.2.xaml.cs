@@ -62,7 +62,7 @@ namespace CalvoVia.Views
                 string softwareScanner = "";
 
                 string androidVersionName = jM.GetAppVersionName();
-                string androidVersionCode = jM.GetAppVersionCode();
+                var androidVersionCode = jM.GetAppVersionCode();
 
                 if (SingletonSharedData.Instance.Locked_HasConfig())
                 {

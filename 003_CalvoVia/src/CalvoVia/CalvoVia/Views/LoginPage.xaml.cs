@@ -582,7 +582,7 @@ namespace CalvoVia.Views
                 if (!allowOfflineLogin)
                 {
                     string isConnected = "";
-                    if (ContainerConfig.Container.Resolve<IJM5Service>().IsConnected(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), out isConnected))
+                    if (!ContainerConfig.Container.Resolve<IJM5Service>().IsConnected(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), out isConnected))
                     {
                         throw new ApplicationException("Offline");
                     }
