@@ -378,7 +378,7 @@ namespace CalvoVia.Views
                     if (breakAlert == null || breakAlert.OriginalTimeUTC != warningTimeUTC || breakAlert.ExpiryUTC < currentUTC)
                     {
                         breakAlert = null;
-                        AlertV1 alert = AlertHelper.AlertBreakRequired(breakTimeBeforeUTC.AddYears(1), warningTimeUTC, violationTimeUTC);
+                        AlertV1 alert = AlertHelper.AlertBreakRequired(breakTimeBeforeUTC.AddYears(1), warningTimeUTC, violationTimeUTC, "", "");
                         SingletonSharedData.Instance.Locked_SetAlert(alert);
                         // we may now be displaying this alert out of date, so destroy it
                         this.popupAlert.IsVisible = false;
@@ -406,7 +406,7 @@ namespace CalvoVia.Views
                 if (violationAlert == null || violationAlert.OriginalTimeUTC != violationTimeUTC || violationAlert.ExpiryUTC < currentUTC)
                 {
                     violationAlert = null;
-                    AlertV1 alert = AlertHelper.AlertBreakViolation(breakTimeBeforeUTC.AddYears(1), violationTimeUTC, violationTimeUTC);
+                    AlertV1 alert = AlertHelper.AlertBreakViolation(breakTimeBeforeUTC.AddYears(1), violationTimeUTC, violationTimeUTC, "", "");
                     // we may now be displaying this alert out of date, so destroy it
                     SingletonSharedData.Instance.Locked_SetAlert(alert);
                     this.popupAlert.IsVisible = false;
@@ -529,7 +529,7 @@ namespace CalvoVia.Views
             {
                 if (SingletonSharedData.Instance.DynamicScreens != null)
                 {
-                    this.dynamicScreen = (TDynamicScreen)SingletonSharedData.Instance.DynamicScreens.FindScreen((string)this.JM5StartArgs.Values["screen"], suppressNotFoundMessage: true);
+                    this.dynamicScreen = (TDynamicScreen)SingletonSharedData.Instance.DynamicScreens.FindScreen((string)this.JM5StartArgs.Values["screen"]);
                     if (this.dynamicScreen != null && this.dynamicScreen.HomeButtonOverride != null) { showhome = ((bool)this.dynamicScreen.HomeButtonOverride); }
                 }
             }

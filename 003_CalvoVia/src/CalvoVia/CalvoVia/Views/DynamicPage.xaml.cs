@@ -369,7 +369,7 @@ namespace CalvoVia.Views
                 // being performed, so script errors are logged and otherwise ignored.
                 try
                 {
-                    ScripterStatus status = JMUIDeviceScripter.RunScript(scriptLines_.ToList(), ref SingletonSharedData.Instance.globalVariableCache, ref TrackedControls_, ref thing_);
+                    JMUIDeviceScripter.RunScript(scriptLines_.ToList(), ref SingletonSharedData.Instance.globalVariableCache, ref TrackedControls_, ref thing_);
                 }
                 catch(Exception e)
                 {
@@ -502,6 +502,68 @@ namespace CalvoVia.Views
                 case TouchActionType.Exited:
                     break;
             }
+        }
+
+        // the photo-draw canvas shows saveBitmap: the photo (bgBitmap) fitted in the canvas with the finger-paint lines over it
+        void OnCanvasViewPaintSurface(object sender, SKPaintSurfaceEventArgs args)
+        {
+            SKCanvas canvas = args.Surface.Canvas;
+            canvas.Clear(SKColors.White);
+
+            if (saveBitmap == null || saveBitmap.Width != args.Info.Width || saveBitmap.Height != args.Info.Height)
+            {
+                saveBitmap = new SKBitmap(args.Info.Width, args.Info.Height);
+                DrawOnSaveBitmap();
+            }
+
+            canvas.DrawBitmap(saveBitmap, 0, 0);
+        }
+
+        void UpdateBitmap()
+        {
+            if (saveBitmap != null)
+            {
+                DrawOnSaveBitmap();
+            }
+            canvasView.InvalidateSurface();
+        }
+
+        void DrawOnSaveBitmap()
+        {
+            using (SKCanvas saveBitmapCanvas = new SKCanvas(saveBitmap))
+            {
+                saveBitmapCanvas.Clear(SKColors.White);
+
+                if (bgBitmap != null)
+                {
+                    float scale = Math.Min((float)saveBitmap.Width / bgBitmap.Width, (float)saveBitmap.Height / bgBitmap.Height);
+                    int bgWidth = (int)(bgBitmap.Width * scale);
+                    int bgHeight = (int)(bgBitmap.Height * scale);
+                    pdBGXPos = (saveBitmap.Width - bgWidth) / 2;
+                    pdBGYPos = (saveBitmap.Height - bgHeight) / 2;
+                    saveBitmapCanvas.DrawBitmap(bgBitmap, new SKRect(pdBGXPos, pdBGYPos, pdBGXPos + bgWidth, pdBGYPos + bgHeight));
+                }
+
+                foreach (FingerPaintPolyline polyline in completedPolylines.Concat(inProgressPolylines.Values))
+                {
+                    paint.Color = new SKColor((byte)(polyline.StrokeColor.R * 255), (byte)(polyline.StrokeColor.G * 255), (byte)(polyline.StrokeColor.B * 255), (byte)(polyline.StrokeColor.A * 255));
+                    paint.StrokeWidth = polyline.StrokeWidth;
+                    saveBitmapCanvas.DrawPath(polyline.Path, paint);
+                }
+            }
+        }
+
+        // touch locations and widths are in device-independent units; the canvas is in pixels
+        float ConvertToPixel(float fl)
+        {
+            return canvasView.Width > 0 ? (float)(canvasView.CanvasSize.Width * fl / canvasView.Width) : fl;
+        }
+
+        SKPoint ConvertToPixel(Point pt)
+        {
+            return canvasView.Width > 0 && canvasView.Height > 0
+                ? new SKPoint((float)(canvasView.CanvasSize.Width * pt.X / canvasView.Width), (float)(canvasView.CanvasSize.Height * pt.Y / canvasView.Height))
+                : new SKPoint((float)pt.X, (float)pt.Y);
         }
     }
 }

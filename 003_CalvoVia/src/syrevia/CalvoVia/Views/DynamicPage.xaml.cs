@@ -809,21 +809,21 @@ namespace CalvoVia.Views
                                     if (words.Length >= 1)
                                     {
                                         srcKey = words[0];
-                                        TScreenControl.DeMystifyOldValue(ref srcKey, ref dst);
+                                        TScreenControl.DeMystifyOldValue(ref srcKey, out dst);
                                         topLeftData = StatusStackHelper.SimpleLookupValue(thing, pathItem, dst, srcKey);
                                     }
 
                                     if (words.Length >= 2)
                                     {
                                         srcKey = words[1];
-                                        TScreenControl.DeMystifyOldValue(ref srcKey, ref dst);
+                                        TScreenControl.DeMystifyOldValue(ref srcKey, out dst);
                                         topRightData = StatusStackHelper.SimpleLookupValue(thing, pathItem, dst, srcKey);
                                     }
 
                                     if (words.Length >= 3)
                                     {
                                         srcKey = words[2];
-                                        TScreenControl.DeMystifyOldValue(ref srcKey, ref dst);
+                                        TScreenControl.DeMystifyOldValue(ref srcKey, out dst);
                                         data = StatusStackHelper.SimpleLookupValue(thing, pathItem, dst, srcKey);
                                     }
                                 }
@@ -1148,7 +1148,7 @@ namespace CalvoVia.Views
                     entry2.StyleId = tag;
 
                     // The Switch
-                    Switch switch1 = (layout as Dyn_LabelsRightEditSwitchEdit).Switch_dyn_LabelsRightEditSwitchEdit;
+                    Xamarin.Forms.Switch switch1 = (layout as Dyn_LabelsRightEditSwitchEdit).Switch_dyn_LabelsRightEditSwitchEdit;
                     bool? isChecked = null;
                     if (!string.IsNullOrEmpty(screenControl.Editables[1].Value))
                     {

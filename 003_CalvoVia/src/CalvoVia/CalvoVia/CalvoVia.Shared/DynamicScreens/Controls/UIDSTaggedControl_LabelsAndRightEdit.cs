@@ -75,7 +75,7 @@ namespace CalvoVia.Shared
                 if (!string.IsNullOrEmpty(control.Editables[0].Mask))
                 {
                     string sTemp = "";
-                    if (control.MatchesMask(1, sValue, ref sTemp))
+                    if (control.MatchesMask(1, sValue, out sTemp))
                     {
                         sValue = sTemp;       //use the transient demasked version
                     } else

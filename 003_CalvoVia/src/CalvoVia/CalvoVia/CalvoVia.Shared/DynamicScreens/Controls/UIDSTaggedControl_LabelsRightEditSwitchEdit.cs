@@ -173,7 +173,7 @@ namespace CalvoVia.Shared
                 if (!string.IsNullOrEmpty(control.Editables[0].Mask))
                 {
                     string sTemp = "";
-                    if (control.MatchesMask(1, sValue, ref sTemp))
+                    if (control.MatchesMask(1, sValue, out sTemp))
                     {
                         sValue = sTemp;             //use the transient demasked version
                     }
@@ -219,7 +219,7 @@ namespace CalvoVia.Shared
                 if (!string.IsNullOrEmpty(control.Editables[2].Mask))
                 {
                     string sTemp = "";
-                    if (control.MatchesMask(3, sValue, ref sTemp))
+                    if (control.MatchesMask(3, sValue, out sTemp))
                     {
                         sValue = sTemp;       //use the transient demasked version
                     }

@@ -165,7 +165,7 @@ namespace CalvoVia.Shared
 			{
 				//There is a value and a mask
 				String demasked_ = "";
-				bool Success = control.MatchesMask(1, s_, ref demasked_);
+				bool Success = control.MatchesMask(1, s_, out demasked_);
 				if (Success)
 				{
 					s_ = demasked_; //Remove any mask characters
@@ -296,7 +296,7 @@ namespace CalvoVia.Shared
             {
                 //There is a value and a mask
                 String demasked_ = "";
-                bool Success = control.MatchesMask(1, s_, ref demasked_);
+                bool Success = control.MatchesMask(1, s_, out demasked_);
                 if (Success)
                 {
                     s_ = demasked_; //Remove any mask characters
@@ -748,7 +748,7 @@ namespace CalvoVia.Shared
 			{
 				//There is a value and a mask
 				String demasked_ = "";
-				bool Success = control.MatchesMask(1, s_, ref demasked_);
+				bool Success = control.MatchesMask(1, s_, out demasked_);
 				if (Success)
 				{
 					s_ = demasked_; //Remove any mask characters

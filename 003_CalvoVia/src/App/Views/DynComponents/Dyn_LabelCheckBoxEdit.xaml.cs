@@ -1,0 +1,22 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CalvoVia.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class Dyn_LabelCheckBoxEdit : StackLayout
+    {
+        public Dyn_LabelCheckBoxEdit()
+        {
+            InitializeComponent();
+        }
+
+        public Image Image_checked { get { return image_checked; } }
+
+        public Image Image_unchecked { get { return image_unchecked; } }
+
+        public Label Textview_dyn_labelcheckboxedit { get { return textview_dyn_labelcheckboxedit; } }
+
+        public Entry Edittext_dyn_labelcheckboxedit { get { return edittext_dyn_labelcheckboxedit; } }
+    }
+}
