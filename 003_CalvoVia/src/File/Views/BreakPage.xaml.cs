@@ -67,6 +67,10 @@ namespace CalvoVia.Views
 		{
 			base.OnAppearing();
 
+			lock (SingletonSharedData.Instance.lockConfig)
+			{
+				SingletonSharedData.Instance.CurrentScreen = StatusStackHelper.JMScreenTypes.Break;   // the COMMS thread keeps quiet about breaks while a break runs here
+			}
 
 			MessagingCenter.Subscribe<App>(this, "App_OnSleep", (sender) =>
 			{
