@@ -76,7 +76,7 @@ namespace CalvoVia.Shared
                 try
                 {
                     DataSourceType dsType = DataSourceType.Unknown;
-                    TScreenControl.DeMystifyOldValue(ref condition, ref dsType);
+                    TScreenControl.DeMystifyOldValue(ref condition, out dsType);
 
                     ret = TCoreRoutines.AsBool(SimpleLookupValue(thing, fieldRelativePath, localDataRelativePath, dsType, condition));
                 }
@@ -333,6 +333,73 @@ namespace CalvoVia.Shared
             {
                 return inValue ?? "";
             }
+        }
+
+        /// <summary>
+        /// Tests whether a scanned barcode matches row rowIndex_ of a list: the value at searchPath_ (relative to the row's path in the
+        /// row's thing) equals the barcode, or, when that value is an array, one of its entries does (their indexes are added to barcodePairIndexes_).
+        /// Headers never match. On a match item_ is the row and the barcode is consumed.
+        /// </summary>
+        /// <param name="pathsName_">The name of the setting the search path comes from, for the log</param>
+        /// <param name="pathIndex_">The index of the search path in that setting, for the log</param>
+        public static bool DoesLineMatchListSearchPath(string searchPath_, string barcode_, string pathsName_, int pathIndex_,
+            ref bool consumed_, ref List<int> barcodePairIndexes_, out CalvoVia.ViewModels.ListItem_ThingType1 item_,
+            IList<CalvoVia.ViewModels.ListItem_ThingType1> items_, int rowIndex_, bool ignoreCase_)
+        {
+            item_ = null;
+            if (items_ == null || rowIndex_ < 0 || rowIndex_ >= items_.Count || string.IsNullOrEmpty(searchPath_) || string.IsNullOrEmpty(barcode_))
+            {
+                return false;
+            }
+
+            CalvoVia.ViewModels.ListItem_ThingType1 row = items_[rowIndex_];
+            if (row == null || row.IsHeader)
+            {
+                return false;
+            }
+
+            DBThing dbThing = DAL.GetDBThingFromDB(row.EntityId);
+            if (dbThing == null)
+            {
+                return false;
+            }
+
+            JToken value = TCoreRoutines.FindNode(TCoreRoutines.FindNode(new Thing(dbThing).Data, row.RowPath ?? ""), searchPath_);
+            StringComparison comparison = ignoreCase_ ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            bool matched = false;
+            if (barcodePairIndexes_ == null)
+            {
+                barcodePairIndexes_ = new List<int>();
+            }
+
+            if (value is JArray)
+            {
+                JArray values = (JArray)value;
+                for (int idx = 0; idx < values.Count; idx++)
+                {
+                    if (values[idx] is JValue && string.Equals((string)values[idx], barcode_, comparison))
+                    {
+                        matched = true;
+                        if (!barcodePairIndexes_.Contains(idx))
+                        {
+                            barcodePairIndexes_.Add(idx);
+                        }
+                    }
+                }
+            }
+            else if (value is JValue)
+            {
+                matched = string.Equals((string)value, barcode_, comparison);
+            }
+
+            if (matched)
+            {
+                item_ = row;
+                consumed_ = true;
+                Xamarin.Forms.DependencyService.Get<IDS_SYREVIA>().LogI(logTag, "StatusStackHelper:DoesLineMatchListSearchPath(): [" + barcode_ + "] matches row " + rowIndex_
+                    + " by " + pathsName_ + "[" + pathIndex_ + "] (" + searchPath_ + ")");
+            }
+            return matched;
         }
 
         #endregion Lookup
@@ -865,7 +932,7 @@ namespace CalvoVia.Shared
                                     {
                                         var dsType = DataSourceType.Unknown;
                                         var inValue = action_.ActionTypeList_HeadingCode;
-                                        TScreenControl.DeMystifyOldValue(ref inValue, ref dsType);
+                                        TScreenControl.DeMystifyOldValue(ref inValue, out dsType);
 
                                         formData.Add("heading", SimpleLookupValue(thing,
                                             pathItem_.rowPath, pathItem_.propertiesPath, dsType, inValue));
@@ -904,7 +971,7 @@ namespace CalvoVia.Shared
                                 {
                                     var dsType = DataSourceType.Unknown;
                                     var inValue = action_.ActionTypeList_HeadingCode;
-                                    TScreenControl.DeMystifyOldValue(ref inValue, ref dsType);
+                                    TScreenControl.DeMystifyOldValue(ref inValue, out dsType);
 
                                     formData.Add("heading", SimpleLookupValue(thing,
                                         pathItem_.rowPath, pathItem_.propertiesPath, dsType, inValue));

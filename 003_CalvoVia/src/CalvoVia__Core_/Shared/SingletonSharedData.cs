@@ -392,7 +392,7 @@ namespace CalvoVia.Shared
             string ret = type_;
             lock (lockVersions) //persisted now -- bad for performance?
             {//go straight to status as you will likely use this status in another type (that's the difference in structure between DS and SS)
-                TStatusStackStatus status = StatusStack.Status_For(type_: type_, status_: status_);
+                TStatusStackStatus status = StatusStack.Status_For(type_, status_);
                 if (status != null) { ret = status.DisplayName; }
             }
             return ret;

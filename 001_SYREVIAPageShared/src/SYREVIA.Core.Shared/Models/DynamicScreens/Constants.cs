@@ -107,8 +107,16 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
 		PropertiesPath = 8,
 		TypeStatusPath = 9,
 		UNUSUED_PersistedVariable = 10,
-		VariableLinkToPair = 11
-
+		VariableLinkToPair = 11,
+		InLine = Static,
+		SimpleListVariable = VariableRoot,
+		ExistingNavPath = FieldData,
+		ExistingNavPathIsLocal = LocalData,
+		ExistingNavPathPointer = VariablePair,
+		ExistingNavPathPointerPointer = VariableLinkToPair,
+		RelativeRowPath = RowPath,
+		RelativeDataPairPath = PropertiesPath,
+		RelativeDataPairTypestatusPath = TypeStatusPath
 	}
 
 	public enum ScreenControlType

@@ -68,6 +68,8 @@ namespace SYREVIA.Core.Shared.Models
 		NoBackFlow = None,
 		none = None,
 		Cancel = None,
+		STAY = None,
+		HardBackReload = None,
 		Typed = Back,
 		Classic = Back,
 		Forward = Back,

@@ -438,9 +438,9 @@ namespace CalvoVia.Shared
             }
         }
 
-        public static Persisted AddPersistedToDB(string name, string data)
+        public static bool AddPersistedToDB(string name, string data)
         {
-            return AddToDB<Persisted>(new Persisted() { Name = name, Data = data });
+            return AddToDB<Persisted>(new Persisted() { Name = name, Data = data }) != null;
         }
 
         public static bool RemovePersistedFromDB(string name)
@@ -461,7 +461,7 @@ namespace CalvoVia.Shared
             }
         }
 
-        public static Persisted UpdatePersistedInDB(string name, string data)
+        public static bool UpdatePersistedInDB(string name, string data)
         {
             RemovePersistedFromDB(name);
             return AddPersistedToDB(name, data);
@@ -1480,7 +1480,7 @@ namespace CalvoVia.Shared
             LogInformation(title_, text_, LogTo.Debug);
         }
 
-        public static void LogInformation(string title_, string text_, LogTo logTo_)
+        public static void LogInformation(string title_, string text_, LogTo logTo_ = LogTo.Both)
         {
             LogToQueue("INFO", title_, text_, logTo_);
         }
@@ -1489,7 +1489,7 @@ namespace CalvoVia.Shared
         {
             LogWarning(title_, text_, LogTo.Debug);
         }
-        public static void LogWarning(string title_, string text_, LogTo logTo_)
+        public static void LogWarning(string title_, string text_, LogTo logTo_ = LogTo.Both)
         {
             LogToQueue("WARNING", title_, text_, logTo_);
         }

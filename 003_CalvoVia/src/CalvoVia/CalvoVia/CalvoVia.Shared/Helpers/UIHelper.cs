@@ -56,7 +56,7 @@ namespace CalvoVia.Shared.Helpers
             return DisplayOneTextField(label, ValueOrEmpty(node, name), ValueOrEmpty(node, name + "fgcolour"), ValueOrEmpty(node, name + "bgcolour"), ValueOrEmpty(node, name + "typeface"));
         }
 
-        public static bool DisplayOneTextField(Label label, string text, string fg, string bg, string typeface)
+        public static bool DisplayOneTextField(Label label, string text, string fg = "", string bg = "", string typeface = "")
         {
             label.Text = text ?? "";
             SetTextColorsAndTypeFace(label, fg, bg, typeface);
@@ -69,7 +69,7 @@ namespace CalvoVia.Shared.Helpers
         }
 
         // iOS draws button text hard against the edges
-        public static string ButtonSpacePadKludgeForiOS(string text)
+        public static string ButtonSpacePadKludgeForiOS(this string text)
         {
             return "  " + (text ?? "").Trim() + "  ";
         }
