@@ -50,7 +50,7 @@ namespace CalvoVia.Views
 						action_ = hclistscreen.FindAction(newActionName);
 						if (action_ == null)
 						{
-							DAL.LogError("HCListScreen:HandleActionFromTopOrHidden()", "Unable to find ActionPicker action name: " + newActionName);
+							DAL.LogError("HCListScreen:HandleActionFromTopOrHidden()", "Unable to find ActionPicker action name: " + newActionName, LogTo.Normal);
 							success = false;
 						}
 						else
@@ -328,7 +328,7 @@ namespace CalvoVia.Views
 							breakAlert.ExpiryUTC < dtNow)
 						{
 							breakAlert = null;
-							AlertV1 newBreakAlert = AlertHelper.AlertBreakRequired(dtBreakCompleteBefore.AddYears(1), dtBreakTime, dtViolationTime);
+							AlertV1 newBreakAlert = AlertHelper.AlertBreakRequired(dtBreakCompleteBefore.AddYears(1), dtBreakTime, dtViolationTime, "", "");
 							SingletonSharedData.Instance.Locked_SetAlert(newBreakAlert);
 
 							popupAlert.IsVisible = false;
@@ -363,7 +363,7 @@ namespace CalvoVia.Views
 						violationAlert.ExpiryUTC < dtNow)
 					{
 						violationAlert = null;
-						AlertV1 newViolationAlert = AlertHelper.AlertBreakViolation(dtBreakCompleteBefore.AddYears(1), dtViolationTime, dtViolationTime);
+						AlertV1 newViolationAlert = AlertHelper.AlertBreakViolation(dtBreakCompleteBefore.AddYears(1), dtViolationTime, dtViolationTime, "", "");
 						SingletonSharedData.Instance.Locked_SetAlert(newViolationAlert);
 
 						popupAlert.IsVisible = false;
@@ -671,7 +671,7 @@ namespace CalvoVia.Views
 
 		private void EditBarcode_Completed(object sender, EventArgs e)
 		{
-			OnBarcode(editBarcode.Text);
+			OnBarcode(editBarcode.Text, true);
 		}
 
 		private bool NeedsScanButton()

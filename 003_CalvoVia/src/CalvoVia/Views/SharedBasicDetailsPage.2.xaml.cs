@@ -106,7 +106,7 @@ namespace CalvoVia.Views
                 popupAlert.IsVisible = false;
                 AlertCurrentlyDisplayed = null;
                 
-                StatusStackHelper.ValidateFirstAndDoActionAgainstList(this, JM5StartArgs, OnJM5FormClose, ReceivedJM5Closed, ActionResValidationFailed, ActionResReloadList, ActionResStartedScreen, JM5ReceivedClose_ScreenWillBackOut, out trackedControls, thingsToValidateAndActionItems);
+                StatusStackHelper.ValidateFirstAndDoActionAgainstList(this, JM5StartArgs, OnJM5FormClose, ReceivedJM5Closed, ActionResValidationFailed, ActionResReloadList, ActionResStartedScreen, JM5ReceivedClose_ScreenWillBackOut, ref trackedControls, thingsToValidateAndActionItems);
             }
         }
 
@@ -221,7 +221,7 @@ namespace CalvoVia.Views
             }
         }
 
-        private static string TokenOrDefault(JToken tkn, string field_, string default_)
+        private string TokenOrDefault(JToken tkn, string field_, string default_)
         {
             string ans = "";
 
@@ -376,7 +376,7 @@ namespace CalvoVia.Views
               JM5ReceivedClose_ScreenWillBackOut,
               JM5FormGetSingleMainThing,
               JM5FormGetMultipleSelectedThings,
-              out potentialActions, out thing, out MainPathItem, false, logTag, "SharedBasicDetailsPage:ReceivedJM5Closed(): ");
+              ref potentialActions, ref thing, ref MainPathItem, false, logTag, "SharedBasicDetailsPage:ReceivedJM5Closed(): ");
         }
 
         private void HandlePhotoDrawResponse(object sender)
@@ -426,7 +426,7 @@ namespace CalvoVia.Views
 
         private void JM5FormGetSingleMainThing(object sender, ref List<ThingWithPath> ThingItems, ref Thing mainThing, ref JMPathItem mainPathItem)
         {
-            ThingItems.Add(new ThingWithPath(mainThing.EntityId, mainThing, mainPathItem));
+            ThingHelper.AddSingleThingRow(ref ThingItems, mainThing.EntityId, mainPathItem);
         }
 
         private void JM5FormGetMultipleSelectedThings(object sender, ref List<ThingWithPath> ThingItems, ref Thing mainThing, ref JMPathItem mainPathItem)

@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using CalvoVia.Shared;
+using Core = SYREVIA.Core;
 
 namespace CalvoVia.Views
 {

@@ -367,7 +367,7 @@ namespace CalvoVia.Views
             }
             else
             {
-                List<DBThing> dbThings = DAL.GetThingsInDB(passed_jmTypesFilter, passed_notJMTypesFilter, passed_jmStatusesFilter, passed_notJMStatusesFilter);
+                List<DBThing> dbThings = DAL.GetThingsInDB(passed_jmTypesFilter, passed_notJMTypesFilter, passed_jmStatusesFilter, passed_notJMStatusesFilter).ToList();
 
                 foreach (DBThing dbth in dbThings)
                 {

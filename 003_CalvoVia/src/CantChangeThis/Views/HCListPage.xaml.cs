@@ -291,7 +291,7 @@ namespace CalvoVia.Views
 
 				IJM5Service service = Autofac.ResolutionExtensions.Resolve<IJM5Service>(ContainerConfig.Container);
 				string AppVersion = service.GetAppVersionName();
-				string AppVersionCode = service.GetAppVersionCode();
+				var AppVersionCode = service.GetAppVersionCode();
 				string SettingsStatus = "No Settings\n";
 				string CompanyName = "";
 				string Scannerinfo = "";

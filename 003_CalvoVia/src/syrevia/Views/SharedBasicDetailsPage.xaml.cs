@@ -222,7 +222,7 @@ namespace CalvoVia.Views
 
         protected void OnBackImageButtonPressed(object sender, EventArgs e)
         {
-            base.OnBackButtonPressed();
+            OnBackButtonPressed();
         }
 
         protected override bool OnBackButtonPressed()
@@ -420,7 +420,7 @@ namespace CalvoVia.Views
 
                     if (OtherButtonRowWidth != oldbuttonwidth)
                     {
-                        ShowAvailableStatusStackActions(FirstEntry: false);
+                        ShowAvailableStatusStackActions(disable: false);
                     }
                 }
             }
@@ -480,7 +480,7 @@ namespace CalvoVia.Views
 
                                             buttonMetricsDone = true;
 
-                                            ShowAvailableStatusStackActions(FirstEntry: false);
+                                            ShowAvailableStatusStackActions(disable: false);
                                         }
                                     }
                                 }

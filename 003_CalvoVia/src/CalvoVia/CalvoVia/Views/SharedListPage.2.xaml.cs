@@ -154,6 +154,7 @@ namespace CalvoVia.Views
             ListView_list_things.SetBinding(ListView.ItemsSourceProperty, "Items");
             var itemTemplateLoader = new ListItemTemplateLoader { root = this };
             ListView_list_things.ItemTemplate = new DataTemplate(itemTemplateLoader.LoadDataTemplate);
+            ListView_list_things.ItemSelected += ListView_list_things_ItemSelected;
             stackListContainer.Children.Add(ListView_list_things);
 
             var stackBottomBar = new StackLayout

@@ -14,6 +14,7 @@ using SignaturePad.Forms;
 
 using CalvoVia.Shared;
 using CalvoVia.Shared.Helpers;
+using CalvoVia.ViewModels;
 using SYREVIA.Core.Shared;
 using SYREVIA.Core.Shared.Models;
 
@@ -368,7 +369,7 @@ namespace CalvoVia.Views
 			{
 				IoC.IJM5Service jm5service = Autofac.ResolutionExtensions.Resolve<IoC.IJM5Service>(IoC.ContainerConfig.Container);
 				string AppVersionName = jm5service.GetAppVersionName();
-				string AppVersionCode = jm5service.GetAppVersionCode();
+				var AppVersionCode = jm5service.GetAppVersionCode();
 
 
 				string config = "No Settings\n";

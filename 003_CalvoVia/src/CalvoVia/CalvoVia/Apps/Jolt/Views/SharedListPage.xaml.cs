@@ -215,9 +215,9 @@ namespace CalvoVia.Views
                         SelectedEntityIDs.Add(viewModel.Items[n].EntityId);
                         SelectedActionStrings.Add(viewModel.Items[n].actionText);
                     }
-                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeJMType1"] = SelectedTypes.ToArray();
-                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeJMStatus"] = SelectedStatuses.ToArray();
-                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeEntityID"] = SelectedEntityIDs.ToArray();
+                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeJMType1"] = string.Join(",", SelectedTypes);
+                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeJMStatus"] = string.Join(",", SelectedStatuses);
+                    SingletonSharedData.Instance.globalVariableCache["__UISelectBarcodeEntityID"] = string.Join(",", SelectedEntityIDs);
                     SingletonSharedData.Instance.globalVariableCacheString["__UISelectBarcodeString"] = SelectedActionStrings.ToArray();
                 }
 
