@@ -8,9 +8,10 @@ using Android.Content;
 using Android.Widget;
 using Android.Media;
 
+[assembly: Dependency(typeof(CalvoVia.Droid.DS_SYREVIA_Android))]
 namespace CalvoVia.Droid
 {
-    public class DS_SYREVIA_Android : IDS_SYREVIA
+    public class DS_SYREVIA_Android : IDS_SYREVIA, CalvoVia.IoC.IJM5Service
     {
         public List<MediaPlayer> activePlayers = new List<MediaPlayer>();
 
@@ -370,6 +371,60 @@ namespace CalvoVia.Droid
             }
 
             return inSampleSize;
+        }
+
+        public string LastUniqueIDError
+        {
+            get { return _LastUniqueIDError; }
+        }
+
+        public SYREVIA.Core.Shared.PlatformDeviceType DeviceType()
+        {
+            return SYREVIA.Core.Shared.PlatformDeviceType.Android;
+        }
+
+        // What support wants to know of the device, as facts for the server.
+        public IEnumerable<KeyValuePair<string, string>> GetDeviceFacts()
+        {
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_Platform, DeviceType().ToString());
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_OS_Version, GetOsVersion());
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_SYREVIA_Version, GetAppVersionName());
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_AndroidBoard, Android.OS.Build.Board);
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_AndroidBrand, Android.OS.Build.Brand);
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_AndroidModel, Android.OS.Build.Model);
+            yield return new KeyValuePair<string, string>(SYREVIA.Core.Shared.Constants.Fact_AndroidManufacturer, Android.OS.Build.Manufacturer);
+        }
+
+        // True while one of the app's activities is on screen.
+        public bool IsInForeground()
+        {
+            var processInfo = new ActivityManager.RunningAppProcessInfo();
+            ActivityManager.GetMyMemoryState(processInfo);
+            return processInfo.Importance == Importance.Foreground;
+        }
+
+        // In the background the alert's sound plays and a notification says what it is about (in the foreground the page
+        // on screen shows the alert itself). True when it played.
+        public bool PlaySoundForAlert(string alertName, string title, string text, string soundName)
+        {
+            if (IsInForeground())
+            {
+                return false;
+            }
+            var notificationManager = (NotificationManager)Android.App.Application.Context.GetSystemService(Context.NotificationService);
+            notificationManager.CreateNotificationChannel(new NotificationChannel(SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID, "PelriNo 5", NotificationImportance.High));
+            notificationManager.Notify(alertName, 0, new Notification.Builder(Android.App.Application.Context, SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID)
+                .SetContentTitle(title)
+                .SetContentText(text)
+                .Build());
+            PlaySound(soundName);
+            return true;
+        }
+
+        public void LongVibrate()
+        {
+            var vibrator = (Android.OS.Vibrator)Android.App.Application.Context.GetSystemService(Context.VibratorService);
+            vibrator.Vibrate(Android.OS.VibrationEffect.CreateOneShot(1000, Android.OS.VibrationEffect.DefaultAmplitude));
         }
     }
 }

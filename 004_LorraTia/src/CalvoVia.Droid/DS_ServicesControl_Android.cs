@@ -10,6 +10,7 @@ using AndroidX.Core.Content;
 using static CalvoVia.Shared.SingletonSharedData;
 using Android.Gms.Common;
 
+[assembly: Dependency(typeof(CalvoVia.Droid.DS_ServicesControl_Android))]
 namespace CalvoVia.Droid
 {
     public class DS_ServicesControl_Android : IDS_ServicesControl

@@ -31,6 +31,11 @@ namespace Android.Runtime
             }
         }
 
+        internal static void Raise(Exception exception)
+        {
+            UnhandledExceptionRaiser?.Invoke(null, new RaiseThrowableEventArgs(exception));
+        }
+
         internal static T CallIntoApp<T>(Func<T> call)
         {
             T result = default;

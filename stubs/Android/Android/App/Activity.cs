@@ -98,9 +98,17 @@ namespace Android.App
 
         internal void PerformStart() => OnStart();
 
-        internal void PerformResume() => OnResume();
+        internal void PerformResume()
+        {
+            OnResume();
+            ActivityManager.ActivityResumed(true);
+        }
 
-        internal void PerformPause() => OnPause();
+        internal void PerformPause()
+        {
+            ActivityManager.ActivityResumed(false);
+            OnPause();
+        }
 
         internal void PerformStop() => OnStop();
 

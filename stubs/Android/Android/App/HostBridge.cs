@@ -22,6 +22,8 @@ namespace Android.App
 
     public sealed record HostService(string Name, bool Started, int BoundClients);
 
+    public sealed record HostNotification(string Title, string Text, bool Ongoing);
+
     public static class HostBridge
     {
         private const string AndroidNamespace = "http://schemas.android.com/apk/res/android";
@@ -29,6 +31,8 @@ namespace Android.App
         private static readonly object Sync = new object();
         private static readonly List<HostToast> toasts = new List<HostToast>();
         private static readonly List<string> sounds = new List<string>();
+        private static readonly List<HostNotification> notifications = new List<HostNotification>();
+        private static readonly List<long> vibrations = new List<long>();
         private static readonly List<string> startedActivities = new List<string>();
         private static readonly List<Dialog> dialogs = new List<Dialog>();
         private static readonly Dictionary<Dialog, Action> dialogCancelActions = new Dictionary<Dialog, Action>();
@@ -47,6 +51,9 @@ namespace Android.App
         public static bool NetworkAvailable { get; set; } = true;
 
         public static bool PlayServicesAvailable { get; set; } = true;
+
+        // False: the device's location is off (LocationManager providers disabled; no fixes reach the app).
+        public static bool LocationEnabled { get; set; } = true;
 
         // Which scanner the device has: ScannerManager tries the Panasonic one first, then the Honeywell one.
         public static bool HoneywellScannerPresent { get; set; } = true;
@@ -162,6 +169,12 @@ namespace Android.App
         // The names of the raw sounds played (Resource.Raw field names).
         public static IReadOnlyList<string> TakeSounds() => Take(sounds);
 
+        // The notifications the app put up in the status bar.
+        public static IReadOnlyList<HostNotification> TakeNotifications() => Take(notifications);
+
+        // The vibrations, in milliseconds.
+        public static IReadOnlyList<long> TakeVibrations() => Take(vibrations);
+
         // Other apps' screens the app opened (settings pages...), as their intents.
         public static IReadOnlyList<string> TakeStartedActivities() => Take(startedActivities);
 
@@ -201,6 +214,12 @@ namespace Android.App
         }
 
         public static IReadOnlyList<HostService> Services => ServiceHost.Describe();
+
+        // The app leaves the device's memory: the system stops its services, each gets OnDestroy.
+        public static void StopServices() => ServiceHost.StopAll();
+
+        // An exception that nothing in the app caught on its main thread: Android hands it to the app's handler (which then crashes).
+        public static void RaiseUnhandledException(Exception exception) => AndroidEnvironment.Raise(exception);
 
         // ---- The devices.
 
@@ -244,6 +263,20 @@ namespace Android.App
             return FirebaseMessaging.Deliver(FirebaseMessagingService.MessagingEvent, extras);
         }
 
+        // The device's position, as its GPS (or the network) finds it now. The number of the app's listeners that heard it
+        // (a listener hears a fix only as often and as far apart as it asked).
+        public static int GiveLocation(double latitude, double longitude, float accuracy = 5, string provider = Android.Locations.LocationManager.GpsProvider)
+        {
+            var location = new Android.Locations.Location(provider)
+            {
+                Latitude = latitude,
+                Longitude = longitude,
+                Accuracy = accuracy,
+                Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            };
+            return SystemServices.Location.Deliver(location);
+        }
+
         // Firebase gives the device a new registration token.
         public static bool DeliverNewToken(string token)
         {
@@ -271,6 +304,10 @@ namespace Android.App
         internal static void AddToast(HostToast toast) => Add(toasts, toast);
 
         internal static void AddSound(string name) => Add(sounds, name);
+
+        internal static void AddNotification(HostNotification notification) => Add(notifications, notification);
+
+        internal static void AddVibration(long milliseconds) => Add(vibrations, milliseconds);
 
         internal static void AddStartedActivity(Intent intent) => Add(startedActivities, intent.ToString());
 

@@ -45,6 +45,23 @@ namespace Android.App
         {
         }
 
+        private int foregroundNotificationId;
+
+        // The service runs in the foreground: its notification stays in the status bar while it does.
+        public void StartForeground(int id, Notification notification)
+        {
+            foregroundNotificationId = id;
+            ((NotificationManager)SystemServices.Get(NotificationService)).NotifyForeground(id, notification);
+        }
+
+        public void StopForeground(bool removeNotification)
+        {
+            if (removeNotification)
+            {
+                ((NotificationManager)SystemServices.Get(NotificationService)).Cancel("foreground", foregroundNotificationId);
+            }
+        }
+
         // The service stops being started; it is destroyed once no client is bound either.
         public void StopSelf()
         {
@@ -165,6 +182,20 @@ namespace Android.App
                 running.Started = false;
             }
             DestroyIfIdle(running);
+        }
+
+        internal static void StopAll()
+        {
+            List<Running> all;
+            lock (Sync)
+            {
+                all = RunningServices.Values.ToList();
+                RunningServices.Clear();
+            }
+            foreach (var running in all)
+            {
+                AndroidEnvironment.CallIntoApp(() => running.Instance.OnDestroy());
+            }
         }
 
         // What runs, for the host: class name, whether started, how many clients are bound.

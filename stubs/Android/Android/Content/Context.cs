@@ -7,9 +7,11 @@ namespace Android.Content
     public abstract class Context : Java.Lang.Object
     {
         public const string ConnectivityService = "connectivity";
+        public const string LocationService = "location";
         public const string NotificationService = "notification";
         public const string PowerService = "power";
         public const string TelephonyService = "phone";
+        public const string VibratorService = "vibrator";
 
         public string PackageName => HostBridge.PackageName;
 
@@ -94,6 +96,8 @@ namespace Android.Content
         private static readonly NotificationManager Notification = new NotificationManager();
         private static readonly Android.OS.PowerManager Power = new Android.OS.PowerManager();
         private static readonly Android.Telephony.TelephonyManager Telephony = new Android.Telephony.TelephonyManager();
+        private static readonly Android.OS.Vibrator Vibrator = new Android.OS.Vibrator();
+        internal static readonly Android.Locations.LocationManager Location = new Android.Locations.LocationManager();
 
         internal static Java.Lang.Object Get(string name)
         {
@@ -103,6 +107,8 @@ namespace Android.Content
                 case Context.NotificationService: return Notification;
                 case Context.PowerService: return Power;
                 case Context.TelephonyService: return Telephony;
+                case Context.VibratorService: return Vibrator;
+                case Context.LocationService: return Location;
                 default: return null;
             }
         }

@@ -1,4 +1,4 @@
-// Stands in for Android.OS PowerManager, Binder/IBinder and Environment (Mono.Android).
+// Stands in for Android.OS PowerManager, Binder/IBinder, Environment, Vibrator and VibrationEffect (Mono.Android).
 using Android.App;
 
 namespace Android.OS
@@ -30,5 +30,31 @@ namespace Android.OS
         {
             return new Java.IO.File(System.IO.Path.Combine(HostBridge.ExternalStorageDirectory, type));
         }
+    }
+}
+
+namespace Android.OS
+{
+    // The device's vibrator: a vibration goes to the host, which shows it.
+    public class Vibrator : Java.Lang.Object
+    {
+        public void Vibrate(VibrationEffect vibe)
+        {
+            HostBridge.AddVibration(vibe.Milliseconds);
+        }
+    }
+
+    public class VibrationEffect : Java.Lang.Object
+    {
+        public const int DefaultAmplitude = -1;
+
+        private VibrationEffect(long milliseconds)
+        {
+            Milliseconds = milliseconds;
+        }
+
+        internal long Milliseconds { get; }
+
+        public static VibrationEffect CreateOneShot(long milliseconds, int amplitude) => new VibrationEffect(milliseconds);
     }
 }

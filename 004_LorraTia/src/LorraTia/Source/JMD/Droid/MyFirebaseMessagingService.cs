@@ -94,8 +94,8 @@ namespace CalvoVia.Droid {
 
 			try {
 				if (
-					(!string.IsNullOrEmpty(title) && (title.ToLower() == Constants.PUSHTitle_VersionsCheck.ToLower()))
-					|| (!string.IsNullOrEmpty(message) && (message.ToLower() == Constants.PUSHAlertSubstring_VersionsCheck.ToLower()))
+					(!string.IsNullOrEmpty(title) && (title.ToLower() == SYREVIA.Core.Shared.Constants.PUSHTitle_VersionsCheck.ToLower()))
+					|| (!string.IsNullOrEmpty(message) && (message.ToLower() == SYREVIA.Core.Shared.Constants.PUSHAlertSubstring_VersionsCheck.ToLower()))
 					) {
 					Log.Info("SYREVIA:MyGcmListenerService", "Version Check requested");
 					if (DS_ServicesControl_Android.Current != null) {
