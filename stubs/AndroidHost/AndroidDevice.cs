@@ -29,6 +29,10 @@ namespace AndroidHost
 
         // How long a command may keep the app busy before the screen is shown all the same.
         public TimeSpan CommandTimeout { get; set; } = TimeSpan.FromSeconds(60);
+
+        // How long the app must stay quiet to count as settled: its handlers hand work to other threads that come back
+        // to the UI thread after short delays (a tapped row opens its page 100 ms later).
+        public TimeSpan SettleTime { get; set; } = TimeSpan.FromMilliseconds(500);
     }
 
     // A command the device can't carry out as given (no such element, a wrong argument...).
@@ -50,6 +54,7 @@ namespace AndroidHost
         private Activity activity;
         private bool resumed;
         private bool disposed;
+        private long touchId;
 
         private AndroidDevice(DeviceSettings settings)
         {
@@ -249,10 +254,11 @@ namespace AndroidHost
                     }
                 case "row":
                     {
-                        var name = FirstWord(Required(rest, "row <list name> <index>"), out var indexText);
+                        var name = FirstWord(Required(rest, "row <list name> <index> [n]"), out var numbers);
+                        var indexText = FirstWord(numbers, out var tappableText);
                         if (!int.TryParse(indexText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var index))
                         {
-                            throw new DeviceCommandException("row <list name> <index>: the index is a number (the row numbers shown, from 0).");
+                            throw new DeviceCommandException("row <list name> <index> [n]: the index is a number (the row numbers shown, from 0).");
                         }
                         var list = Find<ListView>(name);
                         var count = Host.Invoke(() => Host.ChildrenOf(list).Count);
@@ -260,7 +266,30 @@ namespace AndroidHost
                         {
                             throw new DeviceCommandException("The list " + name + " has " + count + " rows.");
                         }
-                        Host.TapRow(list, index);
+                        if (tappableText.Length == 0)
+                        {
+                            Host.TapRow(list, index);
+                            break;
+                        }
+                        // the n-th thing to tap in the row (#n as shown)
+                        var tappables = Host.Invoke(() => ScreenText.RowTappables(Host.ChildrenOf(list)[index]));
+                        if (!int.TryParse(tappableText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) || n < 1 || n > tappables.Count)
+                        {
+                            throw new DeviceCommandException("Row " + index + " of " + name + " has " + tappables.Count + " things to tap (#1 to #" + tappables.Count + ").");
+                        }
+                        TapElement(tappables[n - 1]);
+                        break;
+                    }
+                case "sign":
+                    {
+                        var name = FirstWord(Required(rest, "sign <name> <x,y> <x,y> ..."), out var points);
+                        Host.Sign(Find<SignaturePad.Forms.SignaturePadView>(name), ParsePoints(points, "sign <name> <x,y> <x,y> ..."));
+                        break;
+                    }
+                case "draw":
+                    {
+                        var name = FirstWord(Required(rest, "draw <name> <x,y> <x,y> ..."), out var points);
+                        Draw(Find<View>(name), ParsePoints(points, "draw <name> <x,y> <x,y> ..."));
                         break;
                     }
                 case "answer":
@@ -292,7 +321,7 @@ namespace AndroidHost
                     Quit();
                     break;
                 default:
-                    throw new DeviceCommandException("Unknown command \"" + verb + "\" (tap, type, pick, toggle, row, answer, scan, push, gps, back, wait, quit).");
+                    throw new DeviceCommandException("Unknown command \"" + verb + "\" (tap, type, pick, toggle, row, answer, scan, push, gps, sign, draw, back, wait, quit).");
             }
         }
 
@@ -305,6 +334,11 @@ namespace AndroidHost
             {
                 throw new DeviceCommandException("Nothing to tap is named or says \"" + target + "\".");
             }
+            TapElement(element);
+        }
+
+        private static void TapElement(Element element)
+        {
             switch (element)
             {
                 case Button button:
@@ -398,6 +432,51 @@ namespace AndroidHost
             }
         }
 
+        // One finger stroke on a drawing: the touch effect on the view (or on what holds it) hears it pressed at the first
+        // point, moved through the others and released at the last, in that view's units.
+        private void Draw(View view, Point[] points)
+        {
+            Host.Invoke(() =>
+            {
+                for (Element element = view; element != null; element = element.Parent)
+                {
+                    var effect = element.Effects.OfType<CalvoVia.TouchEffect>().FirstOrDefault();
+                    if (effect == null)
+                    {
+                        continue;
+                    }
+                    var id = ++touchId;
+                    for (var i = 0; i < points.Length; i++)
+                    {
+                        var type = i == 0 ? CalvoVia.TouchActionType.Pressed : i == points.Length - 1 ? CalvoVia.TouchActionType.Released : CalvoVia.TouchActionType.Moved;
+                        effect.OnTouchAction(element, new CalvoVia.TouchActionEventArgs(id, type, points[i], type != CalvoVia.TouchActionType.Released));
+                    }
+                    return;
+                }
+                throw new DeviceCommandException("Nothing on " + view.GetType().Name + " takes touches.");
+            });
+        }
+
+        private static Point[] ParsePoints(string text, string usage)
+        {
+            var points = new List<Point>();
+            foreach (var word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var xy = word.Split(',');
+                if (xy.Length != 2 || !double.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                    || !double.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+                {
+                    throw new DeviceCommandException(usage);
+                }
+                points.Add(new Point(x, y));
+            }
+            if (points.Count < 2)
+            {
+                throw new DeviceCommandException(usage + " (two points at least)");
+            }
+            return points.ToArray();
+        }
+
         // "title=Versions updated message=x": a word without "=" goes on with the value before it.
         private static Dictionary<string, string> ParsePairs(string text)
         {
@@ -465,7 +544,7 @@ namespace AndroidHost
         // Waits until the app has settled; an activity that finished itself is then destroyed, as Android does.
         private void Settle()
         {
-            Host.WaitIdle(settings.CommandTimeout);
+            Host.WaitIdle(settings.CommandTimeout, settings.SettleTime);
             if (!Closed && activity.IsFinishing)
             {
                 Close();
@@ -485,7 +564,7 @@ namespace AndroidHost
                 HostBridge.PerformDestroy(activity);
             });
             Closed = true;
-            Host.WaitIdle(settings.CommandTimeout);
+            Host.WaitIdle(settings.CommandTimeout, settings.SettleTime);
         }
 
         private void OnUnhandledException(Exception exception)

@@ -16,14 +16,20 @@ commands, one a line on standard input:
   type <name> <text>        type into an entry (and press the keyboard's return key)
   pick <name> <item>        choose an item of a picker
   toggle <name>             flip a switch or check box
-  row <list name> <index>   tap a row of a list (rows are numbered from 0)
+  row <list name> <index> [n]  tap a row of a list (rows are numbered from 0), or the n-th thing to tap in it (#n)
   answer <button>           answer the open alert, action sheet or dialog
   scan <barcode>            read a barcode with the device's scanner (the camera when the scanner page is open)
   push <key=value ...>      a Firebase push with these data pairs
   gps <lat> <lon> [acc]     the device's GPS finds this position (accuracy in metres)
+  sign <name> <x,y> ...     one stroke on a signature pad
+  draw <name> <x,y> ...     one finger stroke on a drawing (the touch effect of the view or of what holds it)
   back                      the Back key
   wait <seconds>            let time pass with the app running
-  quit                      leave the app (OnPause, OnStop, OnDestroy) and end";
+  quit                      leave the app (OnPause, OnStop, OnDestroy) and end
+each screen ends with a line " + EndOfScreen + " (after start-up too).";
+
+        // The line after each screen, so that a program reading the output knows the screen is whole.
+        public const string EndOfScreen = "@@";
 
         public static int Main(string[] args)
         {
@@ -47,6 +53,7 @@ commands, one a line on standard input:
             using (var device = AndroidDevice.Start(settings))
             {
                 Console.WriteLine(device.Screen());
+                Console.WriteLine(EndOfScreen);
                 string line;
                 while (!device.Closed && (line = Console.ReadLine()) != null)
                 {
@@ -58,6 +65,7 @@ commands, one a line on standard input:
                     Console.WriteLine();
                     Console.WriteLine("> " + line);
                     Console.WriteLine(device.Send(line));
+                    Console.WriteLine(EndOfScreen);
                 }
             }
             Console.Out.Flush();

@@ -52,7 +52,7 @@ namespace AndroidHost
                 return null;
             }
             var names = Names(page);
-            return Visible(page, names).FirstOrDefault(e => string.Equals(NameOf(e, names), name, StringComparison.OrdinalIgnoreCase));
+            return Visible(page, names).FirstOrDefault(e => IsNamed(e, names, name));
         }
 
         // By name, else by what it says (a button's or toolbar item's text, a label's, a text cell's); a label that
@@ -65,7 +65,7 @@ namespace AndroidHost
             }
             var names = Names(page);
             var visible = Visible(page, names).Concat(page.ToolbarItems).ToList();
-            var candidates = visible.Where(e => string.Equals(NameOf(e, names), target, StringComparison.OrdinalIgnoreCase)).ToList();
+            var candidates = visible.Where(e => IsNamed(e, names, target)).ToList();
             if (candidates.Count == 0)
             {
                 candidates = visible.Where(e => string.Equals(TextOf(e)?.Trim(), target.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
@@ -196,8 +196,10 @@ namespace AndroidHost
                         lines.Add("    (no rows)");
                     }
                     return;
+                case SignaturePad.Forms.SignaturePadView pad:
+                    lines.Add("  (signature pad" + named + (pad.IsBlank ? ": blank" : ": signed") + ")" + disabled);
+                    return;
                 case Image _:
-                case SignaturePad.Forms.SignaturePadView _:
                 case SkiaSharp.Views.Forms.SKCanvasView _:
                 case Lottie.Forms.AnimationView _:
                     // pictures say nothing as text; named ones are shown, as the app shows and hides them to tell something
@@ -220,14 +222,14 @@ namespace AndroidHost
         {
             switch (element)
             {
-                case SignaturePad.Forms.SignaturePadView _: return "signature pad";
                 case SkiaSharp.Views.Forms.SKCanvasView _: return "drawing";
                 case Lottie.Forms.AnimationView _: return "animation";
                 default: return "image";
             }
         }
 
-        // A row as the texts it shows, left to right and top to bottom.
+        // A row as the texts it shows, left to right and top to bottom; what can be tapped in it is numbered (#1, #2...)
+        // for "row <list> <index> <n>".
         private static string RowText(Element cell)
         {
             if (cell is TextCell textCell)
@@ -235,15 +237,20 @@ namespace AndroidHost
                 return textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " | " + textCell.Detail);
             }
             var texts = new List<string>();
+            var tappables = RowTappables(cell);
             void Walk(Element element)
             {
                 if (element is VisualElement visual && !visual.IsVisible)
                 {
                     return;
                 }
-                var text = element is Label label ? label.Text : element is Button button ? "[" + button.Text?.Trim() + "]"
+                var number = tappables.IndexOf(element) + 1;
+                var mark = number > 0 ? "#" + number + " " : "";
+                var text = element is Label label ? label.Text : element is Button button ? "[" + mark + button.Text?.Trim() + "]"
+                    : element is Image image && number > 0 ? "[" + mark + ((image.Source as FileImageSource)?.File ?? "image") + "]"
+                    : element is ImageButton imageButton ? "[" + mark + ((imageButton.Source as FileImageSource)?.File ?? "image button") + "]"
                     : element is InputView input ? "\"" + input.Text + "\"" : element is Switch toggle ? (toggle.IsToggled ? "on" : "off")
-                    : element is CheckBox box ? (box.IsChecked ? "[x]" : "[ ]") : null;
+                    : element is CheckBox box ? (box.IsChecked ? "[x]" : "[ ]") : number > 0 ? "[" + mark.Trim() + "]" : null;
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     texts.Add(text.Replace("\r", "").Replace("\n", " / ").Trim());
@@ -257,6 +264,29 @@ namespace AndroidHost
             return texts.Count == 0 ? "(empty)" : string.Join(" | ", texts);
         }
 
+        // The buttons and tappable views of a list row, in screen order.
+        public static List<Element> RowTappables(Element cell)
+        {
+            var found = new List<Element>();
+            void Walk(Element element)
+            {
+                if (element is VisualElement visual && !visual.IsVisible)
+                {
+                    return;
+                }
+                if (element is Button || element is ImageButton || element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                {
+                    found.Add(element);
+                }
+                foreach (var child in Host.ChildrenOf(element))
+                {
+                    Walk(child);
+                }
+            }
+            Walk(cell);
+            return found;
+        }
+
         private static string Placeholder(InputView input) => string.IsNullOrEmpty(input.Placeholder) ? "" : " (" + input.Placeholder + ")";
 
         private static string Shorten(string text)
@@ -265,15 +295,36 @@ namespace AndroidHost
             return text.Length > 60 ? text.Substring(0, 60) + "..." : text;
         }
 
+        // The field's name, and the StyleId where the app gave one of its own ("ID1Entry/1", "edittext_dyn_labelandedit/ODOMETER":
+        // views made from one template share their field names, the StyleId tells them apart).
         private static string NameOf(Element element, Dictionary<Element, string> names)
         {
-            return names.TryGetValue(element, out var name) ? name : element.StyleId;
+            names.TryGetValue(element, out var field);
+            if (string.IsNullOrEmpty(field) || string.IsNullOrEmpty(element.StyleId) || field == element.StyleId)
+            {
+                return string.IsNullOrEmpty(field) ? element.StyleId : field;
+            }
+            return field + "/" + element.StyleId;
+        }
+
+        // Either name, or both as shown.
+        private static bool IsNamed(Element element, Dictionary<Element, string> names, string name)
+        {
+            names.TryGetValue(element, out var field);
+            return string.Equals(field, name, StringComparison.OrdinalIgnoreCase) || string.Equals(element.StyleId, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(NameOf(element, names), name, StringComparison.OrdinalIgnoreCase);
         }
 
         private static Dictionary<Element, string> Names(Page page)
         {
             var names = new Dictionary<Element, string>(ReferenceEqualityComparer.Instance);
             AddNames(page, names);
+            // signature pads the app makes without a name are "signature1", "signature2"... in screen order
+            var pads = Visible(page, names).OfType<SignaturePad.Forms.SignaturePadView>().Where(p => !names.ContainsKey(p) && string.IsNullOrEmpty(p.StyleId)).ToList();
+            for (var i = 0; i < pads.Count; i++)
+            {
+                names[pads[i]] = "signature" + (i + 1);
+            }
             return names;
         }
 
