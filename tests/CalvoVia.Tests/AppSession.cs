@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+
+namespace CalvoVia.Tests
+{
+    // The server stand-in, in this process, on a free loopback port, with its own working data folder.
+    public sealed class ServerRun : IDisposable
+    {
+        private readonly WebApplication app;
+
+        public ServerRun()
+        {
+            DataFolder = Path.Combine(Path.GetTempPath(), "calvovia-server-" + Guid.NewGuid().ToString("N"));
+            app = SyreviaServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", DataFolder });
+            app.StartAsync().GetAwaiter().GetResult();
+            BaseUrl = app.Urls.First().TrimEnd('/') + "/";
+        }
+
+        public string BaseUrl { get; }
+        public string DataFolder { get; }
+        public string ConfigUrl => BaseUrl + "config/50417";
+        public string ProvisioningUrl => BaseUrl + "provision/api/company/";
+
+        // what the devices uploaded, as the server stored it (uploads/<device>/<seq>-<type>.json)
+        public List<string> Uploads(string type)
+        {
+            string folder = Path.Combine(DataFolder, "uploads");
+            if (!Directory.Exists(folder))
+            {
+                return new List<string>();
+            }
+            return Directory.GetFiles(folder, "*-" + type + ".json", SearchOption.AllDirectories)
+                .OrderBy(f => f).Select(File.ReadAllText).ToList();
+        }
+
+        public void Dispose()
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+
+    // The app on the Android device stand-in (stubs/AndroidHost) as its own process, as a person runs it: its state
+    // (store, settings, COMMS thread) is process-wide, so every session is a process. Send() types one command and
+    // returns the screen the host prints after it.
+    public sealed class DeviceRun : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder log = new StringBuilder();
+
+        public DeviceRun(string provisioningUrl = null, string dataFolder = null)
+        {
+            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "calvovia-device-" + Guid.NewGuid().ToString("N"));
+            string host = Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll");
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            foreach (string arg in new[] { host, "--data", DataFolder })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            if (provisioningUrl != null)
+            {
+                start.ArgumentList.Add("--provisioning");
+                start.ArgumentList.Add(provisioningUrl);
+            }
+            process = Process.Start(start);
+            process.ErrorDataReceived += (s, e) => { lock (log) { log.AppendLine(e.Data); } };
+            process.BeginErrorReadLine();
+            Screen = ReadScreen();
+        }
+
+        public string DataFolder { get; }
+        public string Screen { get; private set; }
+        public bool Closed => process.HasExited;
+
+        // the app's log (logcat) so far
+        public string Log { get { lock (log) { return log.ToString(); } } }
+
+        public string Send(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+            return Screen = ReadScreen();
+        }
+
+        // sends `wait 1` until the screen shows the text (the COMMS thread works in the background)
+        public string WaitFor(string text, int seconds = 60)
+        {
+            for (int i = 0; i < seconds && !Screen.Contains(text) && !Closed; i++)
+            {
+                Send("wait 1");
+            }
+            return Screen;
+        }
+
+        private string ReadScreen()
+        {
+            var screen = new StringBuilder();
+            Task<string> read = null;
+            while (true)
+            {
+                read = process.StandardOutput.ReadLineAsync();
+                if (!read.Wait(TimeSpan.FromSeconds(120)))
+                {
+                    throw new TimeoutException("the device printed no screen in time:\n" + screen + "\n" + Log);
+                }
+                if (read.Result == null || read.Result == AndroidHost.Program.EndOfScreen)
+                {
+                    return screen.ToString();
+                }
+                screen.AppendLine(read.Result);
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.StandardInput.WriteLine("quit");
+                    process.StandardInput.Flush();
+                    if (!process.WaitForExit(30000))
+                    {
+                        process.Kill(true);
+                    }
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            process.Dispose();
+        }
+    }
+}
