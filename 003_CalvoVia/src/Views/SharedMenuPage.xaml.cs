@@ -361,7 +361,7 @@ namespace CalvoVia.Views
 
         protected void OnBackImageButtonPressed(object sender, EventArgs e)
         {
-            base.OnBackButtonPressed();
+            OnBackButtonPressed();
         }
 
         protected override bool OnBackButtonPressed()
