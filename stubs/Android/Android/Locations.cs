@@ -15,12 +15,12 @@ namespace Android.Locations
 
     public class Location : Java.Lang.Object
     {
-        public Location(string provider)
+        internal Location(string provider)
         {
             Provider = provider;
         }
 
-        public string Provider { get; }
+        internal string Provider { get; }
 
         public double Latitude { get; set; }
 
@@ -32,7 +32,7 @@ namespace Android.Locations
         public long Time { get; set; }
 
         // The distance in metres to another fix, on a sphere of the earth's mean radius.
-        public float DistanceTo(Location dest)
+        internal float DistanceTo(Location dest)
         {
             const double EarthRadius = 6371009;
             var lat1 = Latitude * Math.PI / 180;
@@ -60,20 +60,11 @@ namespace Android.Locations
 
         private readonly object sync = new object();
         private readonly List<Request> requests = new List<Request>();
-        private readonly Dictionary<string, Location> lastKnown = new Dictionary<string, Location>();
 
         // Both providers are on while the host has location on (HostBridge.LocationEnabled).
         public bool IsProviderEnabled(string provider)
         {
             return HostBridge.LocationEnabled && (provider == GpsProvider || provider == NetworkProvider);
-        }
-
-        public Location GetLastKnownLocation(string provider)
-        {
-            lock (sync)
-            {
-                return lastKnown.TryGetValue(provider, out var location) ? location : null;
-            }
         }
 
         // A listener has one request per provider: asking again replaces it.
@@ -100,7 +91,6 @@ namespace Android.Locations
             List<Request> hearing;
             lock (sync)
             {
-                lastKnown[location.Provider] = location;
                 if (!HostBridge.LocationEnabled)
                 {
                     return 0;

@@ -14,18 +14,13 @@ namespace Android.App
 
     public class NotificationChannel : Java.Lang.Object
     {
+        // The name and importance are what the user sees in the app's notification settings; nothing shows them here.
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
             Id = id;
-            Name = name;
-            Importance = importance;
         }
 
-        public string Id { get; }
-
-        public string Name { get; }
-
-        public NotificationImportance Importance { get; }
+        internal string Id { get; }
     }
 
     public class Notification : Java.Lang.Object
