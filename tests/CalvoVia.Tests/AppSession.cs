@@ -12,14 +12,40 @@ namespace CalvoVia.Tests
     // The server stand-in, in this process, on a free loopback port, with its own working data folder.
     public sealed class ServerRun : IDisposable
     {
-        private readonly WebApplication app;
+        private WebApplication app;
 
         public ServerRun()
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "calvovia-server-" + Guid.NewGuid().ToString("N"));
-            app = SyreviaServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0", "--data", DataFolder });
-            app.StartAsync().GetAwaiter().GetResult();
+            Start("http://127.0.0.1:0");
             BaseUrl = app.Urls.First().TrimEnd('/') + "/";
+        }
+
+        private void Start(string url)
+        {
+            app = SyreviaServer.Program.Build(new[] { "--urls", url, "--data", DataFolder });
+            app.StartAsync().GetAwaiter().GetResult();
+        }
+
+        // the server goes away (nothing answers on its port) and comes back on the same port with the same data
+        public void Stop()
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+            app = null;
+        }
+
+        public void Restart()
+        {
+            Start(BaseUrl.TrimEnd('/'));
+        }
+
+        // changes one of the server's data files (the server reads them on every call)
+        public void Edit(string file, Action<Newtonsoft.Json.Linq.JToken> change)
+        {
+            string path = Path.Combine(DataFolder, file);
+            var data = Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(path));
+            change(data);
+            File.WriteAllText(path, data.ToString());
         }
 
         public string BaseUrl { get; }
@@ -39,9 +65,21 @@ namespace CalvoVia.Tests
                 .OrderBy(f => f).Select(File.ReadAllText).ToList();
         }
 
+        // the types of what the devices uploaded, in the order the server received them
+        public List<string> UploadTypes()
+        {
+            string folder = Path.Combine(DataFolder, "uploads");
+            if (!Directory.Exists(folder))
+            {
+                return new List<string>();
+            }
+            return Directory.GetFiles(folder, "uploads.jsonl", SearchOption.AllDirectories).SelectMany(File.ReadAllLines)
+                .Select(Newtonsoft.Json.Linq.JObject.Parse).OrderBy(u => (int)u["Seq"]).Select(u => (string)u["Type"]).ToList();
+        }
+
         public void Dispose()
         {
-            app.StopAsync().GetAwaiter().GetResult();
+            app?.StopAsync().GetAwaiter().GetResult();
         }
     }
 
@@ -76,11 +114,27 @@ namespace CalvoVia.Tests
             process = Process.Start(start);
             process.ErrorDataReceived += (s, e) => { lock (log) { log.AppendLine(e.Data); } };
             process.BeginErrorReadLine();
-            Screen = ReadScreen();
+            Transcript = Screen = ReadScreen();
+        }
+
+        // a fresh device, configured from the server stand-in, with a person logged in
+        public static DeviceRun LoggedIn(ServerRun server, string id1 = "1001", string profile = "Driver")
+        {
+            var device = new DeviceRun(server.ProvisioningUrl);
+            device.Send("type editConfigureURL " + server.ConfigUrl);
+            device.Send("tap Go");
+            device.WaitFor("profileButton1");
+            device.Send("type ID1Entry " + id1);
+            device.Send("tap " + profile);
+            device.WaitFor("== SharedMenuPage");
+            return device;
         }
 
         public string DataFolder { get; }
         public string Screen { get; private set; }
+
+        // every screen printed so far (sounds, toasts and the like are printed once, on the screen after they happened)
+        public string Transcript { get; private set; } = "";
         public bool Closed => process.HasExited;
 
         // the app's log (logcat) so far
@@ -90,7 +144,9 @@ namespace CalvoVia.Tests
         {
             process.StandardInput.WriteLine(command);
             process.StandardInput.Flush();
-            return Screen = ReadScreen();
+            Screen = ReadScreen();
+            Transcript += "> " + command + "\n" + Screen;
+            return Screen;
         }
 
         // sends `wait 1` until the screen shows the text (the COMMS thread works in the background)
@@ -118,7 +174,10 @@ namespace CalvoVia.Tests
                 {
                     return screen.ToString();
                 }
-                screen.AppendLine(read.Result);
+                if (screen.Length > 0 || (read.Result != "" && !read.Result.StartsWith("> ")))   // not the echo of the command
+                {
+                    screen.AppendLine(read.Result);
+                }
             }
         }
 

@@ -41,6 +41,19 @@ namespace CalvoVia.Tests
             return config;
         }
 
+        // a configured device that has its six settings documents (through the sync, as the app gets them)
+        public void ConfigureWithSettings(Action<DeviceConfig> change = null)
+        {
+            Configure(change, fresh: DAL.GetVersionStringFromDB().Split(',').Length < 6);
+            var looper = SingletonCOMMSLooper.Instance;
+            looper.Locked_TurnOn(DateTime.Now.AddHours(1));
+            looper.Locked_VersionsCheckRequired();
+            for (int i = 0; i < 300 && DAL.GetVersionStringFromDB().Split(',').Length < 6; i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
         public void Dispose()
         {
             SingletonCOMMSLooper.Instance.DestroyCommsThread();
@@ -143,6 +156,106 @@ namespace CalvoVia.Tests
             Assert.Equal("jobstatus", queued.type);
             Assert.Equal("STARTED", (string)JObject.Parse(queued.Data)["status"]);
             EmptyQueue();
+        }
+
+        private static void Receive(string type, object message, ref string alertId, ref bool alertWouldShow)
+        {
+            var typesChanged = new List<string>();
+            var versionsUpdated = new List<string>();
+            string jmType = "", jmStatus = "", entityId = "";
+            SingletonCOMMSLooper.Instance.HandleSingleReceivedData(JObject.FromObject(new { AckId = 1, Type = type, Message = message }),
+                ref typesChanged, ref jmType, ref jmStatus, ref entityId, ref alertId, ref alertWouldShow, ref versionsUpdated);
+        }
+
+        private static void Receive(string type, object message)
+        {
+            string alertId = "";
+            bool alertWouldShow = false;
+            Receive(type, message, ref alertId, ref alertWouldShow);
+        }
+
+        [Fact]
+        public void A_job_sent_again_keeps_its_local_data_and_status_unless_the_server_names_one_and_DELETE_removes_it()
+        {
+            app.ConfigureWithSettings();
+            SingletonCOMMSLooper.Instance.DestroyCommsThread();
+            DAL.RemoveDBThingFromDB("M-1");
+
+            Receive("JOB", new { EntityId = "M-1", JMType = "JOB", JMStatus = "", Data = new { id = "M-1", v = 1 } });
+            var stored = new Thing(DAL.GetDBThingFromDB("M-1"));
+            Assert.Equal("NEW", stored.JMStatus);
+            Assert.NotNull(stored.LocalData["arrived"]);   // the thing settings' arrival script ran
+
+            Receive("JOB", new { EntityId = "M-1", JMType = "JOB", JMStatus = "STARTED", Data = new { id = "M-1", v = 2 } });
+            Receive("JOB", new { EntityId = "M-1", JMType = "JOB", JMStatus = "", Data = new { id = "M-1", v = 3 } });
+            stored = new Thing(DAL.GetDBThingFromDB("M-1"));
+            Assert.Equal("STARTED", stored.JMStatus);
+            Assert.Equal(3, (int)stored.Data["v"]);
+            Assert.NotNull(stored.LocalData["arrived"]);
+            Assert.NotNull(stored.LocalData["updated"]);
+
+            Receive("JOB", new { EntityId = "M-1", JMType = "JOB", JMStatus = "DELETE" });
+            Assert.Null(DAL.GetDBThingFromDB("M-1"));
+        }
+
+        [Fact]
+        public void Only_an_alert_whose_time_has_come_and_not_gone_shows_and_deleting_its_job_removes_it()
+        {
+            app.Configure(fresh: false);
+            SingletonCOMMSLooper.Instance.DestroyCommsThread();
+            DAL.ClearJMAlerts();
+            DateTime now = DateTime.UtcNow;
+            string alertId = "";
+            bool wouldShow = false;
+            Receive("ALERT", new { Version = 1, EntityId = "A-GONE", TimeUTC = now.AddHours(-2), ExpiryUTC = now.AddHours(-1), Label1 = new { Text = "gone" } }, ref alertId, ref wouldShow);
+            Receive("ALERT", new { Version = 1, EntityId = "A-LATER", TimeUTC = now.AddHours(1), ExpiryUTC = now.AddHours(2), Label1 = new { Text = "later" } }, ref alertId, ref wouldShow);
+            Assert.False(wouldShow);
+            Receive("ALERT", new { Version = 1, EntityId = "A-NOW", ThingEntityId = "JOB-A", TimeUTC = now.AddMinutes(-1), ExpiryUTC = now.AddHours(1), Label1 = new { Text = "now" } }, ref alertId, ref wouldShow);
+            Assert.True(wouldShow);
+
+            Assert.Equal(new[] { "A-LATER", "A-NOW" }, DAL.GetJMAlertsInDB().Select(a => a.EntityID));
+            SingletonSharedData.Instance.Locked_SetAlerts(DAL.GetJMAlertsInDB().ToList());   // as the pages do on JMDBAlert
+            Assert.Equal("A-NOW", SingletonSharedData.Instance.Locked_GetTopActiveAlert().EntityId);
+
+            alertId = "";
+            Receive("DELETE", new { EntityId = "JOB-A", JMType = "JOB", JMStatus = "DELETE" }, ref alertId, ref wouldShow);
+            Assert.Equal("DELETED", alertId);
+            Assert.Equal(new[] { "A-LATER" }, DAL.GetJMAlertsInDB().Select(a => a.EntityID));
+        }
+
+        [Fact]
+        public void An_upload_the_server_refuses_is_retried_and_after_its_tries_and_minutes_goes_up_as_stuck()
+        {
+            app.ConfigureWithSettings(c =>
+            {
+                c.TotalMillisecondsTmrForBackground = 200;
+                c.ExpireUploadAfterErrorCount = 1;
+                c.ExpireUploadAfterMinutes = 0;
+            });
+            var looper = SingletonCOMMSLooper.Instance;
+            try
+            {
+                for (int i = 0; i < 50 && DAL.CountComms() > 0; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                DAL.AddToQueue("", "{\"refused\":\"no type\"}");   // the server answers 400 to an upload without a type
+                for (int i = 0; i < 100 && (DAL.GetFirstCommsOut()?.Tries ?? 0) < 1; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(1, DAL.GetFirstCommsOut().Tries);   // still queued, its try counted
+                for (int i = 0; i < 100 && app.Server.Uploads("stuck").Count == 0; i++)
+                {
+                    looper.Locked_UploadNowRequested();
+                    Thread.Sleep(100);
+                }
+                Assert.Contains("no type", JObject.Parse(app.Server.Uploads("stuck").Single())["Data"].ToString());
+            }
+            finally
+            {
+                looper.DestroyCommsThread();
+            }
         }
 
         [Fact]

@@ -6,7 +6,7 @@ namespace CalvoVia.Shared.Helpers
 {
     public static class ExceptionFileWriter
     {
-        public static string FilePath => string.Empty;
+        public static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "unhandled-exception.txt");
 
         public static void ToLogUnhandledException(this Exception exception)
         {
