@@ -3,11 +3,21 @@ namespace SYREVIA.ScriptLibrary.Models
     /// <summary>
     /// Quantity and weight of a scannable item, as expected or as actually handled.
     /// </summary>
-    public class DMMetrics
+    public class DMMetrics : System.ComponentModel.INotifyPropertyChanged
     {
-        public int qty { get; set; }
+        private int _qty;
+        private decimal _weight;
 
-        public decimal weight { get; set; }
+        public int qty { get { return _qty; } set { _qty = value; Changed(nameof(qty)); } }
+
+        public decimal weight { get { return _weight; } set { _weight = value; Changed(nameof(weight)); } }
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        private void Changed(string name_)
+        {
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name_));
+        }
 
         public void FromOther(DMMetrics other_)
         {

@@ -38,8 +38,8 @@ namespace SYREVIA.Core.Shared.Models
         BreakScreen = 8,
         BackGo = 9,
         EditRow = 10,
-        PhotoDraw = 11,
         JM5Command = 12,
+        PhotoDraw = Photo,
         Dynamic = DialogScreen,
         MainList = List,
         JMDetails = Details1,
@@ -63,13 +63,13 @@ namespace SYREVIA.Core.Shared.Models
         BackToList_3 = 7, //Menu, not the main menu button
 		BackToHCList = 8,		//back to a HC List
 		ExitApplication = 9,	//closes the app (from the first screen)
+		STAY = 10,				//(deallocation handling) the screen stays and reloads
+		HardBackReload = STAY,
 		// None: the screen that receives it stays where it is; Back: it takes the type the closing screen typed
 		DoNothing = None,
 		NoBackFlow = None,
 		none = None,
 		Cancel = None,
-		STAY = None,
-		HardBackReload = None,
 		Typed = Back,
 		Classic = Back,
 		Forward = Back,
@@ -205,10 +205,10 @@ namespace SYREVIA.Core.Shared.Models
 		MultiRow = 0,
 		SingleRow = 1,
 		MenuItems = 2,
+		InRightPanel = 3,
 		Everywhere = MultiRow,
 		Mixed = MultiRow,
 		BulkModeOnly = MultiRow,
-		InRightPanel = MultiRow,
 		FixedMaximum = SingleRow,
 		ShowIfNeeded = SingleRow,
 		ShowMenuIfNeeded = SingleRow,
