@@ -137,6 +137,26 @@ namespace CalvoVia.Tests
                     new[] { (string)removed["ImageDelete"], (string)removed["ImageGroup"], (string)removed["ImageRef"] });
             }
         }
+
+        [Fact]
+        public void The_photo_draw_screen_sends_the_photo_with_the_lines_drawn_on_it()
+        {
+            using (var server = new ServerRun())
+            using (var device = DriverWithStartedJob(server))
+            {
+                device.Send("tap Damage");
+                device.Send("tap imagePhotoDrawCamera");
+                device.Send("wait 2");
+                device.Send("pick colorPickerPhotoDraw Black");
+                device.Send("draw canvasView 20,20 60,60 100,20");
+                device.Send("tap Save");
+
+                JObject drawn = WaitForUploads(server, device, "raw_damagephoto").Single();
+                SKBitmap picture = Decoded((string)drawn["data"]);
+                Assert.Equal(SKColors.White, picture.GetPixel(picture.Width - 1, picture.Height - 1));   // the (blank) photo
+                Assert.Equal(SKColors.Black, picture.GetPixel(60, 60));   // on the line
+            }
+        }
     }
 
     // Issue 12: where a control's value comes from (and an edited value goes back to), by its data-source type
