@@ -35,9 +35,6 @@ namespace CalvoVia.Tests
             return device;
         }
 
-        private static JToken Control(JToken settings, string screen, string tag) =>
-            settings["screens"].First(s => (string)s["name"] == screen)["Pages"][0]["Controls"].First(c => (string)c["Tag"] == tag);
-
         private static List<JObject> WaitForUploads(ServerRun server, DeviceRun device, string type, int count = 1)
         {
             for (int i = 0; i < 60 && server.Uploads(type).Count < count; i++)
@@ -58,46 +55,38 @@ namespace CalvoVia.Tests
         public void The_job_form_shows_the_job_runs_its_change_script_validates_and_sends_every_value_with_the_signature()
         {
             using (var server = new ServerRun())
+            using (var device = DriverWithStartedJob(server))
             {
-                server.Edit("settings/DS.json", settings =>
-                {
-                    Control(settings, "JOBFORM", "RECEIVEDBY")["Required"] = true;
-                    Control(settings, "JOBFORM", "CUSTSIG")["UseImage"] = true;
-                    var ok = (JArray)settings["screens"].First(s => (string)s["name"] == "JOBFORM")["Pages"][0]["StandardActions"][0]["ScriptCalculation"];
-                    ok.Insert(0, "SET *:signature = %UI_CUSTSIG");
-                    ok.Insert(0, "SET *:signaturepoints = %UI_CUSTSIG_POINTS");
-                });
-                using (var device = DriverWithStartedJob(server))
-                {
-                    string form = device.Send("tap Complete");
-                    Assert.Contains("Deliver to the loading dock at the rear.", form);   // a label from the job's data
-                    Assert.Contains("RESULT: [Delivered] | Part delivered | Refused", form);   // the sync list, its default
-                    Assert.Contains("time timepicker_dyn_timepicker/FINISHED", form);
-                    Assert.Contains("list listView_barcodes/SCANSSMALL", form);
-                    Assert.Contains("entry2_dyn_LabelsRightEditSwitchEdit/LEFTATDOOR", form);
-                    Assert.Contains("(signature pad signature2: blank)", form);
+                string form = device.Send("tap Complete");
+                Assert.Contains("Deliver to the loading dock at the rear.", form);   // a label from the job's data
+                Assert.Contains("RESULT: [Delivered] | Part delivered | Refused", form);   // the sync list, its default
+                Assert.Contains("time timepicker_dyn_timepicker/FINISHED", form);
+                Assert.Contains("list listView_barcodes/SCANSSMALL", form);
+                Assert.Contains("entry2_dyn_LabelsRightEditSwitchEdit/LEFTATDOOR", form);
+                Assert.Contains("(signature pad signature2: blank)", form);
 
-                    Assert.Contains("image_checked/DELIVERED", device.Send("tap All items delivered"));
-                    Assert.Contains("image_unchecked/DELIVERED", device.Send("pick RESULT Refused"));   // its on-change script
+                Assert.Contains("image_checked/DELIVERED", device.Send("tap All items delivered"));
+                Assert.Contains("image_unchecked/DELIVERED", device.Send("pick RESULT Refused"));   // its on-change script
+                Assert.DoesNotContain("Waited on site", form);
+                Assert.Contains("Waited on site", device.Send("tap Extras"));   // the collapsed group opens
 
-                    Assert.Contains("Received by is required", device.Send("tap Complete"));
-                    device.Send("answer OK");
-                    device.Send("type RECEIVEDBY Mere Tane");
-                    device.Send("type PALLETS 41");
-                    Assert.Contains("Pallets returned must be between 0 and 40", device.Send("tap Complete"));
-                    device.Send("answer OK");
-                    device.Send("type PALLETS 3");
-                    device.Send("scan PCL000101");
-                    Assert.Contains("0: PCL000101", device.Screen);
-                    device.Send("sign signature1 10,10 60,40 120,20");
-                    Assert.Contains("My jobs", device.Send("tap Complete"));
+                Assert.Contains("Received by is required", device.Send("tap Complete"));
+                device.Send("answer OK");
+                device.Send("type RECEIVEDBY Mere Tane");
+                device.Send("type PALLETS 41");
+                Assert.Contains("Pallets returned must be between 0 and 40", device.Send("tap Complete"));
+                device.Send("answer OK");
+                device.Send("type PALLETS 3");
+                device.Send("scan PCL000101");
+                Assert.Contains("0: PCL000101", device.Screen);
+                device.Send("sign signature1 10,10 60,40 120,20");
+                Assert.Contains("My jobs", device.Send("tap Complete"));
 
-                    JObject done = WaitForUploads(server, device, "jobstatus").Last();
-                    Assert.Equal(new[] { "JOB-24001", "DONE", "Mere Tane", "REF", "3" },
-                        new[] { "id", "status", "receivedby", "result", "pallets" }.Select(k => (string)done[k]));
-                    Assert.Equal(3, ((string)done["signaturepoints"]).Split('|')[1].Split(';', StringSplitOptions.RemoveEmptyEntries).Length);
-                    Assert.True(Decoded((string)done["signature"]).Width > 0);
-                }
+                JObject done = WaitForUploads(server, device, "jobstatus").Last();
+                Assert.Equal(new[] { "JOB-24001", "DONE", "Mere Tane", "REF", "3" },
+                    new[] { "id", "status", "receivedby", "result", "pallets" }.Select(k => (string)done[k]));
+                Assert.Equal(3, ((string)done["signaturepoints"]).Split('|')[1].Split(';', StringSplitOptions.RemoveEmptyEntries).Length);
+                Assert.True(Decoded((string)done["signature"]).Width > 0);
             }
         }
 
