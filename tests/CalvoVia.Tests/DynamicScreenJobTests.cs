@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using CalvoVia.Shared;
 using SkiaSharp;
 using SYREVIA.Core.Shared.Models;
+using SYREVIA.Core.Shared.Models.DynamicScreens;
 using Xunit;
 
 namespace CalvoVia.Tests
@@ -174,6 +175,61 @@ namespace CalvoVia.Tests
             StatusStackHelper.SetSimpleValue(thing, path, DataSourceType.Local, "notes", "Left with the neighbour");   // an editable's UpdateSource
             Assert.Equal("Left with the neighbour", lookup(DataSourceType.Local, "notes"));
             Assert.Equal("", lookup(DataSourceType.AbsolutePath, "notes"));
+        }
+    }
+
+    // Issue 12: the rules a control checks before an action goes ahead (ValidateControls asks each one)
+    public class DynamicScreenValidationTests
+    {
+        private static string Check(UIDSTrackedControl control)
+        {
+            int met = 0;
+            string title = "", text = "";
+            var raw = new List<string>();
+            var values = new List<string>();
+            return control.CheckRequiredMet(ref met, ref title, ref text, ref raw, ref values) ? "ok " + met : text;
+        }
+
+        private static TScreenControl Screen(ScreenControlType type, string tag, int editables)
+        {
+            var control = new TScreenControl { ControlType = type, Tag = tag };
+            for (int i = 0; i < editables; i++)
+            {
+                control.Editables.Add(new TEditable());
+            }
+            return control;
+        }
+
+        [Fact]
+        public void A_ticked_edit_needs_its_text_a_switched_on_note_its_entry_and_a_group_its_count_of_filled_controls()
+        {
+            var waited = new UIDSTaggedControl_LabelCheckBoxEdit { control = Screen(ScreenControlType.LabelCheckBoxEdit, "WAITING", 2),
+                label = new Xamarin.Forms.Label { Text = "Waited on site" }, image_checked = new Xamarin.Forms.Image(), image_unchecked = new Xamarin.Forms.Image(), editText = new Xamarin.Forms.Entry() };
+            waited.Check();
+            Assert.Equal("Waited on site is required", Check(waited));
+            waited.SetValue("20");
+            Assert.Equal("ok 0", Check(waited));
+
+            var door = new UIDSTaggedControl_LabelsRightEditSwitchEdit { control = Screen(ScreenControlType.LabelsRightEditSwitchEdit, "LEFTATDOOR", 3),
+                label1 = new Xamarin.Forms.Label(), label2 = new Xamarin.Forms.Label(), label3 = new Xamarin.Forms.Label { Text = "Add a note" }, label4 = new Xamarin.Forms.Label { Text = "note" },
+                entry1 = new Xamarin.Forms.Entry(), entry2 = new Xamarin.Forms.Entry(), switch1 = new Xamarin.Forms.Switch() };
+            door.SwitchOn();
+            Assert.Equal("note is required when Add a note is selected", Check(door));
+            door.SetValue("porch", "ENTRY2");
+            Assert.Equal("ok 0", Check(door));
+
+            var group = new UIDSTaggedControl_Group { control = Screen(ScreenControlType.Group, "EXTRAS", 0), imageview_collapse = new Xamarin.Forms.Image(), imageview_expand = new Xamarin.Forms.Image() };
+            group.control.Required = true;
+            group.control.GroupRequiredStyle = ScreenGroupRequiredStyle.ExactCount;
+            group.control.GroupRequiredCount = 2;
+            var notes = new UIDSTaggedControl_Memo { Tag = "NOTES", control = Screen(ScreenControlType.Memo, "NOTES", 1), editText = new Xamarin.Forms.Editor() };
+            notes.control.Required = true;
+            group.Children.Add(waited);
+            group.Children.Add(notes);
+            waited.control.Required = true;
+            Assert.Equal("NOTES is required", Check(group));   // one of the two filled
+            notes.SetValue("two pallets left");
+            Assert.StartsWith("ok", Check(group));
         }
     }
 }
