@@ -10,13 +10,13 @@ namespace CalvoVia.Tests
     // against the server stand-in.
     public class ListJobTests
     {
-        private static JObject WaitForUpload(ServerRun server, DeviceRun device, string type, string entityId)
+        private static JObject WaitForUpload(ServerRun server, DeviceRun device, string type, string text)
         {
-            for (int i = 0; i < 60 && !server.Uploads(type).Any(u => u.Contains(entityId)); i++)
+            for (int i = 0; i < 60 && !server.Uploads(type).Any(u => u.Contains(text)); i++)
             {
                 device.Send("wait 1");
             }
-            return server.Uploads(type).Select(JObject.Parse).Last(u => (string)u["id"] == entityId);
+            return JObject.Parse(server.Uploads(type).Last(u => u.Contains(text)));
         }
 
         [Fact]
@@ -83,6 +83,47 @@ namespace CalvoVia.Tests
                 Assert.Contains("1: JOB-24003 | URGENT | Tasman Books", list);
                 Assert.Contains("total: 2", list);
                 Assert.Equal("true", (string)WaitForUpload(server, device, "jobstatus", "JOB-24003")["urgent"]);
+            }
+        }
+
+        [Fact]
+        public void The_load_check_counts_scans_taps_and_added_items_and_Done_saves_them_into_the_job_and_sends_them()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Edit("jobs.json", jobs =>
+                {
+                    JToken job = jobs["1001"].First(j => (string)j["EntityId"] == "JOB-24001");
+                    job["JMStatus"] = job["Data"]["status"] = "STARTED";
+                });
+                using (var device = DeviceRun.LoggedIn(server))
+                {
+                    device.Send("tap My jobs");
+                    device.WaitFor("JOB-24001");
+                    device.Send("row ListView_list_things 3");
+                    Assert.Contains("0: [#1 itemnotok.png] | Chilled Produce | 0 / 4 carton | PCL000101 | [#2 image]\n", device.Send("tap Load check"));
+                    device.Send("row listView 0 2");   // +
+                    Assert.Contains("== SharedListPage", device.Send("back"));   // its cancel flow: List, nothing kept
+                    device.Send("row ListView_list_things 3");
+                    Assert.Contains("Chilled Produce | 0 / 4 carton", device.Send("tap Load check"));
+
+                    Assert.Contains("Chilled Produce | 1 / 4 carton", device.Send("scan PCL000101"));
+                    Assert.Contains("sound: barcodemismatch", device.Send("scan JOB-24001"));   // not a parcel
+                    string list = device.Send("scan PCL999999");   // a parcel not on the list joins it
+                    Assert.Contains("2: [#1 itemnotok.png] | Miscellaneous | 1 / 0 Kg | PCL999999", list);
+                    Assert.Contains("1: [#1 itemok.png] | Dry Goods | 2 / 2 carton", device.Send("row listView 1 1"));   // checked off
+                    Assert.Contains("Chilled Produce | 2 / 4 carton", device.Send("row listView 0 2"));
+                    Assert.DoesNotContain("Miscellaneous", device.Send("row listView 2 3"));   // - to none: it leaves
+                    Assert.Contains("entry editPopupAddItemQty = \"1\"", device.Send("tap Add"));
+                    Assert.Contains("2: [#1 itemnotok.png] | Unbarcoded | 1 / 0 Kg", device.Send("tap Button_AddItem"));
+
+                    Assert.Contains("== SharedListPage", device.Send("tap Done"));   // its back flow: List
+                    JObject load = WaitForUpload(server, device, "loadcheck", "PCL000101");
+                    Assert.Equal(new[] { "PCL000101:2", "PCL000102:2", ":1" },
+                        load["items"].Select(i => (string)i["barcode"] + ":" + (int)i["actual"]["qty"]));
+                    device.Send("row ListView_list_things 3");
+                    Assert.Contains("Chilled Produce | 2 / 4 carton", device.Send("tap Load check"));   // the job keeps them
+                }
             }
         }
 
