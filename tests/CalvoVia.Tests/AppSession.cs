@@ -45,8 +45,20 @@ namespace CalvoVia.Tests
             string path = Path.Combine(DataFolder, file);
             var data = Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(path));
             change(data);
-            File.WriteAllText(path, data.ToString());
+            File.WriteAllText(path + ".new", data.ToString());   // whole, or not at all, when the server reads it
+            File.Move(path + ".new", path, true);
         }
+
+        // the uploads of that type once `enough` holds for them (the app's COMMS thread sends every few seconds), at most a minute
+        public List<string> WaitForUploads(string type, Func<List<string>, bool> enough)
+        {
+            for (int i = 0; i < 60 && !enough(Uploads(type)); i++)
+            {
+                System.Threading.Thread.Sleep(1000);
+            }
+            return Uploads(type);
+        }
+
 
         public string BaseUrl { get; }
         public string DataFolder { get; }
@@ -117,15 +129,28 @@ namespace CalvoVia.Tests
             Transcript = Screen = ReadScreen();
         }
 
-        // a fresh device, configured from the server stand-in, with a person logged in
-        public static DeviceRun LoggedIn(ServerRun server, string id1 = "1001", string profile = "Driver")
+        // a fresh device, configured from the server stand-in by its URL, once the six settings have arrived
+        public static DeviceRun Configured(ServerRun server)
         {
             var device = new DeviceRun(server.ProvisioningUrl);
             device.Send("type editConfigureURL " + server.ConfigUrl);
             device.Send("tap Go");
-            device.WaitFor("profileButton1");
-            device.Send("type ID1Entry " + id1);
-            device.Send("tap " + profile);
+            device.WaitFor("[ Supervisor ]");
+            return device;
+        }
+
+        // types the ID on LoginPage and taps the profile's button
+        public DeviceRun LogIn(string id1, string profileButton)
+        {
+            Send("type ID1Entry " + id1);
+            Send("tap " + profileButton);
+            return this;
+        }
+
+        // a fresh device, configured, with a person logged in and the main menu on screen
+        public static DeviceRun LoggedIn(ServerRun server, string id1 = "1001", string profile = "Driver")
+        {
+            DeviceRun device = Configured(server).LogIn(id1, profile);
             device.WaitFor("== SharedMenuPage");
             return device;
         }

@@ -11,49 +11,19 @@ using Xunit;
 
 namespace CalvoVia.Tests
 {
-    // what the configure, login, menu and break tests share: the app configured against the server stand-in by its URL
+    // what the configure, login, menu and break tests share
     internal static class Job
     {
-        public static DeviceRun Configured(ServerRun server)
-        {
-            var device = new DeviceRun(server.ProvisioningUrl);
-            device.Send("type editConfigureURL " + server.ConfigUrl);
-            device.Send("tap Go");
-            device.WaitFor("[ Supervisor ]");   // the six settings have arrived
-            return device;
-        }
-
-        public static DeviceRun LoggedIn(ServerRun server, string id, string profileButton)
-        {
-            DeviceRun device = Configured(server);
-            device.Send("type ID1Entry " + id);
-            device.Send("tap " + profileButton);
-            return device;
-        }
-
-        // the first upload of that type (that matches) the server received; the app's COMMS thread sends every few seconds
+        // the first upload of that type (that matches) the server received
         public static JObject Upload(ServerRun server, string type, Func<JObject, bool> match = null)
         {
-            for (int i = 0; i < 60; i++)
+            JObject found = server.WaitForUploads(type, uploads => uploads.Select(JObject.Parse).Any(match ?? (u => true)))
+                .Select(JObject.Parse).FirstOrDefault(match ?? (u => true));
+            if (found == null)
             {
-                JObject found = server.Uploads(type).Select(JObject.Parse).FirstOrDefault(match ?? (u => true));
-                if (found != null)
-                {
-                    return found;
-                }
-                Thread.Sleep(1000);
+                throw new Xunit.Sdk.XunitException("the server received no matching upload of type " + type);
             }
-            throw new Xunit.Sdk.XunitException("the server received no matching upload of type " + type);
-        }
-
-        // changes a file of the server's working data (it reads them at each request)
-        public static void EditData(ServerRun server, string file, Action<JToken> change)
-        {
-            string path = Path.Combine(server.DataFolder, file);
-            JToken data = JToken.Parse(File.ReadAllText(path));
-            change(data);
-            File.WriteAllText(path + ".new", data.ToString());
-            File.Move(path + ".new", path, true);
+            return found;
         }
     }
 
@@ -119,7 +89,7 @@ namespace CalvoVia.Tests
         public void Login_refuses_an_ID_the_server_does_not_know_and_brings_a_known_one_to_the_menu_and_the_server()
         {
             using (var server = new ServerRun())
-            using (DeviceRun device = Job.LoggedIn(server, "9999", "Driver"))
+            using (DeviceRun device = DeviceRun.Configured(server).LogIn("9999", "Driver"))
             {
                 Assert.Contains("toast: Unknown ID [9999]", device.Screen);
                 Assert.StartsWith("== LoginPage", device.Screen);
@@ -141,7 +111,7 @@ namespace CalvoVia.Tests
         public void Logout_asks_first_then_returns_to_LoginPage_and_the_server_gets_logout()
         {
             using (var server = new ServerRun())
-            using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+            using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
             {
                 Assert.Contains("Are you sure you want to log out?", device.Send("tap buttonLogout"));
                 string screen = device.Send("answer Yes");
@@ -158,7 +128,7 @@ namespace CalvoVia.Tests
         public void LoginPage_refuses_an_empty_required_ID_itself_and_offline_lets_in_only_a_profile_that_allows_it()
         {
             var server = new ServerRun();
-            using (DeviceRun device = Job.Configured(server))
+            using (DeviceRun device = DeviceRun.Configured(server))
             {
                 Assert.Contains("toast: Scan or type your driver ID first", device.Send("tap Driver"));
 
@@ -181,7 +151,7 @@ namespace CalvoVia.Tests
             using (var server = new ServerRun())
             {
                 // a script for 2001 that dates the questionnaire 17 hours back, and tells the server it ran
-                Job.EditData(server, "scripts.json", scripts => ((JArray)scripts).Add(JObject.FromObject(new
+                server.Edit("scripts.json", scripts => ((JArray)scripts).Add(JObject.FromObject(new
                 {
                     Id = "SCRIPT-AGED",
                     User = "2001",
@@ -193,7 +163,7 @@ namespace CalvoVia.Tests
                         "SET %R = QUEUERAW(\"\", \"aged\")"
                     }
                 })));
-                using (DeviceRun device = Job.LoggedIn(server, "2001", "Supervisor"))
+                using (DeviceRun device = DeviceRun.Configured(server).LogIn("2001", "Supervisor"))
                 {
                     Assert.Contains("Before you start your shift", device.Screen);
                     Assert.StartsWith("== SharedMenuPage", device.Send("tap Start shift"));

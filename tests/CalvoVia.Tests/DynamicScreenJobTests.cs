@@ -36,13 +36,9 @@ namespace CalvoVia.Tests
             return device;
         }
 
-        private static List<JObject> WaitForUploads(ServerRun server, DeviceRun device, string type, int count = 1)
+        private static List<JObject> WaitForUploads(ServerRun server, string type, int count = 1)
         {
-            for (int i = 0; i < 60 && server.Uploads(type).Count < count; i++)
-            {
-                device.Send("wait 1");
-            }
-            return server.Uploads(type).Select(JObject.Parse).ToList();
+            return server.WaitForUploads(type, uploads => uploads.Count >= count).Select(JObject.Parse).ToList();
         }
 
         private static SKBitmap Decoded(string base64)
@@ -83,7 +79,7 @@ namespace CalvoVia.Tests
                 device.Send("sign signature1 10,10 60,40 120,20");
                 Assert.Contains("My jobs", device.Send("tap Complete"));
 
-                JObject done = WaitForUploads(server, device, "jobstatus").Last();
+                JObject done = WaitForUploads(server, "jobstatus").Last();
                 Assert.Equal(new[] { "JOB-24001", "DONE", "Mere Tane", "REF", "3" },
                     new[] { "id", "status", "receivedby", "result", "pallets" }.Select(k => (string)done[k]));
                 Assert.Equal(3, ((string)done["signaturepoints"]).Split('|')[1].Split(';', StringSplitOptions.RemoveEmptyEntries).Length);
@@ -99,7 +95,7 @@ namespace CalvoVia.Tests
             {
                 device.Send("tap Photo");
 
-                JObject photo = WaitForUploads(server, device, "raw_photo").Single();
+                JObject photo = WaitForUploads(server, "raw_photo").Single();
                 SKBitmap picture = Decoded((string)photo["data"]);
                 Assert.Equal(1024, Math.Max(picture.Width, picture.Height));
             }
@@ -116,13 +112,13 @@ namespace CalvoVia.Tests
                 device.Send("tap Camera");
                 Assert.Equal(2, device.WaitFor("== DynamicPage").Split("dyn_photogroupcard_image").Length - 1);   // the photo and a blank card
 
-                JObject taken = WaitForUploads(server, device, "syrevia_PHOTOGROUPITEM").Single();
+                JObject taken = WaitForUploads(server, "syrevia_PHOTOGROUPITEM").Single();
                 Assert.Equal("false", (string)taken["ImageDelete"]);
                 Assert.Equal(1024, Math.Max(Decoded((string)taken["ImageData"]).Width, Decoded((string)taken["ImageData"]).Height));
 
                 Assert.Contains("Delete Photo", device.Send("tap dyn_photogroupcard_image"));
                 device.Send("answer Yes");
-                JObject removed = WaitForUploads(server, device, "syrevia_PHOTOGROUPITEM", 2).Last();
+                JObject removed = WaitForUploads(server, "syrevia_PHOTOGROUPITEM", 2).Last();
                 Assert.Equal(new[] { "true", (string)taken["ImageGroup"], (string)taken["ImageRef"] },
                     new[] { (string)removed["ImageDelete"], (string)removed["ImageGroup"], (string)removed["ImageRef"] });
             }
@@ -141,7 +137,7 @@ namespace CalvoVia.Tests
                 device.Send("draw canvasView 20,20 60,60 100,20");
                 device.Send("tap Save");
 
-                JObject drawn = WaitForUploads(server, device, "raw_damagephoto").Single();
+                JObject drawn = WaitForUploads(server, "raw_damagephoto").Single();
                 SKBitmap picture = Decoded((string)drawn["data"]);
                 Assert.Equal(SKColors.White, picture.GetPixel(picture.Width - 1, picture.Height - 1));   // the (blank) photo
                 Assert.Equal(SKColors.Black, picture.GetPixel(60, 60));   // on the line

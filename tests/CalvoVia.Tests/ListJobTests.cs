@@ -10,13 +10,9 @@ namespace CalvoVia.Tests
     // against the server stand-in.
     public class ListJobTests
     {
-        private static JObject WaitForUpload(ServerRun server, DeviceRun device, string type, string text)
+        private static JObject WaitForUpload(ServerRun server, string type, string text)
         {
-            for (int i = 0; i < 60 && !server.Uploads(type).Any(u => u.Contains(text)); i++)
-            {
-                device.Send("wait 1");
-            }
-            return JObject.Parse(server.Uploads(type).Last(u => u.Contains(text)));
+            return JObject.Parse(server.WaitForUploads(type, uploads => uploads.Any(u => u.Contains(text))).Last(u => u.Contains(text)));
         }
 
         [Fact]
@@ -49,7 +45,7 @@ namespace CalvoVia.Tests
                 Assert.Contains("0: New\n    1: JOB-24002", list);
                 Assert.Contains("2: Started\n    3: JOB-24001 | 09:00-11:00 | Harbour Foods | Started ", list);
 
-                JObject sent = WaitForUpload(server, device, "jobstatus", "JOB-24001");
+                JObject sent = WaitForUpload(server, "jobstatus", "JOB-24001");
                 Assert.Equal("STARTED", (string)sent["status"]);
                 Assert.Equal("TRK02", (string)sent["vehicle"]);   // the form's values survive the action's script
                 Assert.Equal("12345", (string)sent["odometerstart"]);
@@ -82,7 +78,7 @@ namespace CalvoVia.Tests
                 list = device.Send("tap Mark urgent");
                 Assert.Contains("1: JOB-24003 | URGENT | Tasman Books", list);
                 Assert.Contains("total: 2", list);
-                Assert.Equal("true", (string)WaitForUpload(server, device, "jobstatus", "JOB-24003")["urgent"]);
+                Assert.Equal("true", (string)WaitForUpload(server, "jobstatus", "JOB-24003")["urgent"]);
             }
         }
 
@@ -118,7 +114,7 @@ namespace CalvoVia.Tests
                     Assert.Contains("2: [#1 itemnotok.png] | Unbarcoded | 1 / 0 Kg", device.Send("tap Button_AddItem"));
 
                     Assert.Contains("== SharedListPage", device.Send("tap Done"));   // its back flow: List
-                    JObject load = WaitForUpload(server, device, "loadcheck", "PCL000101");
+                    JObject load = WaitForUpload(server, "loadcheck", "PCL000101");
                     Assert.Equal(new[] { "PCL000101:2", "PCL000102:2", ":1" },
                         load["items"].Select(i => (string)i["barcode"] + ":" + (int)i["actual"]["qty"]));
                     device.Send("row ListView_list_things 3");

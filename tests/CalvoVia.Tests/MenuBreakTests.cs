@@ -21,11 +21,11 @@ namespace CalvoVia.Tests
         public void The_menu_counts_each_rows_jobs_and_a_job_the_server_adds_later_raises_its_count()
         {
             using (var server = new ServerRun())
-            using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+            using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
             {
                 Assert.Contains(Row("Completed today", 0), device.WaitFor(Row("My jobs", 2)));
 
-                Job.EditData(server, "jobs.json", jobs =>
+                server.Edit("jobs.json", jobs =>
                 {
                     var added = (JObject)jobs["1001"][0].DeepClone();
                     added["EntityId"] = added["Data"]["id"] = "JOB-24099";
@@ -40,13 +40,13 @@ namespace CalvoVia.Tests
         {
             using (var server = new ServerRun())
             {
-                Job.EditData(server, "settings/WS.json", settings =>
+                server.Edit("settings/WS.json", settings =>
                 {
                     JToken rows = Driver(settings)["ProfileMainScreenSettings"]["MainScreenRows"];
                     rows[1]["Action"] = JObject.FromObject(new { name = "SUPERVISORSONLY", ScriptCondition = new[] { "SET %RESULT = %PROFILE = \"SUPERVISOR\"" } });
                     rows[3]["Action"]["ScriptCondition"] = new JArray("SET %RESULT = %JMSCREENTYPE = \"Menu\"");
                 });
-                using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+                using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
                 {
                     Assert.Contains("My jobs", device.Screen);
                     Assert.DoesNotContain("Completed today", device.Screen);
@@ -59,7 +59,7 @@ namespace CalvoVia.Tests
         public void A_break_started_and_stopped_reaches_the_server_as_breakstart_and_breakend_and_clears_the_break_plan()
         {
             using (var server = new ServerRun())
-            using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+            using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
             {
                 device.WaitFor("Break 05:");   // the server's break plan: a break due within five and a half hours
                 device.Send("tap Break");
@@ -83,12 +83,12 @@ namespace CalvoVia.Tests
         {
             using (var server = new ServerRun())
             {
-                Job.EditData(server, "settings/WS.json", settings =>
+                server.Edit("settings/WS.json", settings =>
                 {
                     Driver(settings)["CustomBreakMinutes"] = new JArray(0, 30);
                     Driver(settings)["PreventEarlyBreakExit"] = true;
                 });
-                using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+                using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
                 {
                     device.Send("tap Break");
                     Assert.DoesNotContain("buttonStop", device.Send("tap Short break (15 min)"));
@@ -104,13 +104,13 @@ namespace CalvoVia.Tests
         {
             using (var server = new ServerRun())
             {
-                Job.EditData(server, "scripts.json", scripts =>
+                server.Edit("scripts.json", scripts =>
                 {
                     var script = (JArray)scripts[0]["Script"];
                     script[0] = "SET %R = SETPERSISTEDVARIABLE(\"BREAKWARNINGTIME_UTC_\" & %IDS, ADDMINUTES(%UTCNOW, -1))";
                     script.AddFirst("SET %R = SETPERSISTEDVARIABLE(\"BREAKMINIMUMMINUTES_\" & %IDS, \"30\")");
                 });
-                using (DeviceRun device = Job.LoggedIn(server, "1001", "Driver"))
+                using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
                 {
                     string alert = device.WaitFor("Break Due");
                     Assert.Contains("sound: alert3", alert);

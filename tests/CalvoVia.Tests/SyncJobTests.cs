@@ -116,12 +116,8 @@ namespace CalvoVia.Tests
                 File.WriteAllText(Path.Combine(data, "unhandled-exception.txt"), "Time: now\r\nError: Unhandled Exception\r\nSystem.Exception: it broke");
                 using (var device = new DeviceRun(server.ProvisioningUrl, data))
                 {
-                    for (int i = 0; i < 30 && server.Uploads("crash").Count == 0; i++)
-                    {
-                        device.Send("wait 1");
-                    }
+                    Assert.Contains("it broke", server.WaitForUploads("crash", uploads => uploads.Count > 0).Single());
                 }
-                Assert.Contains("it broke", server.Uploads("crash").Single());
                 Assert.False(File.Exists(Path.Combine(data, "unhandled-exception.txt")));
             }
         }
