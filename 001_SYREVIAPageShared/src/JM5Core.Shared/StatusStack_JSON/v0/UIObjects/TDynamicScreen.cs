@@ -11,6 +11,7 @@ namespace SYREVIA.Core.Shared.Models.V0.DynamicScreens
 		public TDynamicScreens()
 		{
 			this.version = "0";
+			this.screens = new List<TDynamicScreen>();
 			this.hclistscreens = new List<THCListScreen>();
 		}
 
