@@ -76,7 +76,7 @@ namespace SYREVIA.Core.Shared.Models.BarcodeMasks
 						{
 							if (type.masks[k].enabled)
 							{
-								ret = type.masks[k].MatchesMask(type_, barcode_);
+								ret = type.masks[k].MatchesMask(type.name, barcode_);
 							}
 						}
 					}
