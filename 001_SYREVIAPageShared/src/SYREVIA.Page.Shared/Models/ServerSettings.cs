@@ -15,7 +15,7 @@ namespace SYREVIA.Core.Shared.Models
         private TSyncList GetList(string SyncName_)
         {
             TSyncList Result = null;
-            if (items.Count > 0) {
+            if (items != null && items.Count > 0) {
                 Result = items.FirstOrDefault(i => i.name.ToLower() == SyncName_.ToLower());
             }
             return Result;
