@@ -81,7 +81,7 @@ namespace SYREVIA.Core.Shared.Models.V0.DynamicScreens
             if (result == true)
             {
                 int fillNum = 0;
-                while ((result == true) && (fillNum < this.ActionsThatRequireValidation.Length))
+                while ((result == true) && (this.ActionsThatRequireValidation != null) && (fillNum < this.ActionsThatRequireValidation.Length))
                 {
                     if (FindAction(this.ActionsThatRequireValidation[fillNum], true) == null)
                     {
@@ -101,7 +101,7 @@ namespace SYREVIA.Core.Shared.Models.V0.DynamicScreens
                             result = false;
                             errMsg = String.Format("Can not find Action [{0}] (that requires saving for click)", this.ActionsThatRequireSaving[fillNum]);
                         }
-                        else if (this.ActionsThatRequireValidation.Contains(this.ActionsThatRequireSaving[fillNum]))
+                        else if ((this.ActionsThatRequireValidation != null) && this.ActionsThatRequireValidation.Contains(this.ActionsThatRequireSaving[fillNum]))
                         {
                             result = false;
                             errMsg = String.Format("Controls cannot be in both save and validate list [{0}]", this.ActionsThatRequireSaving[fillNum]);
