@@ -49,7 +49,7 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
             errMsg = $"Screen [{screen_.name}], Page [{page_.name}], [{errMsg}]";
           }
 
-          ok = Recurse_IterateControlsForValidate(page_.Controls, ref tags, ref groupids, screen_.name, page_, ref errMsg);
+          ok = ok && Recurse_IterateControlsForValidate(page_.Controls, ref tags, ref groupids, screen_.name, page_, ref errMsg);
 
 
           if (ok)
@@ -191,7 +191,7 @@ namespace SYREVIA.Core.Shared.Models.DynamicScreens
         string sLinked = controls[ictl].LinkedControl;
         if (ok && !string.IsNullOrEmpty(sLinked))
         {
-          if (sLinked.ToLower() == controls[ictl].Tag.ToLower())
+          if (sLinked.ToLower() == (controls[ictl].Tag ?? "").ToLower())
           {
             ok = false;
             errMsg = $"Screen [{screenName}], Page [{page_.name}] control cannot link to itself [{controls[ictl].Tag}]";
