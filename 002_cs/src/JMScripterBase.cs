@@ -587,7 +587,7 @@ namespace SYREVIA.ScriptLibrary
                         done = true;
                     }
                 } while (!done);
-                result = this.HandleField(result);
+                result = this.HandleFieldInstance(result);
             }
             else
             {
@@ -895,7 +895,7 @@ namespace SYREVIA.ScriptLibrary
                             }
                             else
                             {
-                                if (currentValue == newValue)
+                                if (String.Compare(currentValue, newValue, StringComparison.CurrentCultureIgnoreCase) == 0)
                                 {
                                     currentValue = "false";
                                 }
@@ -1960,7 +1960,7 @@ namespace SYREVIA.ScriptLibrary
                     throw new Exception("Usage: AddYears(DateTime, value) e.g. (\"01-Jan-2000 00:00:00.000\", \"30\")\r\n" + ex.Message);
                 }
             }
-            else if ((cmdup == "DATTETIMETOLOCAL"))
+            else if ((cmdup == "DATETIMETOLOCAL") || (cmdup == "DATTETIMETOLOCAL"))
             {
                 Chk(cmd, 1, 1, ref params_, @"Usage: DateTimetoLocal( UTCDateTime ) e.g. (""01-Jan-2000 00:00:00.000"")");
                 try
@@ -1980,7 +1980,7 @@ namespace SYREVIA.ScriptLibrary
                     throw new Exception("Usage: DateTimetoLocal(UTCDateTime ) e.g. (\"01-Jan-2000 00:00:00.000\")\r\n" + ex.Message);
                 }
             }
-            else if ((cmdup == "DATTETIMETOUTC"))
+            else if ((cmdup == "DATETIMETOUTC") || (cmdup == "DATTETIMETOUTC"))
             {
                 Chk(cmd, 1, 1, ref params_, @"Usage: DateTimetoUTC(LocalDateTime ) e.g. (""01-Jan-2000 00:00:00.000"")");
                 try
@@ -2000,7 +2000,7 @@ namespace SYREVIA.ScriptLibrary
                     throw new Exception("Usage: DateTimetoUTC(LocalDateTime ) e.g. (\"01-Jan-2000 00:00:00.000\")\r\n" + ex.Message);
                 }
             }
-            else if ((cmdup == "DATTETIMETOTICKS"))
+            else if ((cmdup == "DATETIMETOTICKS") || (cmdup == "DATTETIMETOTICKS"))
             {
                 Chk(cmd, 1, 1, ref params_, @"Usage: DateTimetoTicks(LocalDateTime ) e.g. (""01-Jan-2000 00:00:00.000"")");
                 try
