@@ -66,7 +66,7 @@ namespace SYREVIA.ScriptLibrary
         public static DateTime DateTimeFromScriptFormat(string value_)
         {
             DateTime result;
-            if (!string.IsNullOrEmpty(value_) && DateTime.TryParseExact(value_.Trim(), ScriptDateTimeFormat, null, DateTimeStyles.None, out result))
+            if (!string.IsNullOrEmpty(value_) && DateTime.TryParseExact(value_.Trim(), ScriptDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
             {
                 return result;
             }
