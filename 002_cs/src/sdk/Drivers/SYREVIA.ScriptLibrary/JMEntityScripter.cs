@@ -72,7 +72,7 @@ namespace SYREVIA.ScriptLibrary
                     rs = Convert.ToString(((Newtonsoft.Json.Linq.JArray)fi.Parent).IndexOf(fi) + 1);
                 else
                     if (fi.Parent.Parent is Newtonsoft.Json.Linq.JArray)
-                    rs = Convert.ToString(((Newtonsoft.Json.Linq.JArray)fi.Parent.Parent).IndexOf(fi) + 1);
+                    rs = Convert.ToString(((Newtonsoft.Json.Linq.JArray)fi.Parent.Parent).IndexOf(fi.Parent) + 1);
             }
             else
                 rs = "";
@@ -231,7 +231,7 @@ namespace SYREVIA.ScriptLibrary
                 if (varname.ToLower() == "haslocal")
                 rs = TCoreRoutines.AsString(dynEntityVars != null);
 
-            if (varname.ToLower() == "debugthing")
+            else if (varname.ToLower() == "debugthing")
             {
                 if (dynEntity != null)
                     rs = Newtonsoft.Json.JsonConvert.SerializeObject(dynEntity, Newtonsoft.Json.Formatting.Indented) + "\r\n\r\n";
