@@ -176,6 +176,8 @@ namespace CalvoVia.Views
             {
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                 {
+                    try
+                    {
                     DateTime gotUTC = DateTime.UtcNow;
                     if (dtUTC.AddSeconds(2) < gotUTC)
                     {
@@ -408,6 +410,11 @@ namespace CalvoVia.Views
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        DAL.LogException("SharedMenuPage: DoTimer()", ex);
                     }
                 });
 
