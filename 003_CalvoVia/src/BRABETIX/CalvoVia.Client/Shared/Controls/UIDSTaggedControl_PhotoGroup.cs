@@ -25,7 +25,7 @@ namespace CalvoVia.Shared
         {
             if (this.control.Required.GetValueOrDefault(false))
             {
-                int minPhotos = Math.Max(1, this.control.Editables[0].MinNumericValue ?? 1);
+                int minPhotos = Math.Max(1, (this.control.Editables.Count > 0 ? this.control.Editables[0].MinNumericValue : null) ?? 1);
                 if (PhotoCount < minPhotos)
                 {
                     alertTitle_ = !String.IsNullOrEmpty(this.control.AlertTitle) ? this.control.AlertTitle : "Invalid";
