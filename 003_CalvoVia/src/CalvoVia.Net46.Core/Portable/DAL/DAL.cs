@@ -264,7 +264,10 @@ namespace CalvoVia.Shared
                     if (url.EndsWith("auth/"))
                     {
                         url = url.Substring(0, url.Length - "auth/".Length);
-                        url += "/";
+                        if (!url.EndsWith("/"))
+                        {
+                            url += "/";
+                        }
                         // auth endpoint must have a tailing / !!!!
                         //  will screw with refreshing the token
 
@@ -952,7 +955,7 @@ namespace CalvoVia.Shared
                 Initialise();
                 List<DBThing> things = new List<DBThing>();
 
-                if (!String.IsNullOrEmpty(jmType) &&
+                if (String.IsNullOrEmpty(jmType) &&
                     String.IsNullOrEmpty(jmStatus) &&
                     String.IsNullOrEmpty(reference1) &&
                     String.IsNullOrEmpty(reference2))
@@ -1247,7 +1250,10 @@ namespace CalvoVia.Shared
             {
                 Initialise();
                 DebugLog debug = GetFirstDebugLog();
-                db.Delete(debug);
+                if (debug != null)
+                {
+                    db.Delete(debug);
+                }
                 return debug;
             }
         }
