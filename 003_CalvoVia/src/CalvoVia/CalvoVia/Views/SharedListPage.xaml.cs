@@ -712,6 +712,7 @@ namespace CalvoVia.Views
 								{
 									double w = ((Button)stackTopLayout.Children[idx]).Width;
 									int metwidth_ = Convert.ToInt32(Math.Ceiling(w));
+									idx_ = Convert.ToInt32(((Button)stackTopLayout.Children[idx]).StyleId) - 1;
 
 									if (idx_ < potentialActions.Count && ((Button)stackTopLayout.Children[idx]).StyleId == Convert.ToString(idx_ + 1))
 									{
@@ -735,6 +736,7 @@ namespace CalvoVia.Views
 										{
 											double w = ((Button)layout_.Children[idx]).Width;
 											int metwidth_ = Convert.ToInt32(Math.Ceiling(w));
+											idx_ = Convert.ToInt32(((Button)layout_.Children[idx]).StyleId) - 1;
 
 											if (idx_ < potentialActions.Count && ((Button)layout_.Children[idx]).StyleId == Convert.ToString(idx_ + 1))
 											{
