@@ -352,6 +352,7 @@ namespace CalvoVia.Shared
                     }
                     else if (bEnd)
                     {
+                        GoSubStack.Clear();
                         pos = steps.Count - 1; // cause the machine to exit
                     }
 
