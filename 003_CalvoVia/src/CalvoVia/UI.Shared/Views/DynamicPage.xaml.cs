@@ -127,6 +127,7 @@ namespace CalvoVia.Views
 				else
 				{
 					string sig = "";
+					if (saveBitmap != null)
 					using (SKImage image1 = SKImage.FromBitmap(saveBitmap))
 					using (SKData data = image1.Encode())
 					{
