@@ -744,11 +744,11 @@ namespace CalvoVia.Shared
 			String s_ = editText.Text;
 			RawValues.Add(s_);
 
-			if (!String.IsNullOrEmpty(s_) && !String.IsNullOrEmpty(control.Editables[0].Mask))
+			if (!String.IsNullOrEmpty(s_) && !String.IsNullOrEmpty(control.Editables[1].Mask))
 			{
 				//There is a value and a mask
 				String demasked_ = "";
-				bool Success = control.MatchesMask(1, s_, out demasked_);
+				bool Success = control.MatchesMask(2, s_, out demasked_);
 				if (Success)
 				{
 					s_ = demasked_; //Remove any mask characters
@@ -756,8 +756,8 @@ namespace CalvoVia.Shared
 				else
 				{
 					//Doesn't match required mask...
-					alertTitle_ = !String.IsNullOrEmpty(control.Editables[0].MaskAlertTitle) ? control.Editables[0].MaskAlertTitle : "Invalid";
-					alertText_ = !String.IsNullOrEmpty(control.Editables[0].MaskAlertText) ? control.Editables[0].MaskAlertText : label.Text + " is not in the correct format";
+					alertTitle_ = !String.IsNullOrEmpty(control.Editables[1].MaskAlertTitle) ? control.Editables[1].MaskAlertTitle : "Invalid";
+					alertText_ = !String.IsNullOrEmpty(control.Editables[1].MaskAlertText) ? control.Editables[1].MaskAlertText : label.Text + " is not in the correct format";
 					return false;
 				}
 			}
