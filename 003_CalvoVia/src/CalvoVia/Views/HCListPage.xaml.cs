@@ -484,11 +484,11 @@ namespace CalvoVia.Views
 			JToken jProperties = null;
 			if (passed_propertiesAreLocal)
 			{
-				jProperties = TCoreRoutines.FindNode(thing.LocalData, passed_propertiesNavPath);
+				jProperties = TCoreRoutines.FindNode(thing?.LocalData, passed_propertiesNavPath);
 			}
 			else
 			{
-				jProperties = TCoreRoutines.FindNode(thing.Data, passed_propertiesNavPath);
+				jProperties = TCoreRoutines.FindNode(thing?.Data, passed_propertiesNavPath);
 			}
 
 			JToken jDetails = TCoreRoutines.FindNode(jProperties, "DETAILS");
@@ -658,14 +658,22 @@ namespace CalvoVia.Views
 			}
 		}
 
+		private bool refocusingEntry = false;
+
 		protected async void Entry_Focused(object sender, FocusEventArgs e)
 		{
+			if (refocusingEntry)
+			{
+				refocusingEntry = false;
+				return;
+			}
 			//We have to fake it, Forms doesn't have built in great solution
 			// otherwise when the progress thing comes up, the keyboard can be fully open, covering the progress
 			// refocusing on same/other/none entry seems to get it to move, and select and do scroll into view
 			await Task.Delay(50);
 			Entry entry = (Entry)e.VisualElement;
 			entry.Unfocus();
+			refocusingEntry = true;
 			entry.Focus();
 		}
 
