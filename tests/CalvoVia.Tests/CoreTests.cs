@@ -125,7 +125,7 @@ namespace CalvoVia.Tests
 
             JM5Config stored = DAL.GetConfig();
             Assert.Equal(app.Server.BaseUrl, stored.APIBaseUri);
-            Assert.Equal(app.Server.BaseUrl + "/", stored.AuthEndpoint);
+            Assert.Equal(app.Server.BaseUrl, stored.AuthEndpoint);
             Assert.Equal(417, stored.TenantID);
             Assert.Equal("Calvo Freight", stored.CompanyName);
             Assert.Equal(1024, stored.PhotoWidth);

@@ -93,7 +93,7 @@ namespace CalvoVia.Shared
                 Instance.JM5Configuration.APIBaseUri = endpoint;
 
                 endpoint = devConfig.AuthEndpoint;
-                if (endpoint.EndsWith("auth/")) { endpoint = endpoint.Substring(0, endpoint.Length - ("auth/").Length); endpoint += "/"; }
+                if (endpoint.EndsWith("auth/")) { endpoint = endpoint.Substring(0, endpoint.Length - ("auth/").Length); if (!endpoint.EndsWith("/")) { endpoint += "/"; } }
                 Instance.JM5Configuration.AuthEndpoint = endpoint;
 
 
