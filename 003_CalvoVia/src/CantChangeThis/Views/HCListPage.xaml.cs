@@ -21,6 +21,8 @@ namespace CalvoVia.Views
 			{
 				Device.BeginInvokeOnMainThread(() =>
 				{
+					try
+					{
 					ShowCommsGPSIcons();
 					CheckImportantBlockingAlerts();
 
@@ -172,6 +174,11 @@ namespace CalvoVia.Views
 								}
 							}
 						}
+					}
+					}
+					catch (Exception excMain)
+					{
+						DAL.LogException("HCListPage: DoTimer()", excMain);
 					}
 				});
 			}
