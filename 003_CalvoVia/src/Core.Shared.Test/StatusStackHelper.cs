@@ -984,7 +984,7 @@ namespace CalvoVia.Shared
                                 formData.Add("notjmtypes", action_.ActionTypeList_NotJMTypes);
                                 formData.Add("jmstatuses", action_.ActionTypeList_JMStatuses);
                                 formData.Add("notjmstatuses", action_.ActionTypeList_NotJMStatuses);
-                                formData.Add("entityids", new string[] { thing.EntityId });
+                                formData.Add("entityids", new string[] { thing == null ? "" : thing.EntityId });
                                 formData.Add("rowpath", action_.ActionTypeList_RowPath);
                                 formData.Add("rowpathisarray", action_.ActionTypeList_RowPathIsArray);
                                 formData.Add("rowpathislocaldata", action_.ActionTypeList_RowPathIsLocalData);
@@ -1086,13 +1086,17 @@ namespace CalvoVia.Shared
                                 {
                                     AcquirePictureForPhotoDrawAsync(jmTypeForward, jmStatusForward, jmActionForward,
                                         jmTypeBack, jmStatusBack, jmActionBack,
-                                        backflowtype_, OnReceiveJM5FormClose_);
+                                        backflowtype_, OnReceiveJM5FormClose_).ContinueWith(t => Device.BeginInvokeOnMainThread(() =>
+                                            OnPhotoFailure(OnReceiveJM5FormClose_, t.Exception?.GetBaseException().Message ?? "")),
+                                        TaskContinuationOptions.OnlyOnFaulted);
                                 }
                                 else
                                 {
                                     AcquirePictureAsync(jmTypeForward, jmStatusForward, jmActionForward,
                                         jmTypeBack, jmStatusBack, jmActionBack,
-                                        backflowtype_, OnReceiveJM5FormClose_);
+                                        backflowtype_, OnReceiveJM5FormClose_).ContinueWith(t => Device.BeginInvokeOnMainThread(() =>
+                                            OnPhotoFailure(OnReceiveJM5FormClose_, t.Exception?.GetBaseException().Message ?? "")),
+                                        TaskContinuationOptions.OnlyOnFaulted);
                                 }
                             }
                             break;
