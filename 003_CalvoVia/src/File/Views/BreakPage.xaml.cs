@@ -201,6 +201,9 @@ namespace CalvoVia.Views
 				else
 				{
 					buttonStart.IsVisible = false;
+					buttonStart1.IsVisible = false;
+					buttonStart2.IsVisible = false;
+					buttonStart3.IsVisible = false;
 					if (customBreakPeriods.Count > 0)
 					{
 						buttonStart1.Text = customBreakPeriods[0].Item2;
@@ -462,6 +465,7 @@ namespace CalvoVia.Views
 					AlertHelper.ClearBreakInfo(IDs);
 					SingletonSharedData.Instance.Locked_SetDBValue("breakautostop", "");
 				}
+			}
 
 				buttonStart.IsVisible = false;
 				buttonStart1.IsVisible = false;
@@ -469,7 +473,6 @@ namespace CalvoVia.Views
 				buttonStart3.IsVisible = false;
 				buttonStop.IsVisible = false;
 				buttonReturn.IsVisible = true;
-			}
 		}
 	}
 }
