@@ -345,7 +345,7 @@ namespace CalvoVia.Views
                                     JM5FormResultEventArgs jmargs = new JM5FormResultEventArgs()
                                     {
                                         FromProcess = JM5StartArgs.ThisProcess,
-                                        BackFlowType = hclistscreen.DeallocationHandling,
+                                        BackFlowType = (hclistscreen != null ? hclistscreen.DeallocationHandling : default(StatusStackBackFlowType)),
                                         ResultIsOK = false
                                     };
 
