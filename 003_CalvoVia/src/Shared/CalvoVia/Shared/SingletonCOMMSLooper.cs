@@ -345,7 +345,7 @@ namespace CalvoVia.Shared
 							}
 							else
 							{
-								securityCredInfo.CopyFrom(sci);
+								(securityCredInfo ?? (securityCredInfo = new SecurityCredInfo())).CopyFrom(sci);
 							}
 							_ConfigChanged = false;
 
@@ -365,7 +365,7 @@ namespace CalvoVia.Shared
 										fromconfig_UseBreakAlerts = profileSettings.UseBreakAlerts;
 									}
 								}
-								commsDefaultCycleMilliseconds = Convert.ToInt32(SingletonSharedData.Instance.Locked_Get(SDLongQ.TotalMillisecondsTmrForBackground));
+								commsDefaultCycleMilliseconds = Convert.ToInt32(SingletonSharedData.Instance.Locked_Get(SDLongQ.TotalMillisecondsTmrForBackground) ?? 15000);
 							}
 							else
 							{
