@@ -194,9 +194,10 @@ namespace CalvoVia.Views
                             if (this.stackTopLayout.Children[index] is Xamarin.Forms.Button)
                             {
                                 var resetWidth = Convert.ToInt32(Math.Ceiling((this.stackTopLayout.Children[index] as Xamarin.Forms.Button).Width));
-                                if ((btn_count_total < potentialActions.Count) && ((this.stackTopLayout.Children[index] as Xamarin.Forms.Button).StyleId == Convert.ToString(btn_count_total + 1)) && (potentialActions[btn_count_total].Width != resetWidth))
+                                int actionIndex;
+                                if (int.TryParse((this.stackTopLayout.Children[index] as Xamarin.Forms.Button).StyleId, out actionIndex) && (--actionIndex >= 0) && (actionIndex < potentialActions.Count) && (potentialActions[actionIndex].Width != resetWidth))
                                 {
-                                    potentialActions[btn_count_total].Width = resetWidth;
+                                    potentialActions[actionIndex].Width = resetWidth;
                                     somethingchanged = true;
                                 }
                                 btn_count_total += 1;
@@ -214,9 +215,10 @@ namespace CalvoVia.Views
                                     if (ChildLayout.Children[index] is Xamarin.Forms.Button)
                                     {
                                         var resetWidth = Convert.ToInt32(Math.Ceiling((ChildLayout.Children[index] as Xamarin.Forms.Button).Width));
-                                        if ((btn_count_total < potentialActions.Count) && ((ChildLayout.Children[index] as Xamarin.Forms.Button).StyleId == Convert.ToString(btn_count_total + 1)) && (potentialActions[btn_count_total].Width != resetWidth))
+                                        int actionIndex;
+                                        if (int.TryParse((ChildLayout.Children[index] as Xamarin.Forms.Button).StyleId, out actionIndex) && (--actionIndex >= 0) && (actionIndex < potentialActions.Count) && (potentialActions[actionIndex].Width != resetWidth))
                                         {
-                                            potentialActions[btn_count_total].Width = resetWidth;
+                                            potentialActions[actionIndex].Width = resetWidth;
                                             somethingchanged = true;
                                         }
                                         btn_count_total += 1;
