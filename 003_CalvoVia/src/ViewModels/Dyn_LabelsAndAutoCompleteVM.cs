@@ -70,6 +70,7 @@ namespace CalvoVia.ViewModels
       {
             EditorText = value;
         FilteredItems.Clear();
+        OnPropertyChanged("ShowAutocomplete");
         SetProperty(ref _selectedItem, null);
       }
     }
