@@ -183,6 +183,10 @@ SingletonSharedData.Instance.ApplyDownloadedConfiguration(dc, Convert.ToString(D
 
 								OnConfigDownloadSuccess();
 							}
+							else
+							{
+								throw new ApplicationException("The linked site does not contain PelriNo configuration information");
+							}
 						}
 						else if (res.Status == ResultStatus.Timeout)
 						{
