@@ -347,6 +347,8 @@ namespace CalvoVia.Views
             MessagingCenter.Unsubscribe<JMVersionsUpdatedEventArgs>(this, "JMVersionsUpdated");
             MessagingCenter.Unsubscribe<JMEntitiesDownloadedEventArgs>(this, "JMDownloaded");
             MessagingCenter.Unsubscribe<CrumpetMessage>(this, "CRUMPET");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnSleep");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnResume");
 
             PauseTimer();
 
