@@ -129,6 +129,8 @@ namespace CalvoVia.Views
         }
         void Timepicker_dyn_timepicker_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            if (e.PropertyName != Xamarin.Forms.TimePicker.TimeProperty.PropertyName)
+                return;
             var tag_ = ((View)sender).StyleId;
             if (string.IsNullOrEmpty(tag_) == false)
             {
