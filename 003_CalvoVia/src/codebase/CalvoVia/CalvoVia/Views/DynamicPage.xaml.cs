@@ -24,6 +24,8 @@ namespace CalvoVia.Views
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    try
+                    {
                     ShowCommsGPSIcons();
 
                     // check Break required and violation
@@ -234,6 +236,11 @@ namespace CalvoVia.Views
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        DAL.LogException("DynamicPage: DoTimer()", ex);
                     }
                 });
             }
