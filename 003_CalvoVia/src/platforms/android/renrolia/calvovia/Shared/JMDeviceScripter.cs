@@ -236,8 +236,8 @@ namespace CalvoVia.Shared
                     Label4 = (String.IsNullOrEmpty(params_[alw])) ? null : new AlertLabel() { Text = params_[alw], BGCol = params_[aly], FGCol = params_[alx], TypeFace = params_[alz]},
                     Divider1 = params_[ama].AsBool(),
                     Button1 = (String.IsNullOrEmpty(params_[amb])) ? null : new AlertButtonNoLabel() { Text = params_[amb], IsSpecial = false, Action = ActionOnReject },
-                    Button2 = (String.IsNullOrEmpty(params_[amh])) ? null : new AlertButtonWithLabel() { Text = params_[amh], IsSpecial = false, Action = ActionOnAccept, Label = (String.IsNullOrEmpty(params_[amd])) ? null : new AlertLabel() { BGCol = params_[amf], FGCol = params_[ame], TypeFace = params_[amg] } },
-                    Button3 = (String.IsNullOrEmpty(params_[amn])) ? null : new AlertButtonWithLabel() { Text = params_[amn], IsSpecial = false, Action = ActionOnTapped, Label = (String.IsNullOrEmpty(params_[amj])) ? null : new AlertLabel() { BGCol = params_[aml], FGCol = params_[amk], TypeFace = params_[amm] } },
+                    Button2 = (String.IsNullOrEmpty(params_[amh])) ? null : new AlertButtonWithLabel() { Text = params_[amh], IsSpecial = false, Action = ActionOnAccept, Label = (String.IsNullOrEmpty(params_[amd])) ? null : new AlertLabel() { Text = params_[amd], BGCol = params_[amf], FGCol = params_[ame], TypeFace = params_[amg] } },
+                    Button3 = (String.IsNullOrEmpty(params_[amn])) ? null : new AlertButtonWithLabel() { Text = params_[amn], IsSpecial = false, Action = ActionOnTapped, Label = (String.IsNullOrEmpty(params_[amj])) ? null : new AlertLabel() { Text = params_[amj], BGCol = params_[aml], FGCol = params_[amk], TypeFace = params_[amm] } },
                     BottomMargin = params_[amp].AsBool()
                 };
                 DAL.UpdateJMAlertInDB(ja.EntityId, ja.Version, ja.ExpiryUTC, ja.ThingEntityId, JsonConvert.SerializeObject(ja));
