@@ -35,6 +35,8 @@ namespace CalvoVia.Views
                 //V1.4.0.50 - Comms and GPS Icons are showing incorrectly. For some reason, this works when called directly, but not from within BeginInvokeOnMainThread.Exception tells us the View has been deleted, hope this fixes it.Although views are being accessed from a design time object only.
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                  try
+                  {
                     ShowCommsGPSIcons();
                     if (UseBreakAlerts)
                     {
@@ -217,6 +219,11 @@ namespace CalvoVia.Views
                             }
                         }
                     }
+                  }
+                  catch (Exception ex)
+                  {
+                    DAL.LogException("SharedListPage: DoTimer() main thread", ex);
+                  }
 
                 });
 			}
