@@ -335,7 +335,7 @@ namespace CalvoVia.Views
 
             List<string> actionmenunames = new List<string>();
 
-            if (ButtonsUsed > 0)
+            if (potentialActions.Count > 0)
             {
                 if (ButtonsUsed < potentialActions.Count)
                 {
