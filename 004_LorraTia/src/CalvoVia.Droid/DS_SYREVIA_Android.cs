@@ -414,6 +414,7 @@ namespace CalvoVia.Droid
             var notificationManager = (NotificationManager)Android.App.Application.Context.GetSystemService(Context.NotificationService);
             notificationManager.CreateNotificationChannel(new NotificationChannel(SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID, "PelriNo 5", NotificationImportance.High));
             notificationManager.Notify(alertName, 0, new Notification.Builder(Android.App.Application.Context, SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID)
+                .SetSmallIcon(Android.App.Application.Context.ApplicationInfo.Icon)
                 .SetContentTitle(title)
                 .SetContentText(text)
                 .Build());

@@ -17,6 +17,8 @@ namespace Android.Content
 
         public PackageManager PackageManager => PackageManager.Device;
 
+        public ApplicationInfo ApplicationInfo => ApplicationInfo.Device;
+
         public ContentResolver ContentResolver => ContentResolver.Device;
 
         public Java.Lang.Object GetSystemService(string name) => SystemServices.Get(name);

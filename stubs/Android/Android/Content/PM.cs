@@ -1,4 +1,4 @@
-// Stands in for Android.Content.PM (Mono.Android): permission results, the [Activity] enums, and the PackageManager, which knows the app's package and the activities installed for an action.
+// Stands in for Android.Content.PM (Mono.Android): permission results, the [Activity] enums, the ApplicationInfo, and the PackageManager, which knows the app's package and the activities installed for an action.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +31,14 @@ namespace Android.Content.PM
         Orientation = 0x80,
         ScreenSize = 0x400,
         UiMode = 0x200
+    }
+
+    // The manifest's application entry; its icon is drawn by the system, so its resource id stays 0 here.
+    public sealed class ApplicationInfo : Java.Lang.Object
+    {
+        internal static readonly ApplicationInfo Device = new ApplicationInfo();
+
+        public int Icon { get; }
     }
 
     public class PackageManager : Java.Lang.Object
