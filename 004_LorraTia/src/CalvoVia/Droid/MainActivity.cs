@@ -189,7 +189,7 @@ namespace CalvoVia.Droid
         {
             Logger.LogI(logTag, "MainActivity:OnDestroy()");
 
-            scannerManager.OnDestroyingActivity(this, false);
+            scannerManager?.OnDestroyingActivity(this, false);
 
             base.OnDestroy();
         }
