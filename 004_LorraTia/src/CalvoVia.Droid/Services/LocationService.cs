@@ -52,6 +52,7 @@ namespace CalvoVia.Services
             var notificationManager = (NotificationManager)GetSystemService(NotificationService);
             notificationManager.CreateNotificationChannel(new NotificationChannel(SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID, "PelriNo 5", NotificationImportance.Low));
             var notification = new Notification.Builder(this, SYREVIA.Core.Shared.Constants.ANDROID_NOTIFICATION_CHANNEL_ID)
+                .SetSmallIcon(ApplicationInfo.Icon)
                 .SetContentTitle("PelriNo 5")
                 .SetContentText("Jobs, messages and location")
                 .SetOngoing(true)
