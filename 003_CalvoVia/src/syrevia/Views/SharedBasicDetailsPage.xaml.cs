@@ -28,6 +28,8 @@ namespace CalvoVia.Views
             {
                 Device.BeginInvokeOnMainThread((System.Action)(() =>
                 {
+                    try
+                    {
 
                     ShowCommsGPSIcons();
 
@@ -209,6 +211,11 @@ namespace CalvoVia.Views
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        DAL.LogException("SharedBasicDetailsPage: DoTimer()", ex);
                     }
                 }));
             }
