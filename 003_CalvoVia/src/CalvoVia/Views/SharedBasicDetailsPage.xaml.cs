@@ -30,6 +30,7 @@ namespace CalvoVia.Views
                                if (stackTopLayout.Children[ctrlIndex] is Xamarin.Forms.Button)
                                {
                                    int actualWidth = Convert.ToInt32(Math.Ceiling(((Xamarin.Forms.Button)stackTopLayout.Children[ctrlIndex]).Width));
+                                   arrayIndex = Convert.ToInt32(((Xamarin.Forms.Button)stackTopLayout.Children[ctrlIndex]).StyleId) - 1;
 
                                    if (arrayIndex < potentialActions.Count && ((Xamarin.Forms.Button)stackTopLayout.Children[ctrlIndex]).StyleId == Convert.ToString(arrayIndex + 1))
                                    {
@@ -53,6 +54,7 @@ namespace CalvoVia.Views
                                        if (wrapControl.Children[ctrlIndex] is Xamarin.Forms.Button)
                                        {
                                            int actualWidth = Convert.ToInt32(Math.Ceiling(((Xamarin.Forms.Button)wrapControl.Children[ctrlIndex]).Width));
+                                           arrayIndex = Convert.ToInt32(((Xamarin.Forms.Button)wrapControl.Children[ctrlIndex]).StyleId) - 1;
 
                                            if (arrayIndex < potentialActions.Count && ((Xamarin.Forms.Button)wrapControl.Children[ctrlIndex]).StyleId == Convert.ToString(arrayIndex + 1))
                                            {

@@ -513,6 +513,7 @@ namespace CalvoVia.Views
                             if (stackTopLayout.Children[i] is Xamarin.Forms.Button)
                             {
                                 int width = Convert.ToInt32(Math.Ceiling(((Xamarin.Forms.Button)stackTopLayout.Children[i]).Width));
+                                j = Convert.ToInt32(((Xamarin.Forms.Button)stackTopLayout.Children[i]).StyleId) - 1;
                                 if ((j < potentialActions.Count) && (((Xamarin.Forms.Button)stackTopLayout.Children[i]).StyleId == Convert.ToString(j + 1)) && (potentialActions[j].Width != width))
                                 {
                                     potentialActions[j].Width = width;
@@ -532,6 +533,7 @@ namespace CalvoVia.Views
                                     if (view2.Children[i] is Xamarin.Forms.Button)
                                     {
                                         int width = Convert.ToInt32(Math.Ceiling(((Xamarin.Forms.Button)view2.Children[i]).Width));
+                                        j = Convert.ToInt32(((Xamarin.Forms.Button)view2.Children[i]).StyleId) - 1;
                                         if ((j < potentialActions.Count) && (((Xamarin.Forms.Button)view2.Children[i]).StyleId == Convert.ToString(j + 1)) && (potentialActions[j].Width != width))
                                         {
                                             potentialActions[j].Width = width;
