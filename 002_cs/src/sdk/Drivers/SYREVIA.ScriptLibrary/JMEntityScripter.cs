@@ -1200,6 +1200,7 @@ namespace SYREVIA.ScriptLibrary
                     }
                     else if (isEnd)
                     {
+                        returnLines.Clear();
                         lineIndex = steps.Count - 1;
                     }
 

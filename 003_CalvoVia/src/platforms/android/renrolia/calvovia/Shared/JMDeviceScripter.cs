@@ -626,7 +626,10 @@ namespace CalvoVia.Shared
                     }
                         
                     else if (endop)
+                    {
+                        callstack.Clear();
                         x = steps.Count - 1;   // METHOD, END
+                    }
                     x++;
                 }
                 catch(Exception e)
