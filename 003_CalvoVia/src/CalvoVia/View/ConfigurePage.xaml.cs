@@ -483,6 +483,10 @@ namespace CalvoVia.Views
                                 OnConfigDownloadSuccess();
                             }
                         }
+                        else
+                        {
+                            throw new ApplicationException("The linked site does not contain PelriNo configuration information");
+                        }
                     }
                     else
                     {
