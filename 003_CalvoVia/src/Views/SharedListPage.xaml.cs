@@ -380,6 +380,8 @@ namespace CalvoVia.Views
             MessagingCenter.Unsubscribe<JMDBAlertEventArgs>(this, "JMDBAlert");
             MessagingCenter.Unsubscribe<JMVersionsUpdatedEventArgs>(this, "JMVersionsUpdated");
             MessagingCenter.Unsubscribe<JMEntitiesDownloadedEventArgs>(this, "JMDownloaded");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnSleep");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnResume");
 
 
             //Background thread can be halted now UI is closed

@@ -117,6 +117,8 @@ namespace CalvoVia.Views
 		{
 			MessagingCenter.Unsubscribe<JMNotifyEventArgs>(this, "JMNotify");
 			MessagingCenter.Unsubscribe<CrumpetMessage>(this, "CRUMPET");
+			MessagingCenter.Unsubscribe<App>(this, "App_OnSleep");
+			MessagingCenter.Unsubscribe<App>(this, "App_OnResume");
 			PauseTimer();
 			base.OnDisappearing();
 		}

@@ -465,6 +465,8 @@ namespace CalvoVia.Views
             MessagingCenter.Unsubscribe<JMEntitiesDownloadedEventArgs>(this, "JMDownloaded");
             MessagingCenter.Unsubscribe<JMDBEntityAlertEventArgs>(this, "JMDBEntityAlert");
             MessagingCenter.Unsubscribe<CrumpetMessage>(this, "CRUMPET");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnSleep");
+            MessagingCenter.Unsubscribe<App>(this, "App_OnResume");
 
             PauseTimer();
 
