@@ -274,7 +274,7 @@ namespace CalvoVia.Views
 			int buttonsUsedOnEntry = ButtonsUsed;
 
 			List<string> actionmenunames = new();
-			if (ButtonsUsed > 0)
+			if (potentialActions.Count > 0)
 			{
 				if (ButtonsUsed < potentialActions.Count)
 				{

@@ -354,7 +354,7 @@ namespace CalvoVia.Views
 			int buttonsUsedOnEntry = ButtonsUsed;
 
 			List<string> actionmenunames = new List<string>();
-			if (buttonsUsedOnEntry > 0 && buttonsUsedOnEntry < this.potentialActions.Count)
+			if (buttonsUsedOnEntry < this.potentialActions.Count)
 			{
 				//only allow for menu extension for a top menu button if
 				//there is no other menu, and we're not already showing the Main Menu

@@ -514,7 +514,7 @@ namespace CalvoVia.Views
 
                 List<string> actionmenunames = new List<string>();
 
-                if (this.ButtonsUsed > 0 && this.ButtonsUsed < potentialActions.Count)
+                if (this.ButtonsUsed < potentialActions.Count)
                 {
                     for (int i = this.ButtonsUsed; i < potentialActions.Count; i++)
                     {
