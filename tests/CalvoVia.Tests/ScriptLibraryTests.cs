@@ -85,6 +85,39 @@ namespace CalvoVia.Tests
         }
 
         [Fact]
+        public void EXIT_ends_the_script_from_inside_a_GOSUB_or_the_TRY_handler()
+        {
+            JToken entity = Job();
+            JObject local = new JObject();
+            var variables = new Dictionary<string, string>();
+            JMEntityScripter.RunScript(new List<string> { "GOSUB :CHECK", "SET %AFTER = \"yes\"", ":CHECK", "SET %CHECKED = \"yes\"", "EXIT" },
+                ref variables, ref entity, ref local);
+            Assert.Equal("yes", variables["CHECKED"]);
+            Assert.False(variables.ContainsKey("AFTER"));
+
+            JMEntityScripter.RunScript(new List<string> { "TRY :ENDTRY :HANDLER", "ERROR(\"Weight missing\")", ":ENDTRY", "EXIT", ":HANDLER", "SET %HANDLED = %ERRORMESSAGE", "EXIT" },
+                ref variables, ref entity, ref local);
+            Assert.Equal("Weight missing", variables["HANDLED"]);
+        }
+
+        [Fact]
+        public void Text_compares_ignore_case_both_ways_an_instance_path_gives_its_number_and_HASTHING_tells_the_job_is_there()
+        {
+            JToken entity = Job();
+            JObject local = new JObject();
+            var variables = new Dictionary<string, string>();
+            JMEntityScripter.RunScript(new List<string>
+            {
+                "SET %SAME = *stops[1].suburb = \"KEW\"",
+                "SET %DIFFERENT = *stops[1].suburb <> \"KEW\"",
+                "SET %STOP = #stops[2]",
+                "SET %HAS = %HASTHING",
+            }, ref variables, ref entity, ref local);
+
+            Assert.Equal(new[] { "true", "false", "2", "true" }, new[] { variables["SAME"], variables["DIFFERENT"], variables["STOP"], variables["HAS"] });
+        }
+
+        [Fact]
         public void Field_paths_find_nested_and_array_nodes_counted_from_one_and_tell_a_missing_node()
         {
             JToken job = Job();
