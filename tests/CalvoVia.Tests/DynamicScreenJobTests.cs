@@ -203,6 +203,9 @@ namespace CalvoVia.Tests
                 label = new Xamarin.Forms.Label { Text = "Waited on site" }, image_checked = new Xamarin.Forms.Image(), image_unchecked = new Xamarin.Forms.Image(), editText = new Xamarin.Forms.Entry() };
             waited.Check();
             Assert.Equal("Waited on site is required", Check(waited));
+            waited.control.Editables[1].Mask = "^[0-9]+$";   // the text's own editable
+            waited.SetValue("twenty");
+            Assert.Equal("Waited on site is not in the correct format", Check(waited));
             waited.SetValue("20");
             Assert.Equal("ok 0", Check(waited));
 
