@@ -53,6 +53,23 @@ namespace CalvoVia.Tests
         }
 
         [Fact]
+        public void With_every_action_in_the_menu_the_details_menu_offers_the_jobs_actions()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Edit("settings/WS.json", settings => settings["ActionMenuButtonStyle"] = "MenuItems");
+                using (var device = DeviceRun.LoggedIn(server))
+                {
+                    device.Send("tap My jobs");
+                    device.WaitFor("JOB-24002");
+                    Assert.DoesNotContain("[ Start ]", device.Send("row ListView_list_things 1"));
+                    Assert.Contains("[Start]", device.Send("tap imageMenu"));
+                    Assert.Contains("ODOMETER", device.Send("answer Start"));
+                }
+            }
+        }
+
+        [Fact]
         public void A_supervisor_selects_jobs_and_marks_them_urgent_in_bulk()
         {
             using (var server = new ServerRun())
