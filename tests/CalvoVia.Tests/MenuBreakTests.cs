@@ -79,6 +79,24 @@ namespace CalvoVia.Tests
         }
 
         [Fact]
+        public void Without_break_alerts_a_stopped_break_offers_Return_in_place_of_Stop()
+        {
+            using (var server = new ServerRun())
+            {
+                server.Edit("settings/WS.json", settings => Driver(settings)["UseBreakAlerts"] = false);
+                using (DeviceRun device = DeviceRun.Configured(server).LogIn("1001", "Driver"))
+                {
+                    device.Send("tap Break");
+                    device.Send("tap Short break (15 min)");
+                    device.Send("wait 1");
+                    string stopped = device.Send("tap buttonStop");
+                    Assert.Contains("[ Return ]", stopped);
+                    Assert.DoesNotContain("buttonStop", stopped);
+                }
+            }
+        }
+
+        [Fact]
         public void A_break_ends_by_itself_at_its_auto_stop_time_and_PreventEarlyBreakExit_hides_Stop()
         {
             using (var server = new ServerRun())
