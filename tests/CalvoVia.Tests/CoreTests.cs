@@ -152,6 +152,7 @@ namespace CalvoVia.Tests
             }, ref variables, ref thing);
 
             Assert.Equal("STARTED", (string)new Thing(DAL.GetDBThingFromDB("JOB-T1")).Data["status"]);
+            Assert.Contains(DAL.GetThingsInDB("JOB", "", "", ""), t => t.EntityID == "JOB-T1");   // what ApplyScriptToThings looks up by type alone
             CommsOut queued = DAL.GetFirstCommsOut();
             Assert.Equal("jobstatus", queued.type);
             Assert.Equal("STARTED", (string)JObject.Parse(queued.Data)["status"]);
