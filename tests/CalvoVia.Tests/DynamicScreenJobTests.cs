@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CalvoVia.Tests
 {
-    // Issues 12 and 14: the dynamic screens (JOBFORM, DAMAGEPHOTO), their photos and signatures, run from the host
+    // The dynamic screens (JOBFORM, DAMAGEPHOTO), their photos and signatures, run from the host
     // against the server stand-in as a driver works through a job.
     public class DynamicScreenJobTests
     {
@@ -145,7 +145,7 @@ namespace CalvoVia.Tests
         }
     }
 
-    // Issue 12: where a control's value comes from (and an edited value goes back to), by its data-source type
+    // Where a control's value comes from (and an edited value goes back to), by its data-source type
     [Collection("InProcessApp")]
     public class DynamicScreenDataSourceTests
     {
@@ -174,7 +174,7 @@ namespace CalvoVia.Tests
         }
     }
 
-    // Issue 12: the rules a control checks before an action goes ahead (ValidateControls asks each one)
+    // The rules a control checks before an action goes ahead (ValidateControls asks each one)
     public class DynamicScreenValidationTests
     {
         private static string Check(UIDSTrackedControl control)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CalvoVia.Tests
 {
-    // Issues 11 and 13: the job lists, the status actions they offer, the details page and the HC list, run from the host
+    // The job lists, the status actions they offer, the details page and the HC list, run from the host
     // against the server stand-in.
     public class ListJobTests
     {

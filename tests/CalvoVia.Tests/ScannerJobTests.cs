@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CalvoVia.Tests
 {
-    // Issue 13: a barcode read by the device's scanner (the host's `scan`: the Honeywell reader -> ScannerManager ->
+    // A barcode read by the device's scanner (the host's `scan`: the Honeywell reader -> ScannerManager ->
     // MainActivity.OnBarcode -> MessagingCenter "ONBARCODESCANNED") or by the camera's scanner page reaches the page on top.
     // The list pages' scanning runs in ListJobTests.
     public class ScannerJobTests

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CalvoVia.Tests
 {
-    // Issues 16 and 17: what the server hands out reaches the person, and what the app queues reaches the server.
+    // What the server hands out reaches the person, and what the app queues reaches the server.
     public class SyncJobTests
     {
         private static string CountOf(string screen, string row)
