@@ -181,7 +181,7 @@ namespace CalvoVia.Shared
                     "  Button3Label_Label, FG, BG, Style, Text, ActionName, \r\n" +
                     "  BottomMargin  )       e.g. (\"SHARED\", \"ALERT_ACCEPTREJECT_JOB12345\")\r\n       e.g. (\"SHARED\", \"ALERT_ACCEPTREJECT_JOB12345\")");
                 int offset = 1;
-                int id,  _if, _in, _is, mi, _on, _or, pa, pt, add, alq, alr,  als, alt, alu, alv, alw, alx, aly, alz, ama, amb, amc, amd, ame, amf, amg, amh, ami, amj, amk, aml, amm, amn, amo, amp;
+                int expiryUtc,  alertUtc, sound, thingEntityId, label1Text, label1FG, label1BG, label1Style, label2Text, label2FG, label2BG, label2Style,  label3Text, label3FG, label3BG, label3Style, label4Text, label4FG, label4BG, label4Style, divider1, button1Text, button1Action, button2LabelText, button2LabelFG, button2LabelBG, button2LabelStyle, button2Text, button2Action, button3LabelText, button3LabelFG, button3LabelBG, button3LabelStyle, button3Text, button3Action, bottomMargin;
 
                 if(params_.Count==37)
                 {
@@ -196,30 +196,30 @@ namespace CalvoVia.Shared
                     d = params_[1];
                     offset = 2;
                 }
-                id = 0 + offset; _if = 1 + offset; _in = 2 + offset; _is =3 + offset; mi = 4 + offset; _on = 5 + offset; _or = 6 + offset; pa = 7 + offset; pt = 8 + offset; add = 9 + offset;
-				alq = 10 + offset; alr = 11 + offset; als = 12 + offset; alt = 13 + offset; alu = 14 + offset; alv = 15 + offset; alw = 16 + offset; alx = 17 + offset; aly = 18 + offset; alz = 19 + offset;
-				ama = 20 + offset; amb = 21 + offset; amc = 22 + offset; amd = 23 + offset; ame = 24 + offset; amf = 25 + offset; amg = 26 + offset; amh = 27 + offset; ami = 28 + offset; amj = 29 + offset;
-				amk = 30 + offset; aml = 31 + offset; amm = 32 + offset; amn = 33 + offset; amo = 34 + offset; amp = 35 + offset;
+                expiryUtc = 0 + offset; alertUtc = 1 + offset; sound = 2 + offset; thingEntityId =3 + offset; label1Text = 4 + offset; label1FG = 5 + offset; label1BG = 6 + offset; label1Style = 7 + offset; label2Text = 8 + offset; label2FG = 9 + offset;
+				label2BG = 10 + offset; label2Style = 11 + offset; label3Text = 12 + offset; label3FG = 13 + offset; label3BG = 14 + offset; label3Style = 15 + offset; label4Text = 16 + offset; label4FG = 17 + offset; label4BG = 18 + offset; label4Style = 19 + offset;
+				divider1 = 20 + offset; button1Text = 21 + offset; button1Action = 22 + offset; button2LabelText = 23 + offset; button2LabelFG = 24 + offset; button2LabelBG = 25 + offset; button2LabelStyle = 26 + offset; button2Text = 27 + offset; button2Action = 28 + offset; button3LabelText = 29 + offset;
+				button3LabelFG = 30 + offset; button3LabelBG = 31 + offset; button3LabelStyle = 32 + offset; button3Text = 33 + offset; button3Action = 34 + offset; bottomMargin = 35 + offset;
 
                 TStatusStackAction ActionOnReject=null, ActionOnAccept=null, ActionOnTapped = null;
 
                 DateTime dt_expiry, dt_alert;
-                if (!DateTime.TryParseExact(params_[id], "dd-MMM-yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dt_expiry)) throw new Exception("invalid ExpiryUTC parameter");
+                if (!DateTime.TryParseExact(params_[expiryUtc], "dd-MMM-yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dt_expiry)) throw new Exception("invalid ExpiryUTC parameter");
                 dt_expiry = dt_expiry.ToUniversalTime();
-                if (!DateTime.TryParseExact(params_[_if], "dd-MMM-yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dt_alert)) throw new Exception("invalid AlertUTC parameter");
+                if (!DateTime.TryParseExact(params_[alertUtc], "dd-MMM-yyyy HH:mm:ss.fff", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dt_alert)) throw new Exception("invalid AlertUTC parameter");
                 dt_alert = dt_alert.ToUniversalTime();
 
                 lock (SingletonSharedData.Instance.lockVersions)
                 {
 
-                    if (!String.IsNullOrEmpty(params_[amc]))
-                        ActionOnReject = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[amc], true);
+                    if (!String.IsNullOrEmpty(params_[button1Action]))
+                        ActionOnReject = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[button1Action], true);
 
-                    if (!String.IsNullOrEmpty(params_[ami]))
-                        ActionOnAccept = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[ami], true);
+                    if (!String.IsNullOrEmpty(params_[button2Action]))
+                        ActionOnAccept = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[button2Action], true);
 
-                    if (!String.IsNullOrEmpty(params_[amo]))
-                        ActionOnTapped = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[amo], true);
+                    if (!String.IsNullOrEmpty(params_[button3Action]))
+                        ActionOnTapped = SingletonSharedData.Instance.ThingSettings.ThingAction_For(s, params_[button3Action], true);
                 }
 
                 AlertV1 ja = new AlertV1()
@@ -228,17 +228,17 @@ namespace CalvoVia.Shared
                     EntityId = d,
                     ExpiryUTC = dt_expiry,
                     TimeUTC = dt_alert,
-                    Sound = params_[_in],
-                    ThingEntityId = params_[_is],
-                    Label1 = (String.IsNullOrEmpty(params_[mi])) ? null : new AlertLabel() { Text = params_[mi], BGCol = params_[_or], FGCol = params_[_on], TypeFace = params_[pa] },
-                    Label2 = (String.IsNullOrEmpty(params_[pt])) ? null : new AlertLabel() { Text = params_[pt], BGCol = params_[alq], FGCol = params_[add], TypeFace = params_[alr] },
-                    Label3 = (String.IsNullOrEmpty(params_[als])) ? null : new AlertLabel() { Text = params_[als], BGCol = params_[alu], FGCol = params_[alt], TypeFace = params_[alv] },
-                    Label4 = (String.IsNullOrEmpty(params_[alw])) ? null : new AlertLabel() { Text = params_[alw], BGCol = params_[aly], FGCol = params_[alx], TypeFace = params_[alz]},
-                    Divider1 = params_[ama].AsBool(),
-                    Button1 = (String.IsNullOrEmpty(params_[amb])) ? null : new AlertButtonNoLabel() { Text = params_[amb], IsSpecial = false, Action = ActionOnReject },
-                    Button2 = (String.IsNullOrEmpty(params_[amh])) ? null : new AlertButtonWithLabel() { Text = params_[amh], IsSpecial = false, Action = ActionOnAccept, Label = (String.IsNullOrEmpty(params_[amd])) ? null : new AlertLabel() { Text = params_[amd], BGCol = params_[amf], FGCol = params_[ame], TypeFace = params_[amg] } },
-                    Button3 = (String.IsNullOrEmpty(params_[amn])) ? null : new AlertButtonWithLabel() { Text = params_[amn], IsSpecial = false, Action = ActionOnTapped, Label = (String.IsNullOrEmpty(params_[amj])) ? null : new AlertLabel() { Text = params_[amj], BGCol = params_[aml], FGCol = params_[amk], TypeFace = params_[amm] } },
-                    BottomMargin = params_[amp].AsBool()
+                    Sound = params_[sound],
+                    ThingEntityId = params_[thingEntityId],
+                    Label1 = (String.IsNullOrEmpty(params_[label1Text])) ? null : new AlertLabel() { Text = params_[label1Text], BGCol = params_[label1BG], FGCol = params_[label1FG], TypeFace = params_[label1Style] },
+                    Label2 = (String.IsNullOrEmpty(params_[label2Text])) ? null : new AlertLabel() { Text = params_[label2Text], BGCol = params_[label2BG], FGCol = params_[label2FG], TypeFace = params_[label2Style] },
+                    Label3 = (String.IsNullOrEmpty(params_[label3Text])) ? null : new AlertLabel() { Text = params_[label3Text], BGCol = params_[label3BG], FGCol = params_[label3FG], TypeFace = params_[label3Style] },
+                    Label4 = (String.IsNullOrEmpty(params_[label4Text])) ? null : new AlertLabel() { Text = params_[label4Text], BGCol = params_[label4BG], FGCol = params_[label4FG], TypeFace = params_[label4Style]},
+                    Divider1 = params_[divider1].AsBool(),
+                    Button1 = (String.IsNullOrEmpty(params_[button1Text])) ? null : new AlertButtonNoLabel() { Text = params_[button1Text], IsSpecial = false, Action = ActionOnReject },
+                    Button2 = (String.IsNullOrEmpty(params_[button2Text])) ? null : new AlertButtonWithLabel() { Text = params_[button2Text], IsSpecial = false, Action = ActionOnAccept, Label = (String.IsNullOrEmpty(params_[button2LabelText])) ? null : new AlertLabel() { Text = params_[button2LabelText], BGCol = params_[button2LabelBG], FGCol = params_[button2LabelFG], TypeFace = params_[button2LabelStyle] } },
+                    Button3 = (String.IsNullOrEmpty(params_[button3Text])) ? null : new AlertButtonWithLabel() { Text = params_[button3Text], IsSpecial = false, Action = ActionOnTapped, Label = (String.IsNullOrEmpty(params_[button3LabelText])) ? null : new AlertLabel() { Text = params_[button3LabelText], BGCol = params_[button3LabelBG], FGCol = params_[button3LabelFG], TypeFace = params_[button3LabelStyle] } },
+                    BottomMargin = params_[bottomMargin].AsBool()
                 };
                 DAL.UpdateJMAlertInDB(ja.EntityId, ja.Version, ja.ExpiryUTC, ja.ThingEntityId, JsonConvert.SerializeObject(ja));
                 SingletonSharedData.Instance.Locked_SetAlert(ja);
