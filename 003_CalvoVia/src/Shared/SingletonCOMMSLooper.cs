@@ -640,7 +640,7 @@ namespace CalvoVia.Shared
 								_VersionsString = theVersionsForServer;
 							}
 
-							string ressss = string.Format("v2/syrevia/versions/{0}?versions={1}&app_version={2}&os_version={3}&tenantid={4}",
+							string versionsUrl = string.Format("v2/syrevia/versions/{0}?versions={1}&app_version={2}&os_version={3}&tenantid={4}",
 								WebUtility.UrlEncode(jm5IoCService.UniqueID()),
 								WebUtility.UrlEncode(theVersionsForServer),
 								jm5IoCService.GetAppVersionCode(),
@@ -648,7 +648,7 @@ namespace CalvoVia.Shared
 								WebUtility.UrlEncode((SingletonSharedData.Instance.JM5Configuration.TenantID ?? 0).ToString())
 								);
 
-							CommsResult vsresult = JM5Comms.JM5Get(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), ressss, logTag, ref securityCredInfo, true, 5000, true);
+							CommsResult vsresult = JM5Comms.JM5Get(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), versionsUrl, logTag, ref securityCredInfo, true, 5000, true);
 
 							if (securityCredInfo.ReAuthed)
 							{
@@ -825,10 +825,10 @@ namespace CalvoVia.Shared
 							if (strPostRequestBody.Length > 10240)
 							{
 
-								string ressssx = string.Format("v2/syrevia/check/{0}",
+								string checkUrl = string.Format("v2/syrevia/check/{0}",
 								WebUtility.UrlEncode(jm5IoCService.UniqueID()));
 
-								CommsResult resfromserviceready = JM5Comms.JM5Get(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), ressssx, logTag, ref securityCredInfo, true, 2000, true);
+								CommsResult resfromserviceready = JM5Comms.JM5Get(SingletonSharedData.Instance.Locked_Get(SDString.APIBaseUri), checkUrl, logTag, ref securityCredInfo, true, 2000, true);
 
 								if (securityCredInfo.ReAuthed)
 								{
