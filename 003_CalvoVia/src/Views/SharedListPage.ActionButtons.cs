@@ -518,13 +518,13 @@ namespace CalvoVia.Views
 			int i = 0;
 			int btnsused = 0;
 			int j = 0;
-			bool rowual = false;
-			List<int> RowuallyConfig = new List<int>();
+			bool rowsFull = false;
+			List<int> buttonsPerRow = new List<int>();
 			if (ActionMenuButtonStyle != WorkflowActionMenuButtonStyle.AllButtonsInMenu)
 			{
-				while (rowual == false && j < potentialActions.Count)
+				while (rowsFull == false && j < potentialActions.Count)
 				{
-					if (RowuallyConfig.Count == 0)
+					if (buttonsPerRow.Count == 0)
 					{
 						if (ActionMenuButtonStyle == WorkflowActionMenuButtonStyle.ShowMenuIfNeeded)
 						{
@@ -542,11 +542,11 @@ namespace CalvoVia.Views
 									if (i == 0)
 									{
 										i = 0;
-										rowual = true;
+										rowsFull = true;
 									}
 									else
 									{
-										rowual = true;
+										rowsFull = true;
 									}
 								}
 							}
@@ -564,11 +564,11 @@ namespace CalvoVia.Views
 									if (i == 0)
 									{
 										i = 0;
-										rowual = true;
+										rowsFull = true;
 									}
 									else
 									{
-										rowual = true;
+										rowsFull = true;
 									}
 								}
 							}
@@ -587,11 +587,11 @@ namespace CalvoVia.Views
 								if (i == 0)
 								{
 									i = 0;
-									rowual = true;
+									rowsFull = true;
 								}
 								else
 								{
-									RowuallyConfig.Add(i);
+									buttonsPerRow.Add(i);
 									i = 0;
 									WidthUsed = 0;
 								}
@@ -613,11 +613,11 @@ namespace CalvoVia.Views
 							if (i == 0)
 							{
 								i = 0;
-								rowual = true;
+								rowsFull = true;
 							}
 							else
 							{
-								RowuallyConfig.Add(i);
+								buttonsPerRow.Add(i);
 								i = 0;
 								WidthUsed = 0;
 							}
@@ -628,14 +628,14 @@ namespace CalvoVia.Views
 
 			if (i > 0)
 			{
-				RowuallyConfig.Add(i);
+				buttonsPerRow.Add(i);
 			}
 
 			stackTopLayout.HorizontalOptions = LayoutOptions.EndAndExpand;
 			stackWrapLayout.Padding = new Thickness(0, 0, 0, 0);
 			StackLayout stackSub = null;
 			j = 0;
-			for (int attempt_idx = 0; attempt_idx < RowuallyConfig.Count; attempt_idx++)
+			for (int attempt_idx = 0; attempt_idx < buttonsPerRow.Count; attempt_idx++)
 			{
 				if (attempt_idx > 0)
 				{
@@ -644,12 +644,12 @@ namespace CalvoVia.Views
 					stackSub.Spacing = 4;
 					stackSub.HorizontalOptions = LayoutOptions.EndAndExpand;
 				}
-				for (int idx = 0; idx < RowuallyConfig[attempt_idx]; idx++)
+				for (int idx = 0; idx < buttonsPerRow[attempt_idx]; idx++)
 				{
 					int idx_ = j;
 					if (buttonsRTL)
 					{
-						idx_ = j - idx + (RowuallyConfig[attempt_idx] - 1 - idx);
+						idx_ = j - idx + (buttonsPerRow[attempt_idx] - 1 - idx);
 					}
 					var btn = new Button()
 					{
