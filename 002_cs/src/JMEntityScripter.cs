@@ -570,16 +570,14 @@ namespace SYREVIA.ScriptLibrary
                         if (src != null)
                         {
                             var srcSerial = Newtonsoft.Json.JsonConvert.SerializeObject(src);
-                            var xxx = new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>();
-                            xxx = (List<SYREVIA.ScriptLibrary.Models.DMScannableItem>)Newtonsoft.Json.JsonConvert.DeserializeObject(srcSerial, (new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>()).GetType());
-                            lstSrc.AddRange(xxx as IEnumerable<SYREVIA.ScriptLibrary.Models.DMScannableItem>);
+                            var srcItems = (List<SYREVIA.ScriptLibrary.Models.DMScannableItem>)Newtonsoft.Json.JsonConvert.DeserializeObject(srcSerial, (new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>()).GetType());
+                            lstSrc.AddRange(srcItems);
                         }
                         if (src1 != null)
                         {
                             var srcSerial = Newtonsoft.Json.JsonConvert.SerializeObject(src1);
-                            var xxx = new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>();
-                            xxx = (List<SYREVIA.ScriptLibrary.Models.DMScannableItem>)Newtonsoft.Json.JsonConvert.DeserializeObject(srcSerial, (new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>()).GetType());
-                            lstSrc.AddRange(xxx as IEnumerable<SYREVIA.ScriptLibrary.Models.DMScannableItem>);
+                            var srcItems = (List<SYREVIA.ScriptLibrary.Models.DMScannableItem>)Newtonsoft.Json.JsonConvert.DeserializeObject(srcSerial, (new List<SYREVIA.ScriptLibrary.Models.DMScannableItem>()).GetType());
+                            lstSrc.AddRange(srcItems);
                         }
 
                         if (compStyle.Contains("ITEM_M0"))
