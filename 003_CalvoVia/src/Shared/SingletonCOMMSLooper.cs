@@ -584,13 +584,13 @@ namespace CalvoVia.Shared
 				return;
 			}
 
-			var breakostop = SingletonSharedData.Instance.Locked_GetDBValue("breakautostop");
+			var breakAutoStop = SingletonSharedData.Instance.Locked_GetDBValue("breakautostop");
 
-			if (!String.IsNullOrEmpty(breakostop))
+			if (!String.IsNullOrEmpty(breakAutoStop))
 			{
-				var xbreaktop = DateTime.SpecifyKind(TCoreRoutines.DateTimeFromScriptFormat(breakostop), DateTimeKind.Local);
+				var breakAutoStopTime = DateTime.SpecifyKind(TCoreRoutines.DateTimeFromScriptFormat(breakAutoStop), DateTimeKind.Local);
 
-				if (DateTime.Now > xbreaktop)
+				if (DateTime.Now > breakAutoStopTime)
 				{
 					AlertHelper.QueueBreakMessage("breakend", "", "", "", jm5IoCService.GetAppVersionCode(), jm5IoCService.GetOsVersion(), Enum.GetName(typeof(PlatformDeviceType), IoC.ContainerConfig.DeviceType));
 					AlertHelper.ClearBreakInfo(fromconfig_sIDs);
