@@ -519,7 +519,6 @@ namespace CalvoVia.Views
                                     potentialActions[j].Width = width;
                                     dirty = true;
                                 }
-                                j++;
                             }
                         }
 
@@ -539,7 +538,6 @@ namespace CalvoVia.Views
                                             potentialActions[j].Width = width;
                                             dirty = true;
                                         }
-                                        j++;
                                     }
                                 }
                             }

@@ -188,7 +188,6 @@ namespace CalvoVia.Views
                         waitingActionButtonWidthConfirmation = false;
 
                         // recalc all the widths
-                        int btn_count_total = 0;
                         for (int index = 0; index < this.stackTopLayout.Children.Count; index++)
                         {
                             if (this.stackTopLayout.Children[index] is Xamarin.Forms.Button)
@@ -200,7 +199,6 @@ namespace CalvoVia.Views
                                     potentialActions[actionIndex].Width = resetWidth;
                                     somethingchanged = true;
                                 }
-                                btn_count_total += 1;
                             }
                         }
 
@@ -221,7 +219,6 @@ namespace CalvoVia.Views
                                             potentialActions[actionIndex].Width = resetWidth;
                                             somethingchanged = true;
                                         }
-                                        btn_count_total += 1;
                                     }
                                 }
                             }

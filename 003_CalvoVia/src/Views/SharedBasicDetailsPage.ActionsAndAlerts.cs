@@ -40,8 +40,6 @@ namespace CalvoVia.Views
                                            somethingWasChanged = true;
                                        }
                                    }
-
-                                   arrayIndex++;
                                }
                            }
                            foreach (Xamarin.Forms.View wrapyView in stackWrapLayout.Children)
@@ -64,8 +62,6 @@ namespace CalvoVia.Views
                                                    somethingWasChanged = true;
                                                }
                                            }
-
-                                           arrayIndex++;
                                        }
                                    }
                                }

@@ -722,7 +722,6 @@ namespace CalvoVia.Views
 											SomethingChangedInTheWidths = true;
 										}
 									}
-									idx_++;
 								}
 							}
 							foreach (View view in stackWrapLayout.Children)
@@ -746,7 +745,6 @@ namespace CalvoVia.Views
 													SomethingChangedInTheWidths = true;
 												}
 											}
-											idx_++;
 										}
 									}
 								}
