@@ -842,7 +842,7 @@ namespace SYREVIA.ScriptLibrary
                         foreach (var itm in lstSrc)
                         {
                             xstr2 += String.Format("<b qty=\"{0}\" typeid=\"{1}\"  name=\"{2}\" barcode=\"{3}\" weight=\"{4}\" />",
-                                    itm.actual.qty, itm.typeid, itm.name, itm.barcode, itm.actual.weight) + "\r\n";
+                                    itm.actual.qty, itm.typeid, TCoreRoutines.AsXMLText(itm.name, true), TCoreRoutines.AsXMLText(itm.barcode, true), itm.actual.weight) + "\r\n";
                         }
                         xstr2 += "</items>";
                         rs = xstr2;

@@ -118,6 +118,20 @@ namespace CalvoVia.Tests
         }
 
         [Fact]
+        public void Item_results_as_XML_escape_the_item_name_and_barcode()
+        {
+            JToken entity = JToken.Parse(@"{ ""stops"": [ { ""items"": [ { ""typeid"": 1, ""name"": ""Fish & \""Chips\"""", ""barcode"": ""<A1>"",
+                ""actual"": { ""qty"": 2, ""weight"": 0 }, ""expected"": { ""qty"": 2, ""weight"": 0 } } ] } ] }");
+            JObject local = new JObject();
+            var variables = new Dictionary<string, string>();
+            JMEntityScripter.RunScript(new List<string> { "SET %XML = BL_ITEMRESULTS(\"XMLA\", \"no\", \"\\stops[1].items\")" },
+                ref variables, ref entity, ref local);
+
+            var item = System.Xml.Linq.XElement.Parse(variables["XML"]).Element("b");
+            Assert.Equal(("Fish & \"Chips\"", "<A1>"), ((string)item.Attribute("name"), (string)item.Attribute("barcode")));
+        }
+
+        [Fact]
         public void Field_paths_find_nested_and_array_nodes_counted_from_one_and_tell_a_missing_node()
         {
             JToken job = Job();
